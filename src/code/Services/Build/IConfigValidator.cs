@@ -1,0 +1,22 @@
+using GitignoreParserNet;
+
+namespace Code.Services.Build;
+
+/// <summary>
+/// Validates a configuration file of a project.
+/// </summary>
+public interface IConfigValidator
+{
+    string ConfigFileName { get; }
+
+    ConfigValidationResult Validate(string projectRoot, string filePath);
+}
+
+/// <summary>
+/// Result of validating a configuration file.
+/// </summary>
+public sealed record ConfigValidationResult(
+    IReadOnlyList<string> Warnings,
+    IReadOnlyList<string> Errors,
+    bool IsValid
+);

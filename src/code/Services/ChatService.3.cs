@@ -1,0 +1,5 @@
+namespace Code.Services;
+
+public partial class ChatService
+{
+}
