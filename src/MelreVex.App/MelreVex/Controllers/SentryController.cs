@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using System.Text;
 using System.Net.Http;
-using Cyririo.Utilities;
-using Code.Utilities;
 
 namespace Code.Controllers;
 
