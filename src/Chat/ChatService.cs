@@ -4,7 +4,6 @@ using NHibernate.Linq;
 using Code.Data;
 using Code.Data.NHibernate;
 using Code.Models;
-using Code.Models.Claude;
 using Code.Models.SignalR;
 using System.Diagnostics;
 using System.Text.Json;

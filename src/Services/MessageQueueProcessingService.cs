@@ -1,6 +1,6 @@
 using Code.Data;
 using Code.Data.NHibernate;
-using Code.Extensions;
+using static Code.Extensions;
 using Code.Hubs;
 using Code.Services.ClaudeCode;
 using Microsoft.AspNetCore.SignalR;

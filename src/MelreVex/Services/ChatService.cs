@@ -19,10 +19,8 @@ namespace Code.Services;
 /// </summary>
 public partial class ChatService
 {
-    private readonly EventBroadcastService _eventBroadcastService;
     private readonly GitService _gitService;
     private readonly IClickHouseAnalyticsService _clickHouseAnalytics;
-    private readonly ILogger<ChatService> _logger;
     private readonly IServiceScopeFactory _scopeFactory;
     private readonly WorkspaceService _workspaceService;
     private readonly ProjectSettingsService _projectSettingsService;

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Code.Data.NHibernate;
 using Code.Helpers;
-using Code.Models.SystemCommands;
 using Code.Services;
 using Code.Services.ClaudeCode;
 using GitignoreParserNet;

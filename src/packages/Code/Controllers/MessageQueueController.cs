@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Code.Services;
 using Code.Services.ClaudeCode;
 using Code.Helpers;
-using Code.Services.Agents;
 
 namespace Code.Controllers;
 
