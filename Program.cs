@@ -2,9 +2,12 @@ using System.Text;
 using Code;
 using Code.Controllers;
 using Code.Data.NHibernate;
+using Code.Hubs;
 using Code.Middleware;
 using Code.Services;
+using Code.Services.ClaudeCode;
 using Code.Services.License;
+using Code.Settings;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
 
@@ -60,6 +63,25 @@ services.AddSingleton<SettingsService>();
 services.AddSingleton<WorkspaceService>();
 services.AddSingleton<LicenseService>();
 services.AddSingleton<IJwtPersistenceService, JwtPersistenceService>();
+services.AddSingleton<EnvironmentService>();
+services.AddSingleton<PricingService>();
+services.AddSingleton<GitService>();
+services.AddSingleton<PermissionService>();
+services.AddSingleton<EventBroadcastService>();
+services.AddSingleton<ChatService>();
+services.AddSingleton<SkillsService>();
+services.AddSingleton<ITotalTimeTracker, TotalTimeTracker>();
+services.AddSingleton<ClaudeCodeInstanceManager>();
+services.AddSingleton<MessageQueueProcessingService>();
+services.AddHostedService(sp => sp.GetRequiredService<MessageQueueProcessingService>());
+services.AddSingleton<ClientDebugLogService>();
+services.AddHostedService(sp => sp.GetRequiredService<ClientDebugLogService>());
+var clickHouseSettings = builder.Configuration.GetSection("ClickHouse").Get<ClickHouseSettings>() ?? new ClickHouseSettings();
+services.AddSingleton(clickHouseSettings);
+if (string.IsNullOrEmpty(clickHouseSettings.ConnectionString))
+    services.AddSingleton<IClickHouseAnalyticsService, NullClickHouseAnalyticsService>();
+else
+    services.AddSingleton<IClickHouseAnalyticsService, ClickHouseAnalyticsService>();
 
 // Web
 services.AddHttpClient();
@@ -90,6 +112,7 @@ app.UseMiddleware<DebugUserAgentMiddleware>();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<SvelteChatHub>("/svelteChatHub");
 
 await app.RunAsync();
 return 0;

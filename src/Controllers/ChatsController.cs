@@ -123,7 +123,7 @@ namespace Code.Controllers
                     Environment = environment,
                     CreatedAt = DateTime.UtcNow,
                     UpdatedAt = DateTime.UtcNow,
-                    Messages = new()
+                    Messages = new List<ChatMessage>()
                 };
                 var chatId = _chatService.CreateChat(chat);
                 return Task.FromResult<IActionResult>(Ok(new
@@ -188,7 +188,7 @@ namespace Code.Controllers
                     Title = promptContent.Length > 50 ? promptContent.Substring(0, 50) + "..." : promptContent,
                     CreatedAt = DateTime.UtcNow,
                     UpdatedAt = DateTime.UtcNow,
-                    Messages = new()
+                    Messages = new List<ChatMessage>()
                 };
                 int chatId = _chatService.CreateChat(chat);
 

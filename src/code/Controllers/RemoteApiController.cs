@@ -119,7 +119,7 @@ public class RemoteApiController : ControllerBase
     [ProducesResponseType(401)]
     public ActionResult<ChatStatusResponseDto> GetChatStatus(int chatId)
     {
-        var chat = _chatService.GetChatById(chatId);
+        var chat = _chatService.GetChatWithMessages(chatId);
 
         if (chat == null)
         {
@@ -177,7 +177,7 @@ public class RemoteApiController : ControllerBase
         int chatId,
         [FromQuery] string? since)
     {
-        var chat = _chatService.GetChatById(chatId);
+        var chat = _chatService.GetChatWithMessages(chatId);
 
         if (chat == null)
         {

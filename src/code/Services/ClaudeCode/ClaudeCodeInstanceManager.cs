@@ -205,7 +205,7 @@ public class ClaudeCodeInstanceManager : IDisposable
             
             try
             {
-                await instanceToStop.StopClaudeProcessAsync(sendInterrupt: true);
+                await instanceToStop.StopClaudeProcessAsync(addStopErrorMessage: true);
             }
             catch (Exception ex)
             {
