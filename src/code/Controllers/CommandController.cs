@@ -1025,3 +1025,33 @@ public class CommandController : ControllerBase
 		};
 	}
 }
+
+public class ExecuteCommandRequest
+{
+	public string Command { get; set; } = string.Empty;
+	public int ChatId { get; set; }
+}
+
+public class CreateUpdateCommandRequest
+{
+	public string Name { get; set; } = string.Empty;
+	public string Content { get; set; } = string.Empty;
+}
+
+public class UpdateCommandRequest
+{
+	public string CommandName { get; set; } = string.Empty;
+	public string Name { get; set; } = string.Empty;
+	public string Content { get; set; } = string.Empty;
+}
+
+public class DeleteCommandRequest
+{
+	public string CommandName { get; set; } = string.Empty;
+}
+
+public class StopCommandRequest
+{
+	public string Command { get; set; } = string.Empty;
+	public int ChatId { get; set; }
+}

@@ -91,3 +91,15 @@ public class BuildListDto
     [JsonPropertyName("runningCount")]
     public int RunningCount { get; set; }
 }
+
+/// <summary>
+/// DTO for a single build status change sent to clients
+/// </summary>
+public class BuildStatusUpdateDto
+{
+    [JsonPropertyName("build")]
+    public BuildDto Build { get; set; } = new();
+
+    [JsonPropertyName("eventType")]
+    public string EventType { get; set; } = string.Empty;
+}

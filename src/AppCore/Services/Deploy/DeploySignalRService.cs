@@ -1,6 +1,7 @@
 using System.Text;
 using Code.DTOs;
 using Code.Hubs;
+using Code.Services.Deploy.Configurations;
 using Code.Services.Deploy.Methods;
 using Microsoft.AspNetCore.SignalR;
 

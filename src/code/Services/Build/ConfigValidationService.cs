@@ -8,6 +8,7 @@ public class ConfigValidationResult
     public List<string> Errors { get; set; } = [];
     public List<string> Warnings { get; set; } = [];
     public bool HasIssues => Errors.Count > 0 || Warnings.Count > 0;
+    public bool IsValid => Errors.Count == 0;
     public string RawOutput { get; set; } = "";
 }
 

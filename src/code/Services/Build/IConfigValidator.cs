@@ -11,12 +11,3 @@ public interface IConfigValidator
 
     ConfigValidationResult Validate(string projectRoot, string filePath);
 }
-
-/// <summary>
-/// Result of validating a configuration file.
-/// </summary>
-public sealed record ConfigValidationResult(
-    IReadOnlyList<string> Warnings,
-    IReadOnlyList<string> Errors,
-    bool IsValid
-);
