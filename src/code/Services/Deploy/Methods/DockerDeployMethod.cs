@@ -272,7 +272,7 @@ public class DockerDeployMethod : DeployMethod
                 var processInfo = new ProcessStartInfo
                 {
                     FileName = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? "cmd.exe" : "/bin/bash",
-                    Arguments = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? $"/c \"{command}\"" : $"-c \"{command}\"",
+                    Arguments = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? $"/c \"{command}\"" : $"-c \"{command.Replace("\"", "\\\"")}\"",
                     WorkingDirectory = _projectRoot,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -549,7 +549,7 @@ public class DockerDeployMethod : DeployMethod
             var processInfo = new ProcessStartInfo
             {
                 FileName = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? "cmd.exe" : "/bin/bash",
-                Arguments = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? $"/c \"{healthCheckCommand}\"" : $"-c \"{healthCheckCommand}\"",
+                Arguments = System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) ? $"/c \"{healthCheckCommand}\"" : $"-c \"{healthCheckCommand.Replace("\"", "\\\"")}\"",
                 WorkingDirectory = _projectRoot,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
@@ -642,7 +642,7 @@ public class DockerDeployMethod : DeployMethod
                             System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime
                                 .InteropServices.OSPlatform.Windows)
                                 ? $"/c \"{stopContainerCommand}\""
-                                : $"-c \"{stopContainerCommand}\"",
+                                : $"-c \"{stopContainerCommand.Replace("\"", "\\\"")}\"",
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
                         UseShellExecute = false,
