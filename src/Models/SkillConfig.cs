@@ -1,0 +1,10 @@
+namespace Code.Models;
+
+/// <summary>
+/// Settings of one skill in skills.yml.
+/// </summary>
+public class SkillConfig
+{
+    public bool Enabled { get; set; }
+    public string Color { get; set; } = string.Empty;
+}
