@@ -664,6 +664,12 @@ public class SkillsService
         if (!Directory.Exists(skillPath))
             throw new DirectoryNotFoundException($"Skill '{name}' not found");
 
+        foreach (var file in request.Files)
+        {
+            if (!ValidateSkillFilePath(file.Path))
+                throw new ArgumentException($"Invalid file path: {file.Path}");
+        }
+
         // Delete existing files that are not in the request (cleanup)
         var existingFiles = Directory.GetFiles(skillPath, "*", SearchOption.AllDirectories);
         var requestedFilePaths = request.Files.Select(f => Path.Combine(skillPath, f.Path)).ToHashSet();
@@ -679,9 +685,6 @@ public class SkillsService
 
         foreach (var file in request.Files)
         {
-            if (!ValidateSkillFilePath(file.Path))
-                throw new ArgumentException($"Invalid file path: {file.Path}");
-
             var filePath = Path.Combine(skillPath, file.Path);
             var dir = Path.GetDirectoryName(filePath);
             if (dir != null && !Directory.Exists(dir))
