@@ -1,5 +1,6 @@
 using Code.DTOs;
 using Code.Services;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace Code.Controllers;
@@ -257,7 +258,7 @@ public class FilesController : ControllerBase
         {
             (Stream, string, string) result = await _filesService.DownloadFileAsync(path, repo);
 
-            return File(result.Item1, result.Item2, result.Item3);
+            return File(result.Item1, result.Item3, result.Item2);
         }
         catch (FileNotFoundException ex)
         {
