@@ -211,7 +211,7 @@ public class FilesController : ControllerBase
 
     [HttpPost("upload")]
     public async Task<IActionResult> UploadFiles(
-        [FromForm] string parentPath,
+        [FromForm] string? parentPath,
         [FromForm] IFormFileCollection files,
         [FromQuery] string repo = "project")
     {
