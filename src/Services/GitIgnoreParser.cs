@@ -48,14 +48,17 @@ public class GitIgnoreParser
             {
                 if (_directoryRules.TryGetValue(dirPath, out var rules))
                 {
+                    // A .gitignore's patterns are relative to its own directory
+                    var pathInDir = dirPath == "" ? normalizedFilePath : normalizedFilePath[(dirPath.Length + 1)..];
+
                     // Check deny rules first (they take precedence within each .gitignore file)
-                    if (rules.denyRegex.IsMatch(normalizedFilePath))
+                    if (rules.denyRegex.IsMatch(pathInDir))
                     {
                         shouldIgnore = true;
                         _logger.LogDebug("File {FilePath} matched deny pattern from directory {DirPath}", filePath, dirPath);
                     }
                     // Then check accept rules
-                    else if (rules.acceptRegex.IsMatch(normalizedFilePath))
+                    else if (rules.acceptRegex.IsMatch(pathInDir))
                     {
                         shouldIgnore = false;
                         _logger.LogDebug("File {FilePath} matched accept pattern from directory {DirPath}", filePath, dirPath);

@@ -343,7 +343,7 @@ public class GitController : ControllerBase
      string? branchName = null;
      try
      {
-      var status = await _gitService.GetStatusAsync();
+      var status = await _gitService.GetStatusForDirectoryAsync(directoryPath);
       branchName = status.Branch;
      }
      catch

@@ -324,11 +324,11 @@ public partial class ChatService
                             MessageId = null,
                             Repo = repoUrl,
                             Title = c.Title,
-                            CreatedAt = DateTime.Parse(c.Date),
+                            CreatedAt = c.Date,
                             Characteristic = Characteristicfy(c.Hash),
                             Integrated = true
                         }).ToList();
-                        context.Commits.AddRange(missingCommits);
+                        missingCommits.ForEach(context.Add);
                         await context.SaveChangesAsync();
                         dbBatchCommits = await context.Commits.Where(c => batchHashes.Contains(c.Hash)).ToListAsync();
                         commitsByHash = dbBatchCommits.ToDictionary(c => c.Hash);
@@ -374,7 +374,7 @@ public partial class ChatService
                             {
                                 _logger.LogDebug("=== REASSIGN updating commit {Hash} from chatId={OldId} to chatId={NewId}", commit.Hash[..8], commit.ChatId, chatIdFromMsg);
                                 commit.ChatId = chatIdFromMsg.Value;
-                                commit.CreatedAt = DateTime.Parse(gitCommit.Date);
+                                commit.CreatedAt = gitCommit.Date;
                                 if (hashToAgentInfo.TryGetValue(commit.Hash, out var agentInfo))
                                 {
                                     commit.AgentId = agentInfo.AgentId;
@@ -409,7 +409,7 @@ public partial class ChatService
             }
             finally
             {
-                await _eventBroadcastService.BroadcastCommitsReassignedAsync(chatsChecked, commitsReassigned);
+                await _eventBroadcastService.BroadcastCommitsReassignedAsync(chatsChecked, 0, commitsReassigned, error);
                 try
                 {
                     onCompleted?.Invoke(chatsChecked, commitsReassigned, titlesUpdated, error);

@@ -84,6 +84,10 @@ public class GitCommit
 {
 	public string Hash { get; set; } = string.Empty;
 	public string Message { get; set; } = string.Empty;
+
+	/// <summary>The first line of the message.</summary>
+	public string Title => Message.Split('\n', 2)[0].Trim();
+
 	public string Author { get; set; } = string.Empty;
 	public DateTime Date { get; set; }
 	public int Files { get; set; }
