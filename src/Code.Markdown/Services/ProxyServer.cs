@@ -63,6 +63,7 @@ public class ProxyServer : IHostedService, IProxyPortProvider
             _app = builder.Build();
 
             _app.MapPost("{environmentName}/{chatId}/v1/messages", HandleProxyRequest);
+            _app.MapPost("{environmentName}/{chatId}/v1/chat/completions", HandleProxyRequest);
             _app.MapGet("{environmentName}/{chatId}/v1/models", HandleModelsRequest);
 
             await _app.StartAsync(cancellationToken);
@@ -114,7 +115,7 @@ public class ProxyServer : IHostedService, IProxyPortProvider
             var resolved = envService.ResolveVariables(environmentName);
             
             var proxyType = "anthropic";
-            var proxyTypeKey = BrandService.GetEnv("PROXY_TYPE");
+            var proxyTypeKey = BrandService.Current.CurrentBrand.GetEnvVarName("PROXY_TYPE");
             if (resolved.TryGetValue(proxyTypeKey, out var pt)
                 || resolved.TryGetValue("MELREVEX_PROXY_TYPE", out pt))
             {

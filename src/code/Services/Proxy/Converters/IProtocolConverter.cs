@@ -14,18 +14,18 @@ public interface IProtocolConverter
     /// <summary>
     /// Convert Anthropic-format request body to provider-native format (OpenAI for DeepSeek).
     /// </summary>
-    (string convertedBody, string upstreamUrl) ConvertRequest(string requestBody, string model);
+    (string Body, string Info) ConvertRequest(string requestBody, string model);
 
     /// <summary>
     /// Process a chunk of streaming SSE response, converting to Anthropic format.
     /// Returns converted chunk and any accumulated usage data.
     /// </summary>
-    (string convertedChunk, TokenUsage? usage) ProcessStreamChunk(string chunk, string model);
+    (string? Chunk, TokenUsage? Usage) ProcessStreamChunk(string chunk, string model);
 
     /// <summary>
     /// Extract token usage from a non-streaming response.
     /// </summary>
-    TokenUsage ExtractUsage(string responseBody);
+    TokenUsage? ExtractUsage(string responseBody);
 
     /// <summary>
     /// Build the upstream URL for the converted request.

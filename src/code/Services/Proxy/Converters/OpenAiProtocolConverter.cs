@@ -20,7 +20,7 @@ public class OpenAiProtocolConverter : IProtocolConverter
         "openai-project"
     };
 
-    public (string url, string? summary) ConvertRequest(string requestBody, string? model)
+    public (string Body, string? Info) ConvertRequest(string requestBody, string? model)
     {
         // OpenAI format is the native format — minimal conversion needed.
         // Ensure stream_options is set to get usage in stream chunks.
@@ -47,7 +47,7 @@ public class OpenAiProtocolConverter : IProtocolConverter
         return (requestBody, "OpenAI passthrough");
     }
 
-    public (string chunk, TokenUsage? usage) ProcessStreamChunk(string chunk, string? model)
+    public (string? Chunk, TokenUsage? Usage) ProcessStreamChunk(string chunk, string? model)
     {
         // OpenAI SSE chunks are already in the client's expected format.
         // Extract usage from streaming chunks if present.
