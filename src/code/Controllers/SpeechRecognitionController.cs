@@ -147,7 +147,7 @@ public class SpeechRecognitionController : ControllerBase
         {
             var success = await _speechRecognitionService.EnsureModelDownloadedAsync(
                 request.ModelName ?? "ggml-small.bin",
-                forceDownload: false);
+                forceRedownload: false);
 
             return Ok(new
             {

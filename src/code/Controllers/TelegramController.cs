@@ -41,7 +41,8 @@ public class TelegramController : ControllerBase
                     BotToken = "****" + config.BotToken.Substring(config.BotToken.Length - 5),
                     WebUrl = config.WebUrl,
                     AllowedUserIds = config.AllowedUserIds,
-                    ShowToolCalls = config.ShowToolCalls
+                    ShowToolCalls = config.ShowToolCalls,
+                    ShowThinking = config.ShowThinking
                 };
             }
             return Ok(config);
