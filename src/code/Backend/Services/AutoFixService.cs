@@ -516,7 +516,7 @@ public class AutoFixService : BackgroundService
 		}
 
 		// Check if the last messages already contain similar error content to prevent duplicates
-		if (_chatService.HasSimilarContentInRecentMessages(chatId.Value, build.Errors, isWarnings: false))
+		if (_chatService.HasSimilarContentInRecentMessages(chatId.Value, build.Errors, isWarning: false))
 		{
 			_logger.LogInformation("Skipping duplicate error automation - same errors already in chat {ChatId}", chatId);
 			return -1;
@@ -602,7 +602,7 @@ fix warnings, don't ignore them";
 		}
 
 		// Check if the last messages already contain similar warning content to prevent duplicates
-		if (_chatService.HasSimilarContentInRecentMessages(chatId.Value, build.Warnings, isWarnings: true))
+		if (_chatService.HasSimilarContentInRecentMessages(chatId.Value, build.Warnings, isWarning: true))
 		{
 			_logger.LogInformation("Skipping duplicate warning automation - same warnings already in chat {ChatId}", chatId);
 			return -1;

@@ -110,13 +110,7 @@ public class ChatBuildService
             };
 
             // Send the message
-            await _claudeCodeInstanceManager.SendMessageAsync(
-                chatId,
-                processedPrompt,
-                onFirstProcessBound: null,
-                localHistory: null,
-                onProcessingComplete: null,
-                onEvent: () => Task.CompletedTask);
+            await _claudeCodeInstanceManager.SendMessageAsync(chatId, processedPrompt);
 
             _claudeCodeInstanceManager.OnProcessingStateChanged += onProcessingState;
 
