@@ -313,7 +313,7 @@ public class DeployController : ControllerBase
             {
                 deployDto.Output = await deployMethod.GetCurrentOutputFromFileAsync();
             }
-            deployDto.Status = !string.IsNullOrEmpty(deployDto.Output) ? "Stopped" : "Idle";
+            deployDto.Status = deployDto.IsRunning ? "Running" : !string.IsNullOrEmpty(deployDto.Output) ? "Stopped" : "Idle";
         }
         catch (Exception ex)
         {

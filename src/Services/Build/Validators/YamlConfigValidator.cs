@@ -47,7 +47,7 @@ public class YamlConfigValidator : IConfigValidator
             var parser = new Parser(reader);
             ValidateTree(parser, result);
         }
-        catch (SyntaxErrorException ex)
+        catch (YamlException ex)
         {
             result.Errors.Add($"Error: {_schema.ConfigFileName}:{ex.Start.Line} - YAML syntax error: {ex.Message} (see {BrandService.Current.CurrentBrand.FolderName}/README.md#{_schema.DocumentationAnchor})");
             result.RawOutput = result.Errors[0];
