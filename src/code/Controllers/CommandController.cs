@@ -531,7 +531,7 @@ public class CommandController : ControllerBase
 			}
 
 			// Write command content to file
-			await System.IO.File.WriteAllTextAsync(filePath, request.Content, Encoding.UTF8);
+			await System.IO.File.WriteAllTextAsync(filePath, request.Content, new UTF8Encoding(false));
 
 			// Make file executable if it's a shell script (Unix-like systems)
 			var fileExtension = Path.GetExtension(fileName);
@@ -665,7 +665,7 @@ public class CommandController : ControllerBase
 			}
 
 			// Write the new command content
-			await System.IO.File.WriteAllTextAsync(newFilePath, request.Content, Encoding.UTF8);
+			await System.IO.File.WriteAllTextAsync(newFilePath, request.Content, new UTF8Encoding(false));
 
 			// Make file executable if it's a shell script (Unix-like systems)
 			var newFileExtension = Path.GetExtension(newFileName);
