@@ -7,12 +7,13 @@ namespace Code.Controllers;
 
 public partial class AnalyticsController : ControllerBase
 {
+    [NonAction] // "daily-stats" is built from src/apps/interrogation/backend/Controllers/AnalyticsController.cs
     [HttpGet("daily-stats")]
     public async Task<ActionResult<List<DailyStats>>> GetDailyStats(
         [FromQuery] string? startDate = null,
         [FromQuery] string? endDate = null)
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         // Parse date range; default to last 30 days
         DateTime end;
@@ -36,8 +37,8 @@ public partial class AnalyticsController : ControllerBase
         }
 
         // Count tool calls per UTC date within the date range
-        var toolCallGroups = (await db.ChatToolCalls
-            .Where(t => t.CreatedAt >= start && t.CreatedAt <= end)
+        var toolCallGroups = (await db.ChatMessages
+            .Where(t => t.MessageType == "toolUse" && t.CreatedAt >= start && t.CreatedAt <= end)
             .GroupBy(t => new
             {
                 t.CreatedAt.Year,
@@ -71,8 +72,8 @@ public partial class AnalyticsController : ControllerBase
                 ChatsCreated = g.Count(),
                 MessagesSent = g.Count(), // Default 1 message per chat
                 Cost = g.Sum(c => c.TotalCost),
-                ProcessingTimeMs = g.Sum(c => c.ProcessingTimeMs),
-                ActiveSessions = g.Select(c => c.UserId).Distinct().Count()
+                ProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs),
+                ActiveSessions = g.Select(c => c.SessionId).Distinct().Count()
             })
             .ToListAsync();
 
@@ -110,7 +111,7 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("token-consumption")]
     public async Task<ActionResult<List<HourlyTokenData>>> GetTokenConsumption()
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         var end = DateTime.UtcNow.Date.AddDays(1).AddTicks(-1); // End of today
         var start = DateTime.UtcNow.Date.AddDays(-7); // Start 7 days ago
@@ -120,9 +121,9 @@ public partial class AnalyticsController : ControllerBase
             .Select(c => new
             {
                 c.UpdatedAt,
-                TotalInputTokens = c.InputTokens,
-                TotalOutputTokens = c.OutputTokens,
-                TotalProcessingTimeMs = c.ProcessingTimeMs
+                TotalInputTokens = c.TotalInputTokens,
+                TotalOutputTokens = c.TotalOutputTokens,
+                TotalProcessingTimeMs = c.TotalProcessingTimeMs
             })
             .ToListAsync();
 
@@ -153,17 +154,17 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("token-consumption-by-hour")]
     public async Task<ActionResult<List<HourOfDayTokenData>>> GetTokenConsumptionByHour()
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         var chats = await db.Chats
             .Select(c => new
             {
                 c.UpdatedAt,
-                TotalInputTokens = c.InputTokens,
-                TotalOutputTokens = c.OutputTokens,
-                TotalCacheReadTokens = c.CacheReadTokens,
-                TotalCacheWriteTokens = c.CacheWriteTokens,
-                TotalProcessingTimeMs = c.ProcessingTimeMs
+                TotalInputTokens = c.TotalInputTokens,
+                TotalOutputTokens = c.TotalOutputTokens,
+                TotalCacheReadTokens = c.TotalCacheReadTokens,
+                TotalCacheWriteTokens = c.TotalCacheWriteTokens,
+                TotalProcessingTimeMs = c.TotalProcessingTimeMs
             })
             .ToListAsync();
 
@@ -193,7 +194,7 @@ public partial class AnalyticsController : ControllerBase
         [FromQuery] string? startDate = null,
         [FromQuery] string? endDate = null)
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         DateTime start;
         DateTime end;
@@ -231,8 +232,8 @@ public partial class AnalyticsController : ControllerBase
                 g.Key.Month,
                 g.Key.Day,
                 g.Key.Hour,
-                TotalMessages = g.Sum(c => c.InputTokens + c.OutputTokens),
-                TotalProcessingTimeMs = g.Sum(c => c.ProcessingTimeMs),
+                TotalMessages = g.Sum(c => c.MessageCount),
+                TotalProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs),
                 MessageCount = g.Count()
             })
             .OrderBy(g => g.Year)
@@ -257,14 +258,14 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("messages-per-hour-by-hour")]
     public async Task<ActionResult<List<HourOfDayMessageData>>> GetMessagesPerHourByHour()
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         var chats = await db.Chats
             .Select(c => new
             {
                 c.UpdatedAt,
                 c.MessageCount,
-                TotalProcessingTimeMs = c.ProcessingTimeMs
+                TotalProcessingTimeMs = c.TotalProcessingTimeMs
             })
             .ToListAsync();
 
@@ -289,17 +290,17 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("token-consumption-by-day-of-week")]
     public async Task<ActionResult<List<DayOfWeekTokenData>>> GetTokenConsumptionByDayOfWeek()
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         var chats = await db.Chats
             .Select(c => new
             {
                 c.UpdatedAt,
-                TotalInputTokens = c.InputTokens,
-                TotalOutputTokens = c.OutputTokens,
-                TotalCacheReadTokens = c.CacheReadTokens,
-                TotalCacheWriteTokens = c.CacheWriteTokens,
-                TotalProcessingTimeMs = c.ProcessingTimeMs
+                TotalInputTokens = c.TotalInputTokens,
+                TotalOutputTokens = c.TotalOutputTokens,
+                TotalCacheReadTokens = c.TotalCacheReadTokens,
+                TotalCacheWriteTokens = c.TotalCacheWriteTokens,
+                TotalProcessingTimeMs = c.TotalProcessingTimeMs
             })
             .ToListAsync();
 
@@ -326,14 +327,14 @@ public partial class AnalyticsController : ControllerBase
     [HttpGet("messages-per-hour-by-day-of-week")]
     public async Task<ActionResult<List<DayOfWeekMessageData>>> GetMessagesPerHourByDayOfWeek()
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         var chats = await db.Chats
             .Select(c => new
             {
                 c.UpdatedAt,
                 c.MessageCount,
-                TotalProcessingTimeMs = c.ProcessingTimeMs
+                TotalProcessingTimeMs = c.TotalProcessingTimeMs
             })
             .ToListAsync();
 
@@ -361,7 +362,7 @@ public partial class AnalyticsController : ControllerBase
         [FromQuery] string? startDate = null,
         [FromQuery] string? endDate = null)
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         DateTime end;
         DateTime start;
@@ -399,9 +400,9 @@ public partial class AnalyticsController : ControllerBase
                 g.Key.Month,
                 g.Key.Day,
                 g.Key.Hour,
-                CacheTokens = g.Sum(c => c.CacheReadTokens + c.CacheWriteTokens),
-                InputTokens = g.Sum(c => c.InputTokens),
-                OutputTokens = g.Sum(c => c.OutputTokens)
+                CacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens),
+                InputTokens = g.Sum(c => c.TotalInputTokens),
+                OutputTokens = g.Sum(c => c.TotalOutputTokens)
             })
             .OrderBy(g => g.Year)
             .ThenBy(g => g.Month)
@@ -427,7 +428,7 @@ public partial class AnalyticsController : ControllerBase
         [FromQuery] string? startDate = null,
         [FromQuery] string? endDate = null)
     {
-        using var db = new MessagesDb();
+        var db = _context;
 
         DateTime end;
         DateTime start;
@@ -463,9 +464,9 @@ public partial class AnalyticsController : ControllerBase
                 g.Key.Year,
                 g.Key.Month,
                 g.Key.Day,
-                CacheTokens = g.Sum(c => c.CacheReadTokens + c.CacheWriteTokens),
-                InputTokens = g.Sum(c => c.InputTokens),
-                OutputTokens = g.Sum(c => c.OutputTokens)
+                CacheTokens = g.Sum(c => c.TotalCacheReadTokens + c.TotalCacheWriteTokens),
+                InputTokens = g.Sum(c => c.TotalInputTokens),
+                OutputTokens = g.Sum(c => c.TotalOutputTokens)
             })
             .OrderBy(g => g.Year)
             .ThenBy(g => g.Month)

@@ -22,7 +22,7 @@ public partial class AnalyticsController : ControllerBase
                 g.Key.Month, 
                 g.Key.Day, 
                 TotalMessages = g.Sum(c => (long?)c.MessageCount) ?? 0L, 
-                TotalProcessingTimeMs = g.Sum(c => c.TotalProcessingTimeMs) ?? 0L, 
+                TotalProcessingTimeMs = g.Sum(c => (long?)c.TotalProcessingTimeMs) ?? 0L, 
                 MessageCount = g.Count() 
             })
             .OrderBy(g => g.Year).ThenBy(g => g.Month).ThenBy(g => g.Day);

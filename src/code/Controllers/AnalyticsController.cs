@@ -449,13 +449,13 @@ namespace Code.Controllers
 
     private async Task<ActionResult<List<TotalTokensByGranularityData>>> GetHourlyTotalTokensData(DateTime start, DateTime end)
     {
-      var tokenUsageData = await _context.TokenUsageEvents
+      var tokenUsageData = await _context.ChatMessages
         .Where(t => t.CreatedAt >= start && t.CreatedAt < end)
         .ToListAsync();
 
       var prevStart = start.AddDays(-(end - start).TotalDays);
       var prevEnd = start;
-      var prevTokenUsageData = await _context.TokenUsageEvents
+      var prevTokenUsageData = await _context.ChatMessages
         .Where(t => t.CreatedAt >= prevStart && t.CreatedAt < prevEnd)
         .ToListAsync();
 
@@ -470,7 +470,7 @@ namespace Code.Controllers
         .Select(g => new
         {
           Hour = new DateTime(g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, 0, 0, DateTimeKind.Utc),
-          TotalTokens = g.Sum(t => t.PromptTokens + t.CompletionTokens),
+          TotalTokens = g.Sum(t => t.InputTokens + t.OutputTokens),
           RequestCount = g.Count()
         })
         .OrderBy(d => d.Hour)
@@ -487,7 +487,7 @@ namespace Code.Controllers
         .Select(g => new
         {
           Hour = new DateTime(g.Key.Year, g.Key.Month, g.Key.Day, g.Key.Hour, 0, 0, DateTimeKind.Utc),
-          TotalTokens = g.Sum(t => t.PromptTokens + t.CompletionTokens),
+          TotalTokens = g.Sum(t => t.InputTokens + t.OutputTokens),
           RequestCount = g.Count()
         })
         .OrderBy(d => d.Hour)
@@ -528,13 +528,13 @@ namespace Code.Controllers
 
     private async Task<ActionResult<List<TotalTokensByGranularityData>>> GetDailyTotalTokensData(DateTime start, DateTime end)
     {
-      var tokenUsageData = await _context.TokenUsageEvents
+      var tokenUsageData = await _context.ChatMessages
         .Where(t => t.CreatedAt >= start && t.CreatedAt < end)
         .ToListAsync();
 
       var prevStart = start.AddDays(-(end - start).TotalDays);
       var prevEnd = start;
-      var prevTokenUsageData = await _context.TokenUsageEvents
+      var prevTokenUsageData = await _context.ChatMessages
         .Where(t => t.CreatedAt >= prevStart && t.CreatedAt < prevEnd)
         .ToListAsync();
 
@@ -548,7 +548,7 @@ namespace Code.Controllers
         .Select(g => new
         {
           Date = new DateTime(g.Key.Year, g.Key.Month, g.Key.Day, 0, 0, 0, DateTimeKind.Utc),
-          TotalTokens = g.Sum(t => t.PromptTokens + t.CompletionTokens),
+          TotalTokens = g.Sum(t => t.InputTokens + t.OutputTokens),
           RequestCount = g.Count()
         })
         .OrderBy(d => d.Date)
@@ -564,7 +564,7 @@ namespace Code.Controllers
         .Select(g => new
         {
           Date = new DateTime(g.Key.Year, g.Key.Month, g.Key.Day, 0, 0, 0, DateTimeKind.Utc),
-          TotalTokens = g.Sum(t => t.PromptTokens + t.CompletionTokens),
+          TotalTokens = g.Sum(t => t.InputTokens + t.OutputTokens),
           RequestCount = g.Count()
         })
         .OrderBy(d => d.Date)

@@ -9,8 +9,6 @@ using Code.Models.Analytics;
 
 namespace Code.Controllers
 {
-	[ApiController]
-	[Route("api/analytics")]
 	public partial class AnalyticsController : ControllerBase
 	{
 		[HttpGet("heartbeat")]
@@ -117,6 +115,7 @@ namespace Code.Controllers
 			};
 		}
 
+		[NonAction] // "activity" is built from src/apps/interrogation/backend/Controllers/AnalyticsController.cs
 		[HttpGet("activity")]
 		public async Task<ActionResult<List<ActivityDataPoint>>> Activity(
 			[FromQuery] string startDate,
@@ -198,6 +197,7 @@ namespace Code.Controllers
 			return Ok(new DailyTokenResponse { Data = data });
 		}
 
+		[NonAction] // "messages-per-hour" is built from src/code/Controllers/AnalyticsController.4.cs
 		[HttpGet("messages-per-hour")]
 		public async Task<ActionResult<HourlyMessageResponse>> MessagesPerHour()
 		{

@@ -181,7 +181,7 @@ namespace Code.Controllers
                 var result = dailyStats.Select(s => new ActivityDataPoint
                 {
                     Date = s.Date,
-                    ChatCount = s.ChatCount
+                    Chats = s.ChatsCreated
                 }).ToList();
 
                 if (result.Count == 0)
