@@ -87,6 +87,10 @@ public class ChatMessage
 
     public virtual int ProcessingTimeMs { get; set; }
 
+    // Not mapped: the subagent of the message, read by ChatService.ReassignCommits.
+    public virtual string? AgentId { get; set; }
+    public virtual string? AgentName { get; set; }
+
     [JsonIgnore]
     public virtual Chat? Chat { get; set; }
 }

@@ -22,6 +22,14 @@ public class Commit
 
     public virtual string? BranchName { get; set; }
 
+    // Not mapped: what ChatService.ReassignCommits works with while it ties commits to chats.
+    public virtual string? Title { get; set; }
+    public virtual string? AgentId { get; set; }
+    public virtual string? AgentName { get; set; }
+    public virtual int? MessageId { get; set; }
+    public virtual string? Characteristic { get; set; }
+    public virtual bool Integrated { get; set; }
+
     /// <summary>Chat of the commit (read-only side of column chatid; set <see cref="ChatId"/>).</summary>
     [JsonIgnore]
     public virtual Chat? Chat { get; set; }
