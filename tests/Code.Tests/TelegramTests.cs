@@ -173,16 +173,40 @@ public class TelegramUpdateTests : IDisposable
         dynamic config = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramBotConfig"))!;
         config.Enabled = true;
         config.AllowedUserIds = new List<string>(allowedUserIds);
-        return (Task)_service.GetType().GetMethod("SaveConfigAsync")!.Invoke(_service, [config])!;
+        config.ShowToolCalls = true;
+        return Call("SaveConfigAsync", config);
     }
 
-    private async Task Receive(string json)
+    /// <summary>Maps the Telegram chat to chat 3 of the program, as /new does.</summary>
+    private async Task MapChat()
     {
-        var update = BuiltProgram.Type("Telegram.Bot.JsonBotAPI", "Telegram.Bot").GetProperty("Options")!.GetValue(null);
-        var parsed = JsonSerializer.Deserialize(json, BuiltProgram.Type("Telegram.Bot.Types.Update", "Telegram.Bot"), (JsonSerializerOptions)update!);
+        dynamic mapping = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramChatMapping"))!;
+        mapping.TelegramChatId = TelegramChatId;
+        mapping.CyririoChatId = 3;
+        await _database.SaveMappingAsync(mapping);
+    }
+
+    private static object Message(int id, string type, string contentJson)
+    {
+        dynamic message = Activator.CreateInstance(BuiltProgram.Type("Code.Data.ChatMessage"))!;
+        message.Id = id;
+        message.MessageType = type;
+        message.ContentJson = contentJson;
+        return message;
+    }
+
+    private Task Call(string method, params object[] args)
+    {
         _calls.Clear();
-        await (Task)_service.GetType().GetMethod("HandleUpdateAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(_service, [_bot, parsed, CancellationToken.None])!;
+        return (Task)_service.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_service, args)!;
+    }
+
+    /// <summary>Hands an update, as Telegram's JSON, to the bot as its polling would.</summary>
+    private Task Receive(string json)
+    {
+        var options = (JsonSerializerOptions)BuiltProgram.Type("Telegram.Bot.JsonBotAPI", "Telegram.Bot").GetProperty("Options")!.GetValue(null)!;
+        var update = JsonSerializer.Deserialize(json, BuiltProgram.Type("Telegram.Bot.Types.Update", "Telegram.Bot"), options)!;
+        return Call("HandleUpdateAsync", _bot, update, CancellationToken.None);
     }
 
     private Task Text(string text, long from = UserId) => Receive(
@@ -224,22 +248,12 @@ public class TelegramUpdateTests : IDisposable
     public async Task QuestionButtonsToggleOptionsAndContinueWaitsForEverySingleChoice()
     {
         await Configure("42");
-        dynamic mapping = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramChatMapping"))!;
-        mapping.TelegramChatId = TelegramChatId;
-        mapping.CyririoChatId = 3;
-        await _database.SaveMappingAsync(mapping);
-
-        dynamic message = Activator.CreateInstance(BuiltProgram.Type("Code.Data.ChatMessage"))!;
-        message.Id = 11;
-        message.MessageType = "toolUse";
-        message.ContentJson = """
+        await MapChat();
+        await Call("HandleAskUserQuestionAsync", TelegramChatId, 3, Message(11, "toolUse", """
             {"name":"AskUserQuestion","toolUseId":"t1","input":{"questions":[
               {"question":"Which db?","header":"DB","multiSelect":false,"options":[{"label":"SQLite"},{"label":"Postgres"}]},
               {"question":"Extras?","header":"Extras","multiSelect":true,"options":[{"label":"Cache"},{"label":"Logs"},{"label":"Metrics"}]}]}}
-            """;
-        _calls.Clear();
-        await (Task)_service.GetType().GetMethod("HandleAskUserQuestionAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(_service, [TelegramChatId, 3, message])!;
+            """));
         var question = _calls.Single(c => c.Method == "sendMessage").Body;
         Assert.Equal("<b>DB</b>\nWhich db?\n\n<b>Extras</b>\nExtras?\n<i>(select multiple)</i>", ((string)question["text"]!).ReplaceLineEndings("\n"));
         Assert.Equal(["SQLite|q:0:0", "Postgres|q:0:1", "──────────|sep:1", "Cache|q:1:0", "Logs|q:1:1", "Metrics|q:1:2", "▶ Continue|c:11"], Buttons(question));
@@ -255,6 +269,31 @@ public class TelegramUpdateTests : IDisposable
         await Button("q:0:1");
         Assert.Equal(["SQLite|q:0:0", "✓ Postgres|q:0:1", "──────────|sep:1", "✓ Cache|q:1:0", "Logs|q:1:1", "✓ Metrics|q:1:2", "▶ Continue|c:11"],
             Buttons(_calls.Single(c => c.Method == "editMessageReplyMarkup").Body));
+    }
+
+    [Fact]
+    public async Task AnswersOfAMappedChatAreSentOnceAsTelegramHtml()
+    {
+        await Configure("42");
+        await MapChat();
+        Field("_isRunning").SetValue(_service, true); // as after a successful start
+
+        var answer = Message(21, "output", """{"content":"**Done**: `a < b`"}""");
+        await Call("HandleMessageUpdateAsync", 3, answer);
+        Assert.Equal("<b>Done</b>: <code>a &lt; b</code>", Sent());
+        Assert.Equal("Html", (string)_calls.Single().Body["parse_mode"]!);
+
+        await Call("HandleMessageUpdateAsync", 3, answer);
+        await Call("HandleMessageUpdateAsync", 3, Message(22, "output", """{"content":"","thinking":"hidden while showThinking is off"}"""));
+        await Call("HandleMessageUpdateAsync", 4, Message(23, "output", """{"content":"chat 4 has no Telegram chat"}"""));
+        Assert.Empty(_calls);
+
+        await Call("HandleMessageUpdateAsync", 3, Message(24, "toolUse", """{"name":"Bash","toolUseId":"b1","input":{"command":"ls -la"}}"""));
+        Assert.Equal("⏳ Bash ls -la", Sent());
+        await Call("HandleMessageUpdateAsync", 3, Message(25, "toolResult", """{"toolUseId":"b1","isError":true}"""));
+        for (var i = 0; i < 30 && !_calls.Any(c => c.Method == "editMessageText"); i++)
+            await Task.Delay(100);
+        Assert.Equal("❌ Bash ls -la", (string)_calls.Single(c => c.Method == "editMessageText").Body["text"]!);
     }
 
     private static List<string> Buttons(JsonNode body) => body["reply_markup"]!["inline_keyboard"]!.AsArray()
