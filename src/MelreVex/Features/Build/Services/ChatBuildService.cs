@@ -109,10 +109,10 @@ public class ChatBuildService
                 }
             };
 
+            _claudeCodeInstanceManager.OnProcessingStateChanged += onProcessingState;
+
             // Send the message
             await _claudeCodeInstanceManager.SendMessageAsync(chatId, processedPrompt);
-
-            _claudeCodeInstanceManager.OnProcessingStateChanged += onProcessingState;
 
             // Wait for completion or cancellation or timeout
             try
@@ -196,12 +196,12 @@ public class ChatBuildService
     {
         try
         {
-            var chat = _chatService.GetChatById(chatId);
+            var chat = _chatService.GetChatWithMessages(chatId);
             if (chat?.Messages == null || chat.Messages.Count == 0)
                 return string.Empty;
 
             var lastAssistantMessage = chat.Messages
-                .Where(m => m.Role == "assistant" && m.MessageType == "assistant")
+                .Where(m => m.Role == "assistant" && m.MessageType == "output")
                 .OrderByDescending(m => m.CreatedAt)
                 .FirstOrDefault();
 
