@@ -21,6 +21,7 @@ public class ChatBuildWatcher : IDisposable
 
     private System.Timers.Timer? _chatWatchTimer;
     private volatile bool _chatWatchTimerActive;
+    private int? _completedChatId;
 
     public ChatBuildWatcher(
         BuildService buildService,
@@ -87,6 +88,7 @@ public class ChatBuildWatcher : IDisposable
         try
         {
             _chatService.SaveChatAsMarkdown(chatId);
+            _completedChatId = chatId;
         }
         catch (Exception ex)
         {
@@ -321,6 +323,13 @@ public class ChatBuildWatcher : IDisposable
             }
 
             _logger.LogInformation("Triggering chat build '{Name}'", buildManager.Name);
+
+            // Hand the finished chat to the build: its transcript for {chat}, and its id as the parent of a chat build
+            if (_completedChatId is int completedChatId)
+            {
+                _buildService.SetBuildChatTranscriptPath(buildManager.Name, _chatService.GetChatMarkdownPath(completedChatId));
+                _buildService.SetBuildParentChatId(buildManager.Name, completedChatId);
+            }
 
             // Wait for the configured delay to elapse before running
             buildManager.SetWaitingForDelay(true);

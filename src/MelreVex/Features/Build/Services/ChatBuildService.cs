@@ -86,6 +86,7 @@ public class ChatBuildService
             var chat = new Chat
             {
                 Title = chatTitle,
+                ParentChat = parentChatId is int parentId ? _chatService.GetChatById(parentId) : null,
                 ParentChatId = parentChatId
             };
             var chatId = _chatService.CreateChat(chat);
