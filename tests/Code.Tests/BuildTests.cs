@@ -1,7 +1,9 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Data.Sqlite;
 
 namespace Code.Tests;
 
@@ -10,7 +12,7 @@ namespace Code.Tests;
 /// </summary>
 public class BuildTests : IDisposable
 {
-    public const string HubPath = "/hubs/chat";
+    public const string HubPath = "/svelteChatHub";
 
     private const string BuildYml = """
         build:
@@ -228,37 +230,81 @@ public class BuildTests : IDisposable
     }
 
     [Fact]
-    public async Task AutoFixTogglesAndSendsTheErrorsOfAFailedBuildToTheLastChat()
+    public async Task AutoFixIsToggledAndItsCommandsAnswer()
     {
         Assert.False((await _host.GetJsonAsync("/api/AutoFix/status")).GetProperty("enabled").GetBoolean());
-        var started = DateTime.UtcNow;
-        await _host.PostJsonAsync("/api/Build/trigger/compile", null);
-        await WaitForBuildAsync("compile", started);
-        var (_, chat) = await _host.PostJsonAsync("/api/chats/create", new { });
-        var chatId = chat.GetProperty("chatId").GetInt32();
-
-        await using var hub = Hub(_host);
-        var created = new ConcurrentQueue<JsonElement>();
-        hub.On<JsonElement>("autofixChatCreated", created.Enqueue);
-        await hub.StartAsync();
-
         var (status, _) = await _host.PostJsonAsync("/api/AutoFix/toggle", true);
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.True((await _host.GetJsonAsync("/api/AutoFix/status")).GetProperty("enabled").GetBoolean());
-        for (var i = 0; i < 50 && created.IsEmpty; i++)
-            await Task.Delay(100);
-        Assert.True(created.TryDequeue(out var fix));
-        Assert.Equal(chatId, fix.GetProperty("chatId").GetInt32());
-        Assert.Equal("compile", fix.GetProperty("buildName").GetString());
-        Assert.Equal("errors", fix.GetProperty("type").GetString());
 
         foreach (var path in new[] { "trigger-manual", "stop-all-automation", "force-cleanup-stale-instances" })
         {
-            var (ok, _) = await _host.PostJsonAsync("/api/AutoFix/" + path, null);
+            var (ok, body) = await _host.PostJsonAsync("/api/AutoFix/" + path, null);
             Assert.Equal(HttpStatusCode.OK, ok);
+            Assert.True(body.GetProperty("success").GetBoolean());
         }
 
         await _host.PostJsonAsync("/api/AutoFix/toggle", false);
         Assert.False((await _host.GetJsonAsync("/api/AutoFix/status")).GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task ChatWatchingPromptBuildReviewsAFinishedChatAndAutoFixSendsItsErrorsToThatChat()
+    {
+        var project = ProgramHost.NewProjectFolder();
+        Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
+        File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"), "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.parser"), BuildParser);
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"),
+            "build:\n  review:\n    prompt: \"error CS0042: review {chat}\"\n    watch: chat\n    delay: 1\n    timeout: 30\n");
+        // The environment the user selected, which a chat build's chat runs in.
+        new ProgramHost(projectPath: project).Dispose();
+        using (var db = new SqliteConnection($"Data Source={Path.Combine(project, ".cyririo", "project.db")};Pooling=false"))
+        {
+            db.Open();
+            using var update = db.CreateCommand();
+            update.CommandText = "DELETE FROM databasesettings WHERE key = 'selectedEnvironment'; " +
+                "INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (1000, 'selectedEnvironment', 'local', 'string', '2026-01-01', '2026-01-01')";
+            update.ExecuteNonQuery();
+        }
+
+        using var host = new ProgramHost(projectPath: project);
+        var (_, chat) = await host.PostJsonAsync("/api/chats/create", new { });
+        var chatId = chat.GetProperty("chatId").GetInt32();
+        await using var hub = Hub(host);
+        var fixes = new ConcurrentQueue<JsonElement>();
+        hub.On<JsonElement>("autofixChatCreated", fixes.Enqueue);
+        await hub.StartAsync();
+        await hub.InvokeAsync("JoinChat", chatId);
+        await hub.InvokeAsync("SendMessage", "hello", chatId);
+
+        JsonElement review;
+        for (var i = 0; ; i++)
+        {
+            review = await host.GetJsonAsync("/api/Build/status/review");
+            if (review.GetProperty("status").GetString() == "Failed")
+                break;
+            Assert.True(i < 150, $"review did not run after the chat: {review}\n{host.Output[^Math.Min(4000, host.Output.Length)..]}");
+            await Task.Delay(200);
+        }
+
+        Assert.Matches($@"^You said: error CS0042: review \S*/{chatId}\.md$", review.GetProperty("errors").GetString());
+        var chats = (await host.GetJsonAsync("/api/chats")).GetProperty("results").EnumerateArray().Select(c => c.GetProperty("id").GetInt32());
+        Assert.Equal([chatId], chats);
+
+        await host.PostJsonAsync("/api/AutoFix/toggle", true);
+        for (var i = 0; i < 50 && fixes.IsEmpty; i++)
+            await Task.Delay(100);
+        Assert.True(fixes.TryDequeue(out var fix), host.Output);
+        Assert.Equal(chatId, fix.GetProperty("chatId").GetInt32());
+        Assert.Equal("review", fix.GetProperty("buildName").GetString());
+        for (var i = 0; ; i++)
+        {
+            var messages = (await host.GetJsonAsync($"/api/chat/{chatId}")).GetProperty("messages").EnumerateArray();
+            if (messages.Any(m => m.GetProperty("role").GetString() == "user" && m.GetRawText().Contains("error CS0042: review")))
+                break;
+            Assert.True(i < 100, "the errors did not reach the chat");
+            await Task.Delay(200);
+        }
     }
 }
