@@ -171,6 +171,38 @@ public class BuildTests : IDisposable
     }
 
     [Fact]
+    public async Task EditedConfigFilesAreReloadedAndValidatedAgain()
+    {
+        var project = ProgramHost.NewProjectFolder();
+        Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"), "build:\n  one:\n    command: \"echo one\"\n");
+        using var host = new ProgramHost(projectPath: project);
+
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"), "build:\n  one:\n    command: \"echo one\"\n  two:\n    path: src\n");
+        File.WriteAllText(Path.Combine(project, ".cyririo", "deploy.yml"), "deploy:\n  web:\n    method: docker\n    host: 127.0.0.1\n");
+        for (var i = 0; ; i++)
+        {
+            var builds = (await host.GetJsonAsync("/api/Build/status")).GetProperty("builds").EnumerateArray()
+                .ToDictionary(b => b.GetProperty("name").GetString()!);
+            if (builds.ContainsKey("two") && builds["build.yml"].GetProperty("status").GetString() == "Failed")
+            {
+                Assert.Equal("Error: build.yml:5 - 'two': Missing required field 'command or prompt' (see .cyririo/README.md#buildyml)",
+                    builds["build.yml"].GetProperty("errors").GetString());
+                break;
+            }
+
+            Assert.True(i < 50, "build.yml was not reloaded: " + string.Join(", ", builds.Keys));
+            await Task.Delay(200);
+        }
+
+        for (var i = 0; (await host.Client.GetAsync("/api/Deploy/output/web")).StatusCode != HttpStatusCode.OK; i++)
+        {
+            Assert.True(i < 50, "deploy.yml was not reloaded");
+            await Task.Delay(200);
+        }
+    }
+
+    [Fact]
     public async Task ScriptOutputIsStreamedAndARunningScriptCanBeStopped()
     {
         await using var hub = Hub(_host);
