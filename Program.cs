@@ -5,8 +5,12 @@ using Code.Data.NHibernate;
 using Code.Hubs;
 using Code.Middleware;
 using Code.Services;
+using Code.Services.Build;
+using Code.Services.Build.Validators;
+using Code.Services.Deploy;
 using Code.Services.ClaudeCode;
 using Code.Services.License;
+using Code.Services.Telegram;
 using Code.Settings;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.IdentityModel.Tokens;
@@ -54,6 +58,15 @@ if (!await SchemaUpdateHelper.UpdateSchemaAsync(SchemaUpdateHelper.CreateConfigu
 }
 await SchemaUpdateHelper.CreateCustomIndexesAsync(connectionString, startupLogger);
 await SchemaUpdateHelper.RunDataMigrationsAsync(connectionString, startupLogger);
+if (!databasePath.Contains('='))
+{
+    // Write-ahead logging, so that reads go on while a chat writes
+    using var sqlite = new Microsoft.Data.Sqlite.SqliteConnection(connectionString + ";Pooling=False");
+    sqlite.Open();
+    using var walCommand = sqlite.CreateCommand();
+    walCommand.CommandText = "PRAGMA journal_mode=WAL;";
+    walCommand.ExecuteNonQuery();
+}
 
 services.AddSingleton<ISessionProvider>(new NHibernateSessionProvider(connectionString));
 services.AddScoped(sp => new CodeDbContext(sp.GetRequiredService<ISessionProvider>()));
@@ -66,10 +79,46 @@ services.AddSingleton<IJwtPersistenceService, JwtPersistenceService>();
 services.AddSingleton<EnvironmentService>();
 services.AddSingleton<PricingService>();
 services.AddSingleton<GitService>();
+services.AddSingleton<CommitService>();
+services.AddSingleton<GitIgnoreService>();
+services.AddHostedService<FileWatcherService>();
 services.AddSingleton<PermissionService>();
 services.AddSingleton<EventBroadcastService>();
 services.AddSingleton<ChatService>();
 services.AddSingleton<SkillsService>();
+services.AddSingleton<SkillsSettingsService>();
+services.AddSingleton<IFilesService, FilesService>();
+services.AddSingleton<ITokenCounterService, TokenCounterService>();
+services.AddScoped<TagService>();
+services.AddSingleton<KanbanService>();
+services.AddSingleton<TelegramService>();
+services.AddHostedService(sp => sp.GetRequiredService<TelegramService>());
+services.AddSingleton<SpeechRecognitionService>();
+services.AddSingleton<ServerSoundService>();
+services.AddSingleton<SourceService>();
+services.AddSingleton<BuildSettingsService>();
+services.AddSingleton(sp => new BuildParser(BrandService.GetConfigFilePath(projectPath, "build.parser"), sp.GetRequiredService<ILogger<BuildParser>>()));
+services.AddSingleton<IConfigValidator, BuildYmlValidator>();
+services.AddSingleton<IConfigValidator, DeployYmlValidator>();
+services.AddSingleton<IConfigValidator, ProjectYmlValidator>();
+services.AddSingleton<IConfigValidator, HooksYmlValidator>();
+services.AddSingleton<IConfigValidator, McpYmlValidator>();
+services.AddSingleton<IConfigValidator, SkillsYmlValidator>();
+services.AddSingleton<IConfigValidator, EnvironmentsYmlValidator>();
+services.AddSingleton<IConfigValidator, ProvidersYmlValidator>();
+services.AddSingleton<IConfigValidator, TelegramYmlValidator>();
+services.AddSingleton<IConfigValidator, ParserValidator>();
+services.AddSingleton<ConfigValidationService>();
+services.AddSingleton<BuildService>();
+services.AddHostedService(sp => sp.GetRequiredService<BuildService>());
+services.AddSingleton<BuildSignalRService>();
+services.AddSingleton<ChatBuildService>();
+services.AddSingleton<ChatBuildWatcher>();
+services.AddSingleton<AutoFixService>();
+services.AddHostedService(sp => sp.GetRequiredService<AutoFixService>());
+services.AddSingleton<DeploySettingsService>();
+services.AddSingleton<DeployService>();
+services.AddSingleton<DeploySignalRService>();
 services.AddSingleton<ITotalTimeTracker, TotalTimeTracker>();
 services.AddSingleton<ClaudeCodeInstanceManager>();
 services.AddSingleton<MessageQueueProcessingService>();
@@ -107,12 +156,19 @@ services.AddAuthorization();
 var app = builder.Build();
 
 app.Services.GetRequiredService<LicenseService>().LoadLicense(projectPath);
+await app.Services.GetRequiredService<SkillsService>().InitializeGitRepositoryAsync();
+var gitIgnoreService = app.Services.GetRequiredService<GitIgnoreService>();
+gitIgnoreService.EnsureGitIgnoreExists();
+gitIgnoreService.EnsureClaudeWorktreesIgnored();
+app.Services.GetRequiredService<KanbanService>(); // starts its queue monitor
 
 app.UseMiddleware<DebugUserAgentMiddleware>();
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
 app.MapHub<SvelteChatHub>("/svelteChatHub");
+ScriptsController.SetServiceProvider(app.Services);
+app.Services.GetRequiredService<ChatBuildWatcher>(); // subscribes to chat events
 
 await app.RunAsync();
 return 0;
