@@ -9,7 +9,7 @@ namespace Code.Tests;
 /// <summary>One program with an environment "local" and a slow Claude stand-in, shared by the chat tests.</summary>
 public sealed class ChatHostFixture : IDisposable
 {
-    public ProgramHost Host { get; } = new(new() { ["CLAUDE_STANDIN_DELAY_MS"] = "1500" }, WithEnvironment());
+    public ProgramHost Host { get; } = new(new() { ["CLAUDE_STANDIN_DELAY_MS"] = "3000" }, WithEnvironment());
 
     private static string WithEnvironment()
     {
@@ -198,6 +198,7 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
         await hub.InvokeAsync("SendQueuedMessage", "two", chatId);
         await hub.InvokeAsync("SendQueuedMessage", "three", chatId);
         var ids = (await _host.GetJsonAsync($"/api/MessageQueue/queued/{chatId}")).GetProperty("messages").EnumerateArray().Select(q => q.GetProperty("id").GetInt32()).ToArray();
+        Assert.Equal(HttpStatusCode.OK, (await _host.Client.PutAsync($"/api/MessageQueue/pause/{ids[2]}", null)).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _host.Client.DeleteAsync($"/api/MessageQueue/remove/{ids[0]}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await _host.Client.DeleteAsync($"/api/SvelteChat/queued-message/{ids[1]}")).StatusCode);
         Assert.Single((await _host.GetJsonAsync($"/api/MessageQueue/queued/{chatId}")).GetProperty("messages").EnumerateArray());
