@@ -146,7 +146,7 @@ public class HooksController : ControllerBase
     {
         try
         {
-            var chat = _chatService.GetChatById(chatId);
+            var chat = _chatService.GetChatWithMessages(chatId);
             if (chat == null)
             {
                 return NotFound(new { error = "Chat not found".Translate() });

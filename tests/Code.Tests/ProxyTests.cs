@@ -23,16 +23,7 @@ public sealed class ProxyHostFixture : IDisposable
 
     public ProxyHostFixture()
     {
-        _upstream = Process.Start(new ProcessStartInfo("python3")
-        {
-            ArgumentList = { Path.Combine(ProgramHost.RepositoryRoot, "stubs", "llm-upstream", "llm_upstream.py") },
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        })!;
-        _upstream.ErrorDataReceived += (_, _) => { };
-        _upstream.BeginErrorReadLine();
-        var upstreamUrl = _upstream.StandardOutput.ReadLine()!.Replace("listening on ", "");
-
+        (_upstream, var upstreamUrl) = StartUpstream();
         var project = ProgramHost.NewProjectFolder();
         Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
         File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"), $"""
@@ -62,15 +53,41 @@ public sealed class ProxyHostFixture : IDisposable
         Proxy = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{status.GetProperty("port").GetInt32()}") };
     }
 
+    /// <summary>Starts stubs/llm-upstream on a free port; gives the process and its address.</summary>
+    public static (Process Process, string Url) StartUpstream()
+    {
+        var process = Process.Start(new ProcessStartInfo("python3")
+        {
+            ArgumentList = { Path.Combine(ProgramHost.RepositoryRoot, "stubs", "llm-upstream", "llm_upstream.py") },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        return (process, process.StandardOutput.ReadLine()!.Replace("listening on ", ""));
+    }
+
     /// <summary>GET api/proxy/{path} with the login's token.</summary>
-    public async Task<JsonElement> ProxyApiAsync(string path)
+    public Task<JsonElement> ProxyApiAsync(string path) => ProxyApiAsync(Host, Token, path);
+
+    public static async Task<JsonElement> ProxyApiAsync(ProgramHost host, string token, string path)
     {
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/proxy/" + path);
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
-        var response = await Host.Client.SendAsync(request);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        var response = await host.Client.SendAsync(request);
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, $"{path}: {(int)response.StatusCode} {body}");
         return JsonDocument.Parse(body).RootElement;
+    }
+
+    /// <summary>The chat's request logs, once there are some: the proxy logs a request after its answer has gone out.</summary>
+    public static async Task<JsonElement[]> LogsAsync(ProgramHost host, string token, int chatId)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        JsonElement[] logs;
+        while ((logs = (await ProxyApiAsync(host, token, $"logs?chatId={chatId}")).EnumerateArray().ToArray()).Length == 0 && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        return logs;
     }
 
     public void Dispose()
@@ -99,7 +116,7 @@ public class ProxyTests(ProxyHostFixture fixture) : IClassFixture<ProxyHostFixtu
 
     private async Task<JsonElement> OnlyLogAsync(int chatId)
     {
-        var logs = (await fixture.ProxyApiAsync($"logs?chatId={chatId}")).EnumerateArray().ToArray();
+        var logs = await ProxyHostFixture.LogsAsync(_host, fixture.Token, chatId);
         Assert.Single(logs);
         return await fixture.ProxyApiAsync("logs/" + logs[0].GetProperty("requestId").GetString());
     }
