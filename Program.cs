@@ -10,6 +10,7 @@ using Code.Services.Build.Validators;
 using Code.Services.Deploy;
 using Code.Services.ClaudeCode;
 using Code.Services.License;
+using Code.Services.Proxy;
 using Code.Services.Telegram;
 using Code.Settings;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -40,6 +41,7 @@ var startupLogger = LoggerFactory.Create(b => b.AddConsole()).CreateLogger("Star
 var projectSettings = new ProjectSettingsService(LoggerFactory.Create(_ => { }).CreateLogger<ProjectSettingsService>());
 var projectPath = projectSettings.GetProjectRoot();
 var databasePath = projectSettings.GetDatabasePath();
+builder.Configuration["ProjectRoot"] = projectPath;
 string connectionString;
 if (databasePath.Contains('='))
 {
@@ -95,6 +97,17 @@ services.AddSingleton<TelegramService>();
 services.AddHostedService(sp => sp.GetRequiredService<TelegramService>());
 services.AddSingleton<SpeechRecognitionService>();
 services.AddSingleton<ServerSoundService>();
+services.AddSingleton<ProxyDatabase>();
+services.AddSingleton<IProxyStatsService, ProxyStatsService>();
+services.AddSingleton<ProxyServer>();
+services.AddSingleton<IProxyPortProvider>(sp => sp.GetRequiredService<ProxyServer>());
+services.AddHostedService(sp => sp.GetRequiredService<ProxyServer>());
+services.AddSingleton<McpService>();
+services.AddHostedService(sp => sp.GetRequiredService<McpService>());
+services.AddSingleton<ClaudeLocalSettingsService>();
+services.AddSingleton<HooksService>();
+services.AddHostedService(sp => sp.GetRequiredService<HooksService>());
+services.AddSingleton<ProvidersService>();
 services.AddSingleton<SourceService>();
 services.AddSingleton<BuildSettingsService>();
 services.AddSingleton(sp => new BuildParser(BrandService.GetConfigFilePath(projectPath, "build.parser"), sp.GetRequiredService<ILogger<BuildParser>>()));

@@ -875,7 +875,7 @@ public class ClaudeCodeChatInstance : IDisposable
                 }
 
                 // Detect proxy type
-                var expectedProxyTypeKey = BrandService.GetEnv("PROXY_TYPE");
+                var expectedProxyTypeKey = BrandService.Current.CurrentBrand.GetEnvVarName("PROXY_TYPE");
                 if (!resolvedVars.TryGetValue(expectedProxyTypeKey, out var proxyTypeValue))
                 {
                     // Try legacy prefixes for backward compatibility
