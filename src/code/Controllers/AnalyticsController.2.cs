@@ -58,13 +58,13 @@ public partial class AnalyticsController : ControllerBase {
     var result = new List<HourlyTokenData>();
     var currentHour = new DateTime(start.Year, start.Month, start.Day, start.Hour, 0, 0, DateTimeKind.Utc);
     while (currentHour < end) {
-      var existing = chats.FirstOrDefault(c => c.UpdatedAt.Year == currentHour.Year && c.UpdatedAt.Month == currentHour.Month && c.UpdatedAt.Day == currentHour.Day && c.UpdatedAt.Hour == currentHour.Hour);
-      var tokens = existing != null ? new HourlyTokenData {
+      var inSlot = chats.Where(c => c.UpdatedAt.Year == currentHour.Year && c.UpdatedAt.Month == currentHour.Month && c.UpdatedAt.Day == currentHour.Day && c.UpdatedAt.Hour == currentHour.Hour).ToList();
+      var tokens = inSlot.Count > 0 ? new HourlyTokenData {
         Hour = currentHour,
-        TotalTokens = existing.TotalOutputTokens,
-        TotalOutputTokens = existing.TotalOutputTokens,
-        TotalProcessingTimeMs = existing.TotalProcessingTimeMs,
-        MessageCount = existing.MessageCount
+        TotalTokens = inSlot.Sum(c => c.TotalOutputTokens),
+        TotalOutputTokens = inSlot.Sum(c => c.TotalOutputTokens),
+        TotalProcessingTimeMs = inSlot.Sum(c => c.TotalProcessingTimeMs),
+        MessageCount = inSlot.Count
       } : new HourlyTokenData {
         Hour = currentHour,
         TotalTokens = 0,
@@ -86,13 +86,13 @@ public partial class AnalyticsController : ControllerBase {
     var result = new List<HourlyTokenData>();
     var currentDay = new DateTime(start.Year, start.Month, start.Day, 0, 0, 0, DateTimeKind.Utc);
     while (currentDay < end) {
-      var existing = chats.FirstOrDefault(c => c.UpdatedAt.Year == currentDay.Year && c.UpdatedAt.Month == currentDay.Month && c.UpdatedAt.Day == currentDay.Day);
-      var tokens = existing != null ? new HourlyTokenData {
+      var inSlot = chats.Where(c => c.UpdatedAt.Year == currentDay.Year && c.UpdatedAt.Month == currentDay.Month && c.UpdatedAt.Day == currentDay.Day).ToList();
+      var tokens = inSlot.Count > 0 ? new HourlyTokenData {
         Hour = currentDay,
-        TotalTokens = existing.TotalOutputTokens,
-        TotalOutputTokens = existing.TotalOutputTokens,
-        TotalProcessingTimeMs = existing.TotalProcessingTimeMs,
-        MessageCount = existing.MessageCount
+        TotalTokens = inSlot.Sum(c => c.TotalOutputTokens),
+        TotalOutputTokens = inSlot.Sum(c => c.TotalOutputTokens),
+        TotalProcessingTimeMs = inSlot.Sum(c => c.TotalProcessingTimeMs),
+        MessageCount = inSlot.Count
       } : new HourlyTokenData {
         Hour = currentDay,
         TotalTokens = 0,
@@ -162,12 +162,12 @@ public partial class AnalyticsController : ControllerBase {
     var result = new List<HourlyMessageData>();
     var currentHour = new DateTime(start.Year, start.Month, start.Day, start.Hour, 0, 0, DateTimeKind.Utc);
     while (currentHour < end) {
-      var existing = chats.FirstOrDefault(c => c.UpdatedAt.Year == currentHour.Year && c.UpdatedAt.Month == currentHour.Month && c.UpdatedAt.Day == currentHour.Day && c.UpdatedAt.Hour == currentHour.Hour);
-      var messages = existing != null ? new HourlyMessageData {
+      var inSlot = chats.Where(c => c.UpdatedAt.Year == currentHour.Year && c.UpdatedAt.Month == currentHour.Month && c.UpdatedAt.Day == currentHour.Day && c.UpdatedAt.Hour == currentHour.Hour).ToList();
+      var messages = inSlot.Count > 0 ? new HourlyMessageData {
         Hour = currentHour,
-        TotalMessages = existing.MessageCount,
-        TotalProcessingTimeMs = existing.TotalProcessingTimeMs,
-        MessageCount = existing.MessageCount
+        TotalMessages = inSlot.Sum(c => c.MessageCount),
+        TotalProcessingTimeMs = inSlot.Sum(c => c.TotalProcessingTimeMs),
+        MessageCount = inSlot.Count
       } : new HourlyMessageData {
         Hour = currentHour,
         TotalMessages = 0,
@@ -188,12 +188,12 @@ public partial class AnalyticsController : ControllerBase {
     var result = new List<HourlyMessageData>();
     var currentDay = new DateTime(start.Year, start.Month, start.Day, 0, 0, 0, DateTimeKind.Utc);
     while (currentDay < end) {
-      var existing = chats.FirstOrDefault(c => c.UpdatedAt.Year == currentDay.Year && c.UpdatedAt.Month == currentDay.Month && c.UpdatedAt.Day == currentDay.Day);
-      var messages = existing != null ? new HourlyMessageData {
+      var inSlot = chats.Where(c => c.UpdatedAt.Year == currentDay.Year && c.UpdatedAt.Month == currentDay.Month && c.UpdatedAt.Day == currentDay.Day).ToList();
+      var messages = inSlot.Count > 0 ? new HourlyMessageData {
         Hour = currentDay,
-        TotalMessages = existing.MessageCount,
-        TotalProcessingTimeMs = existing.TotalProcessingTimeMs,
-        MessageCount = existing.MessageCount
+        TotalMessages = inSlot.Sum(c => c.MessageCount),
+        TotalProcessingTimeMs = inSlot.Sum(c => c.TotalProcessingTimeMs),
+        MessageCount = inSlot.Count
       } : new HourlyMessageData {
         Hour = currentDay,
         TotalMessages = 0,

@@ -26,8 +26,16 @@ public class AnalyticsAggregator
     {
         using var session = OpenSession();
         var query = session.Query<ChatMessage>();
-        if (start.HasValue) query = query.Where(m => m.CreatedAt >= start.Value);
-        if (end.HasValue) query = query.Where(m => m.CreatedAt <= end.Value);
+        if (start.HasValue)
+        {
+            var from = Utc(start.Value);
+            query = query.Where(m => m.CreatedAt >= from);
+        }
+        if (end.HasValue)
+        {
+            var to = Utc(end.Value);
+            query = query.Where(m => m.CreatedAt <= to);
+        }
         if (!string.IsNullOrEmpty(chatId))
         {
             var id = int.TryParse(chatId, out var parsed) ? parsed : -1;
@@ -41,6 +49,14 @@ public class AnalyticsAggregator
         return rows.Select(m => new MessageRow(m.ChatId, m.CreatedAt, m.MessageType, m.InputTokens, m.OutputTokens,
             m.CacheWriteTokens, m.CacheReadTokens, m.Cost, m.ProcessingTimeMs)).ToList();
     }
+
+    /// <summary>The time as UTC (the database columns are UTC; a time of unspecified kind is taken as UTC).</summary>
+    private static DateTime Utc(DateTime t) => t.Kind switch
+    {
+        DateTimeKind.Utc => t,
+        DateTimeKind.Local => t.ToUniversalTime(),
+        _ => DateTime.SpecifyKind(t, DateTimeKind.Utc)
+    };
 
     private static DateTime HourOf(DateTime t) => new(t.Year, t.Month, t.Day, t.Hour, 0, 0, DateTimeKind.Utc);
 
@@ -105,8 +121,9 @@ public class AnalyticsAggregator
     public async Task<List<DailyChatCount>> GetChatMeta(DateTime start, DateTime end)
     {
         using var session = OpenSession();
+        var (from, to) = (Utc(start), Utc(end));
         var times = await session.Query<Chat>()
-            .Where(c => c.UpdatedAt >= start && c.UpdatedAt <= end)
+            .Where(c => c.UpdatedAt >= from && c.UpdatedAt <= to)
             .Select(c => c.UpdatedAt)
             .ToListAsync();
         return times
