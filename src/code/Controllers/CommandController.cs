@@ -531,7 +531,7 @@ public class CommandController : ControllerBase
 			}
 
 			// Write command content to file
-			await System.IO.File.WriteAllTextAsync(filePath, request.Content, Encoding.UTF8);
+			await System.IO.File.WriteAllTextAsync(filePath, request.Content, new UTF8Encoding(false));
 
 			// Make file executable if it's a shell script (Unix-like systems)
 			var fileExtension = Path.GetExtension(fileName);
@@ -665,7 +665,7 @@ public class CommandController : ControllerBase
 			}
 
 			// Write the new command content
-			await System.IO.File.WriteAllTextAsync(newFilePath, request.Content, Encoding.UTF8);
+			await System.IO.File.WriteAllTextAsync(newFilePath, request.Content, new UTF8Encoding(false));
 
 			// Make file executable if it's a shell script (Unix-like systems)
 			var newFileExtension = Path.GetExtension(newFileName);
@@ -1024,4 +1024,34 @@ public class CommandController : ControllerBase
 			_ => "" // For batch files and executables, no additional arguments needed
 		};
 	}
+}
+
+public class ExecuteCommandRequest
+{
+	public string Command { get; set; } = string.Empty;
+	public int ChatId { get; set; }
+}
+
+public class CreateUpdateCommandRequest
+{
+	public string Name { get; set; } = string.Empty;
+	public string Content { get; set; } = string.Empty;
+}
+
+public class UpdateCommandRequest
+{
+	public string CommandName { get; set; } = string.Empty;
+	public string Name { get; set; } = string.Empty;
+	public string Content { get; set; } = string.Empty;
+}
+
+public class DeleteCommandRequest
+{
+	public string CommandName { get; set; } = string.Empty;
+}
+
+public class StopCommandRequest
+{
+	public string Command { get; set; } = string.Empty;
+	public int ChatId { get; set; }
 }
