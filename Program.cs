@@ -70,7 +70,9 @@ if (!databasePath.Contains('='))
     walCommand.ExecuteNonQuery();
 }
 
-services.AddSingleton<ISessionProvider>(new NHibernateSessionProvider(connectionString));
+var sessionProvider = new NHibernateSessionProvider(connectionString);
+services.AddSingleton<ISessionProvider>(sessionProvider);
+AnalyticsAggregator.SessionProvider = sessionProvider;
 services.AddScoped(sp => new CodeDbContext(sp.GetRequiredService<ISessionProvider>()));
 
 // Services
@@ -108,6 +110,9 @@ services.AddSingleton<ClaudeLocalSettingsService>();
 services.AddSingleton<HooksService>();
 services.AddHostedService(sp => sp.GetRequiredService<HooksService>());
 services.AddSingleton<ProvidersService>();
+services.AddSingleton<SubagentImportService>();
+services.AddHostedService<SubagentFileWatcherService>();
+services.AddHostedService<ChatLogStatsWatcherService>();
 services.AddSingleton<SourceService>();
 services.AddSingleton<BuildSettingsService>();
 services.AddSingleton(sp => new BuildParser(BrandService.GetConfigFilePath(projectPath, "build.parser"), sp.GetRequiredService<ILogger<BuildParser>>()));

@@ -365,7 +365,7 @@ public partial class AnalyticsController : ControllerBase
     [HttpPost("reassign-commits")]
     public IActionResult ReassignCommits([FromQuery] string repo = null)
     {
-        _chatService.ReassignCommits(repo);
+        _ = _chatService.ReassignCommitsAsync(repo);
         return Ok(new { message = Extensions.Translate("Commit reassignment started", null, null) });
     }
 

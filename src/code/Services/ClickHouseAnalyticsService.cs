@@ -1,6 +1,7 @@
 using ClickHouse.Driver;
 using ClickHouse.Driver.ADO;
 using Code.Data;
+using Code.Models.Analytics;
 using Code.Settings;
 using Microsoft.Extensions.Logging;
 
@@ -258,6 +259,91 @@ public class ClickHouseAnalyticsService : IClickHouseAnalyticsService
             _logger.LogWarning(ex, "Failed to get max updated_at for project {Project}", projectName);
             return null;
         }
+    }
+
+    private static string Ch(DateTime t) => $"toDateTime('{t:yyyy-MM-dd HH:mm:ss}')";
+
+    // Latest row of each chat (pushes append a row per update), within [start, end)
+    private static string LatestChats(DateTime start, DateTime end) =>
+        $"SELECT * FROM chat_analytics WHERE updated_at >= {Ch(start)} AND updated_at < {Ch(end)} ORDER BY updated_at DESC LIMIT 1 BY project_name, chat_id";
+
+    public async Task<AnalyticsOverview> GetAnalyticsOverviewAsync(DateTime start, DateTime end)
+    {
+        await EnsureTableExistsAsync();
+        var sql = $@"SELECT count(), sum(total_cost), sum(input_cost), sum(output_cost), sum(cache_write_cost), sum(cache_read_cost),
+                sum(input_tokens), sum(output_tokens), sum(cache_read_tokens), sum(cache_write_tokens), sum(processing_time_ms),
+                sum(prompts), sum(message_count), sum(commits)
+            FROM ({LatestChats(start, end)})";
+        using var reader = await Client.ExecuteReaderAsync(sql);
+        var overview = new AnalyticsOverview();
+        if (await reader.ReadAsync())
+        {
+            overview.TotalChats = Convert.ToInt64(reader.GetValue(0));
+            overview.TotalCost = Convert.ToDouble(reader.GetValue(1));
+            overview.InputCost = Convert.ToDouble(reader.GetValue(2));
+            overview.OutputCost = Convert.ToDouble(reader.GetValue(3));
+            overview.CacheWriteCost = Convert.ToDouble(reader.GetValue(4));
+            overview.CacheReadCost = Convert.ToDouble(reader.GetValue(5));
+            overview.TotalInputTokens = Convert.ToInt64(reader.GetValue(6));
+            overview.TotalOutputTokens = Convert.ToInt64(reader.GetValue(7));
+            overview.TotalCacheReadTokens = Convert.ToInt64(reader.GetValue(8));
+            overview.TotalCacheWriteTokens = Convert.ToInt64(reader.GetValue(9));
+            overview.TotalProcessingTimeMs = Convert.ToInt64(reader.GetValue(10));
+            overview.TotalPrompts = Convert.ToInt64(reader.GetValue(11));
+            overview.TotalMessages = Convert.ToInt64(reader.GetValue(12));
+            overview.TotalCommits = Convert.ToInt64(reader.GetValue(13));
+        }
+        return overview;
+    }
+
+    public async Task<List<DailyStats>> GetDailyStatsAsync(int days, DateTime? start = null, DateTime? end = null)
+    {
+        await EnsureTableExistsAsync();
+        var rangeEnd = end ?? DateTime.UtcNow;
+        var rangeStart = start ?? DateTime.UtcNow.Date.AddDays(-days);
+        var sql = $@"SELECT toDate(updated_at) AS day, count(), sum(message_count), sum(total_cost), sum(input_cost), sum(output_cost),
+                sum(cache_write_cost), sum(cache_read_cost), sum(processing_time_ms)
+            FROM ({LatestChats(rangeStart, rangeEnd)}) GROUP BY day ORDER BY day";
+        using var reader = await Client.ExecuteReaderAsync(sql);
+        var result = new List<DailyStats>();
+        while (await reader.ReadAsync())
+        {
+            result.Add(new DailyStats
+            {
+                Date = Convert.ToDateTime(reader.GetValue(0)).ToString("yyyy-MM-dd"),
+                ChatsCreated = Convert.ToInt64(reader.GetValue(1)),
+                MessagesSent = Convert.ToInt64(reader.GetValue(2)),
+                Cost = Convert.ToDouble(reader.GetValue(3)),
+                InputCost = Convert.ToDouble(reader.GetValue(4)),
+                OutputCost = Convert.ToDouble(reader.GetValue(5)),
+                CacheWriteCost = Convert.ToDouble(reader.GetValue(6)),
+                CacheReadCost = Convert.ToDouble(reader.GetValue(7)),
+                ProcessingTimeMs = Convert.ToInt64(reader.GetValue(8))
+            });
+        }
+        return result;
+    }
+
+    public async Task<List<HourlyTokenData>> GetHourlyTokensAsync(DateTime start, DateTime end)
+    {
+        await EnsureTableExistsAsync();
+        var sql = $@"SELECT toStartOfHour(updated_at) AS hour, sum(output_tokens), sum(input_tokens), sum(processing_time_ms), count()
+            FROM ({LatestChats(start, end)}) GROUP BY hour ORDER BY hour";
+        using var reader = await Client.ExecuteReaderAsync(sql);
+        var result = new List<HourlyTokenData>();
+        while (await reader.ReadAsync())
+        {
+            result.Add(new HourlyTokenData
+            {
+                Hour = DateTime.SpecifyKind(Convert.ToDateTime(reader.GetValue(0)), DateTimeKind.Utc),
+                TotalTokens = Convert.ToInt64(reader.GetValue(1)),
+                TotalOutputTokens = Convert.ToInt64(reader.GetValue(1)),
+                TotalInputTokens = Convert.ToInt64(reader.GetValue(2)),
+                TotalProcessingTimeMs = Convert.ToInt64(reader.GetValue(3)),
+                MessageCount = Convert.ToInt64(reader.GetValue(4))
+            });
+        }
+        return result;
     }
 
     private async Task EnsureTableExistsAsync()

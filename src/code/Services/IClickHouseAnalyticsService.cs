@@ -1,4 +1,5 @@
 using Code.Data;
+using Code.Models.Analytics;
 using GitignoreParserNet;
 
 namespace Code.Services;
@@ -9,4 +10,7 @@ public interface IClickHouseAnalyticsService
     Task PushChatAsync(string projectName, Chat chat);
     Task PushChatsBatchAsync(string projectName, IEnumerable<Chat> chats);
     Task<DateTime?> GetMaxUpdatedAtAsync(string projectName);
+    Task<AnalyticsOverview> GetAnalyticsOverviewAsync(DateTime start, DateTime end);
+    Task<List<DailyStats>> GetDailyStatsAsync(int days, DateTime? start = null, DateTime? end = null);
+    Task<List<HourlyTokenData>> GetHourlyTokensAsync(DateTime start, DateTime end);
 }
