@@ -75,14 +75,14 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
     {
         var chatId = await CreateChatAsync();
         var (hub, events) = await JoinAsync(chatId);
-        Assert.Contains(events, e => e.Name == "initialState");
+        await WaitForAsync(() => events.Any(e => e.Name == "initialState"));
         await WaitForAsync(() => events.Any(e => e.Name == "StructuredEvent" && e.Json.Contains("promptsCountUpdate")));
 
         await hub.InvokeAsync("SendMessage", "hello there", chatId);
         await WaitForAsync(() => events.Any(e => e.Name == "messageUpdate" && e.Json.Contains("You said: hello there")));
         await WaitForAsync(() => IdleWithAnswerAsync(chatId, "You said: hello there"));
-        Assert.Contains(events, e => e.Name == "processingStateUpdate");
-        Assert.Contains(events, e => e.Name == "totalsUpdate");
+        await WaitForAsync(() => events.Any(e => e.Name == "processingStateUpdate"));
+        await WaitForAsync(() => events.Any(e => e.Name == "totalsUpdate"));
 
         var status = await _host.GetJsonAsync($"/api/chat/{chatId}/status");
         var sessionId = status.GetProperty("sessionId").GetString();
