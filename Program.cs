@@ -38,7 +38,7 @@ services.AddSingleton(brandService);
 services.AddSingleton<ProjectSettingsService>();
 services.AddHostedService(sp => sp.GetRequiredService<ProjectSettingsService>());
 var startupLogger = LoggerFactory.Create(b => b.AddConsole()).CreateLogger("Startup");
-var projectSettings = new ProjectSettingsService(LoggerFactory.Create(_ => { }).CreateLogger<ProjectSettingsService>());
+var projectSettings = new ProjectSettingsService(Microsoft.Extensions.Logging.Abstractions.NullLogger<ProjectSettingsService>.Instance);
 var projectPath = projectSettings.GetProjectRoot();
 var databasePath = projectSettings.GetDatabasePath();
 builder.Configuration["ProjectRoot"] = projectPath;

@@ -131,7 +131,7 @@ public class DeployTests : IDisposable
     public async Task StopEndsARunningDeployAndRestartRunsItAgain()
     {
         await _host.PostJsonAsync("/api/Deploy/start/web", null);
-        await WaitForOutputAsync("web", "Container status after 5 seconds");
+        await WaitForOutputAsync("web", "Checking container status"); // the deploy sleeps 5 s after this
         var (stopped, _) = await _host.PostJsonAsync("/api/Deploy/stop/web", null);
         Assert.Equal(HttpStatusCode.OK, stopped);
         Assert.Equal("Stopped", (await _host.GetJsonAsync("/api/Deploy/status/web")).GetProperty("status").GetString());
