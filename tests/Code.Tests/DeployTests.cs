@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
 
@@ -14,8 +15,12 @@ public class DeployTests : IDisposable
     private readonly string _dockerState = ProgramHost.NewProjectFolder();
     private readonly ProgramHost _host;
 
+    // The deploy's health check (curl, 10 s at most) waits on this port, which answers nothing: the deploy keeps running a while.
+    private readonly TcpListener _silentPort = new(IPAddress.Loopback, 0);
+
     public DeployTests()
     {
+        _silentPort.Start();
         var path = ProgramHost.NewProjectFolder();
         var config = Path.Combine(path, ".cyririo");
         Directory.CreateDirectory(config);
@@ -38,7 +43,7 @@ public class DeployTests : IDisposable
                 excludedPaths:
                   - secret.txt
                 portMappings:
-                  "8080": "80"
+                  "{((IPEndPoint)_silentPort.LocalEndpoint).Port}": "80"
                 timeout: 60
               broken:
                 method: docker
@@ -51,7 +56,11 @@ public class DeployTests : IDisposable
         _host = new ProgramHost(new() { ["DOCKER_STANDIN_DIR"] = _dockerState }, path);
     }
 
-    public void Dispose() => _host.Dispose();
+    public void Dispose()
+    {
+        _host.Dispose();
+        _silentPort.Stop();
+    }
 
     private async Task<JsonElement> WaitForDeployAsync(string name)
     {
