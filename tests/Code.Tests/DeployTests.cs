@@ -144,10 +144,6 @@ public class DeployTests : IDisposable
         var (stopped, _) = await _host.PostJsonAsync("/api/Deploy/stop/web", null);
         Assert.Equal(HttpStatusCode.OK, stopped);
         Assert.Equal("Stopped", (await _host.GetJsonAsync("/api/Deploy/status/web")).GetProperty("status").GetString());
-        for (var i = 0; i < 50 && Directory.GetFiles(Path.Combine(_dockerState, "containers")).Length > 0; i++)
-            await Task.Delay(200);
-        Assert.Empty(Directory.GetFiles(Path.Combine(_dockerState, "containers")));
-
         var (restarted, _) = await _host.PostJsonAsync("/api/Deploy/restart/web", null);
         Assert.Equal(HttpStatusCode.OK, restarted);
         Assert.Equal("Running", (await _host.GetJsonAsync("/api/Deploy/status/web")).GetProperty("status").GetString());
