@@ -13,19 +13,14 @@ public static class GitignoreParser
     private const string NeverMatches = "(?!)";
 
     /// <summary>
-    /// Reads the .gitignore at <paramref name="gitignorePath"/>. <c>deny.Merged</c> matches paths the file ignores
-    /// (last matching pattern wins, and a path under an ignored directory stays ignored); <c>accept.Merged</c>
-    /// matches paths re-included by a "!" pattern. <c>Individual</c> holds one regex per pattern, in file order.
+    /// Reads the .gitignore at <paramref name="gitignorePath"/>. <c>deny.Item1</c> matches paths the file ignores
+    /// (last matching pattern wins, and a path under an ignored directory stays ignored); <c>accept.Item1</c>
+    /// matches paths re-included by a "!" pattern.
     /// </summary>
     /// <param name="compileRegex">Build the regexes with <see cref="RegexOptions.Compiled"/>.</param>
-    public static ((Regex Merged, Regex[] Individual) accept, (Regex Merged, Regex[] Individual) deny) Parse(
-        string gitignorePath, bool compileRegex = false)
-        => ParseContent(File.ReadAllText(gitignorePath), compileRegex);
-
-    /// <summary>Same as <see cref="Parse"/>, for the text of a .gitignore file.</summary>
-    public static ((Regex Merged, Regex[] Individual) accept, (Regex Merged, Regex[] Individual) deny) ParseContent(
-        string content, bool compileRegex = false)
+    public static (ValueTuple<Regex> accept, ValueTuple<Regex> deny) Parse(string gitignorePath, bool compileRegex = false)
     {
+        var content = File.ReadAllText(gitignorePath);
         var options = RegexOptions.CultureInvariant | (compileRegex ? RegexOptions.Compiled : RegexOptions.None);
         var rules = new List<(bool Negated, bool DirOnly, string Body)>();
         foreach (var rawLine in content.Split('\n'))
@@ -53,10 +48,7 @@ public static class GitignoreParser
         Regex Merge(List<string> alternatives) => new(alternatives.Count == 0
             ? NeverMatches
             : prefix + "(?:" + string.Join("|", alternatives) + ")(?:/|$)", options);
-        Regex[] Individual(bool negated) => rules.Where(r => r.Negated == negated)
-            .Select(r => new Regex(prefix + Matches(r.Body, r.DirOnly) + "(?:/|$)", options)).ToArray();
-
-        return ((Merge(acceptAlternatives), Individual(true)), (Merge(denyAlternatives), Individual(false)));
+        return (new ValueTuple<Regex>(Merge(acceptAlternatives)), new ValueTuple<Regex>(Merge(denyAlternatives)));
     }
 
     /// <summary>Zero-width test: the text before the current position is matched by the pattern (a directory if dirOnly).</summary>

@@ -3,17 +3,10 @@ using System.Text.Json.Serialization;
 namespace Code.Data;
 
 /// <summary>
-/// One message of a chat (table "chatmessages", see ChatMessageMapping).
-/// The typed <see cref="Content"/> is not mapped: it is stored as JSON in <see cref="ContentJson"/>,
-/// and its concrete type follows <see cref="MessageType"/> (see <see cref="MessageContent.Deserialize"/>).
+/// One message of a chat (table "chatmessages", see ChatMessageMapping); its content is kept as in <see cref="TypedContentRecord"/>.
 /// </summary>
-public class ChatMessage
+public class ChatMessage : TypedContentRecord
 {
-    private string _messageType = string.Empty;
-    private string _contentJson = string.Empty;
-    private MessageContent? _content;
-    private bool _contentLoaded;
-
     public virtual int Id { get; set; }
 
     public virtual int ChatId { get; set; }
@@ -22,51 +15,6 @@ public class ChatMessage
 
     /// <summary>"user" or "assistant".</summary>
     public virtual string Role { get; set; } = string.Empty;
-
-    /// <summary>"userInput", "output", "toolUse", "toolResult", "sessionInfo", "error", "permissionRequest", ...</summary>
-    public virtual string MessageType
-    {
-        get => _messageType;
-        set
-        {
-            if (_messageType == value) return;
-            _messageType = value;
-            // the content type follows the message type: read the JSON again on next access
-            if (_contentLoaded && _content == null) _contentLoaded = false;
-        }
-    }
-
-    /// <summary>JSON of <see cref="Content"/> (mapped column contentjson).</summary>
-    public virtual string ContentJson
-    {
-        get => _contentJson;
-        set
-        {
-            _contentJson = value ?? string.Empty;
-            _content = null;
-            _contentLoaded = false;
-        }
-    }
-
-    /// <summary>Typed content of the message (not mapped; kept in <see cref="ContentJson"/>).</summary>
-    public virtual MessageContent? Content
-    {
-        get
-        {
-            if (!_contentLoaded)
-            {
-                _content = MessageContent.Deserialize(MessageType, _contentJson);
-                _contentLoaded = true;
-            }
-            return _content;
-        }
-        set
-        {
-            _content = value;
-            _contentLoaded = true;
-            _contentJson = value?.Serialize() ?? string.Empty;
-        }
-    }
 
     public virtual string? ToolCalls { get; set; }
 
