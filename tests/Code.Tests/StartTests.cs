@@ -24,7 +24,7 @@ public class StartTests
             connection.Open();
             var tables = Query(connection, "SELECT name FROM sqlite_master WHERE type = 'table'");
             Assert.All(MappedTables, t => Assert.Contains(t, tables, StringComparer.OrdinalIgnoreCase));
-            Execute(connection, "INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (1, 'kept', 'yes', 'string', '2026-01-01', '2026-01-01')");
+            Execute(connection, "INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (999999, 'kept', 'yes', 'string', '2026-01-01', '2026-01-01')");
         }
 
         using (new ProgramHost(projectPath: projectPath))
