@@ -1019,16 +1019,16 @@ public class ClaudeCodeChatInstance : IDisposable
 
         var didComplete = false;
         // Ensure proper cleanup of the Process object
-        if (_claudeProcess != null)
+        if (exitingProcess != null)
         {
             try
             {
-                if (_claudeProcess.WaitForExit(1000))
+                if (exitingProcess.WaitForExit(1000))
                 {
                     // Process already exited, just ensure we capture the exit code properly
                     try
                     {
-                        _claudeProcess.WaitForExit(); // This ensures the exit code is available
+                        exitingProcess.WaitForExit(); // This ensures the exit code is available
                     }
                     catch
                     {
@@ -1041,7 +1041,7 @@ public class ClaudeCodeChatInstance : IDisposable
                     _logger.LogInformation("Process for chat {ChatId} did not exit within timeout, killing it", ChatId);
                     try
                     {
-                        _claudeProcess.Kill(true);
+                        exitingProcess.Kill(true);
                         Task.Delay(200).Wait(); // Give it time to die
                     }
                     catch (Exception killEx)
@@ -1052,9 +1052,9 @@ public class ClaudeCodeChatInstance : IDisposable
                 }
 
                 // Now try to get the exit code if process has exited
-                if (_claudeProcess.HasExited)
+                if (exitingProcess.HasExited)
                 {
-                    didComplete = _claudeProcess.ExitCode == 0 && _errorBuffer.Length == 0;
+                    didComplete = exitingProcess.ExitCode == 0 && _errorBuffer.Length == 0;
                 }
             }
             catch (InvalidOperationException ex)
@@ -1070,7 +1070,7 @@ public class ClaudeCodeChatInstance : IDisposable
             }
             finally
             {
-                _claudeProcess.Dispose();
+                exitingProcess.Dispose();
                 _claudeProcess = null;
             }
         }
