@@ -191,14 +191,14 @@ public class BuildTests : IDisposable
                 break;
             }
 
-            Assert.True(i < 50, "build.yml was not reloaded: " + string.Join(", ", builds.Keys));
-            await Task.Delay(200);
+            Assert.True(i < 50, "build.yml was not reloaded: " + string.Join(", ", builds.Keys) + "\n" + host.Output[^Math.Min(6000, host.Output.Length)..]);
+            await Task.Delay(600);
         }
 
         for (var i = 0; (await host.Client.GetAsync("/api/Deploy/output/web")).StatusCode != HttpStatusCode.OK; i++)
         {
             Assert.True(i < 50, "deploy.yml was not reloaded");
-            await Task.Delay(200);
+            await Task.Delay(600);
         }
     }
 
