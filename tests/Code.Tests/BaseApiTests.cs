@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 
 namespace Code.Tests;
 
@@ -88,5 +91,35 @@ public class BaseApiTests : IDisposable
 
         var (empty, _) = await _host.PostJsonAsync("/api/sentry/client-error", new { message = "" });
         Assert.Equal(HttpStatusCode.BadRequest, empty);
+    }
+
+    [Fact]
+    public async Task SettingIsSavedBroadcastAndReadBackAndAVolumeOutOfRangeRefused()
+    {
+        await using var hub = new HubConnectionBuilder().WithUrl(_host.BaseUrl + "/svelteChatHub").Build();
+        var changed = new TaskCompletionSource<JsonElement>();
+        hub.On<JsonElement>("StructuredEvent", e =>
+        {
+            if (e.GetProperty("type").GetString() == "settingChanged")
+                changed.TrySetResult(e);
+        });
+        await hub.StartAsync();
+
+        await _host.SetSettingAsync("masterSoundVolume", 0.25);
+        await _host.SetSettingAsync("hooksEnabled", false);
+        await _host.SetSettingAsync("theme", "light");
+        var settingChanged = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("masterSoundVolume", settingChanged.GetProperty("key").GetString());
+        Assert.Equal(0.25, settingChanged.GetProperty("value").GetDouble());
+
+        var settings = await _host.GetJsonAsync("/api/settings");
+        Assert.Equal(0.25, settings.GetProperty("masterSoundVolume").GetDouble());
+        Assert.False(settings.GetProperty("hooksEnabled").GetBoolean());
+        Assert.Equal("light", settings.GetProperty("theme").GetString());
+        Assert.Equal("Orchard", settings.GetProperty("projectName").GetString());
+
+        var tooLoud = await _host.Client.PutAsJsonAsync("/api/settings/errorSoundVolume", new { value = 2 });
+        Assert.Equal(HttpStatusCode.BadRequest, tooLoud.StatusCode);
+        Assert.Equal(0.7, (await _host.GetJsonAsync("/api/settings")).GetProperty("errorSoundVolume").GetDouble());
     }
 }

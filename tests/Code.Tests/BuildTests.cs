@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Data.Sqlite;
 
 namespace Code.Tests;
 
@@ -289,18 +288,9 @@ public class BuildTests : IDisposable
         File.WriteAllText(Path.Combine(project, ".cyririo", "build.parser"), BuildParser);
         File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"),
             "build:\n  review:\n    prompt: \"error CS0042: review {chat}\"\n    watch: chat\n    delay: 1\n    timeout: 30\n");
-        // The environment the user selected, which a chat build's chat runs in.
-        new ProgramHost(projectPath: project).Dispose();
-        using (var db = new SqliteConnection($"Data Source={Path.Combine(project, ".cyririo", "project.db")};Pooling=false"))
-        {
-            db.Open();
-            using var update = db.CreateCommand();
-            update.CommandText = "DELETE FROM databasesettings WHERE key = 'selectedEnvironment'; " +
-                "INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (1000, 'selectedEnvironment', 'local', 'string', '2026-01-01', '2026-01-01')";
-            update.ExecuteNonQuery();
-        }
-
         using var host = new ProgramHost(projectPath: project);
+        // The environment the user selected, which a chat build's chat runs in.
+        await host.SetSettingAsync("selectedEnvironment", "local");
         var (_, chat) = await host.PostJsonAsync("/api/chats/create", new { });
         var chatId = chat.GetProperty("chatId").GetInt32();
         await using var hub = Hub(host);

@@ -2,13 +2,12 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Data.Sqlite;
 
 namespace Code.Tests;
 
 /// <summary>
 /// One program for the kanban tests, with an environment "local" selected in the settings,
-/// so that queued cards reach the Claude stand-in (no API sets the selected environment: it is written to the database).
+/// so that queued cards reach the Claude stand-in.
 /// </summary>
 public sealed class KanbanHostFixture : IDisposable
 {
@@ -20,17 +19,8 @@ public sealed class KanbanHostFixture : IDisposable
         Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
         File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"),
             "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
-        new ProgramHost(projectPath: project).Dispose();
-        using (var connection = new SqliteConnection($"Data Source={Path.Combine(project, ".cyririo", "project.db")};Pooling=false"))
-        {
-            connection.Open();
-            var command = connection.CreateCommand();
-            command.CommandText = "DELETE FROM databasesettings WHERE key = 'selectedEnvironment'; " +
-                "INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (1000, 'selectedEnvironment', 'local', 'string', '2026-01-01', '2026-01-01')";
-            command.ExecuteNonQuery();
-        }
-
         Host = new ProgramHost(projectPath: project);
+        Host.SetSettingAsync("selectedEnvironment", "local").GetAwaiter().GetResult();
     }
 
     public void Dispose() => Host.Dispose();

@@ -121,6 +121,13 @@ public sealed class ProgramHost : IDisposable
         return (response.StatusCode, string.IsNullOrEmpty(text) ? default : JsonDocument.Parse(text).RootElement);
     }
 
+    /// <summary>Saves a setting as the settings screen does: PUT /api/settings/{key}.</summary>
+    public async Task SetSettingAsync(string key, object value)
+    {
+        var response = await Client.PutAsJsonAsync("/api/settings/" + key, new { value });
+        Assert.True(response.IsSuccessStatusCode, $"{key}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+    }
+
     public void Dispose()
     {
         Client.Dispose();

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
-using Microsoft.Data.Sqlite;
 
 namespace Code.Tests;
 
@@ -81,26 +80,18 @@ public class SpeechRecognitionTests : IDisposable
         (frame[0], frame[1], frame[2], frame[3]) = (0xFF, 0xFB, 0x90, 0x64); // MPEG-1 Layer III, 128 kbit/s, 44.1 kHz, silent
         File.WriteAllBytes(Path.Combine(sounds, "complete.mp3"), Enumerable.Repeat(frame, 8).SelectMany(f => f).ToArray());
 
-        var project = _host.ProjectPath;
-        _host.Dispose();
-        using (var connection = new SqliteConnection($"Data Source={Path.Combine(project, ".cyririo", "project.db")};Pooling=false"))
-        {
-            connection.Open();
-            new SqliteCommand("INSERT INTO databasesettings (id, key, value, valuetype, createdat, updatedat) VALUES (1000, 'serverSideSounds', 'True', 'bool', '2026-01-01', '2026-01-01')", connection).ExecuteNonQuery();
-        }
-        Directory.CreateDirectory(Path.Combine(project, ".code", "commands"));
-        File.WriteAllText(Path.Combine(project, ".code", "commands", "done.md"), "All done.");
-
-        using var host = new ProgramHost(new() { ["TMPDIR"] = _temp }, project);
-        var (status, body) = await host.PostJsonAsync("/api/command/execute", new { command = "/done.md", chatId = 1 });
+        Directory.CreateDirectory(Path.Combine(_host.ProjectPath, ".code", "commands"));
+        File.WriteAllText(Path.Combine(_host.ProjectPath, ".code", "commands", "done.md"), "All done.");
+        await _host.SetSettingAsync("serverSideSounds", true);
+        var (status, body) = await _host.PostJsonAsync("/api/command/execute", new { command = "/done.md", chatId = 1 });
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("All done.", body.GetProperty("output").GetString());
 
-        for (var i = 0; i < 50 && !(host.Output.Contains("not supported on this platform") && host.Output.Contains("Failed to load sound file")); i++)
+        for (var i = 0; i < 50 && !(_host.Output.Contains("not supported on this platform") && _host.Output.Contains("Failed to load sound file")); i++)
             await Task.Delay(200);
-        Assert.Contains("Looking for sound file: " + Path.Combine(sounds, "complete.mp3"), host.Output);
-        Assert.Contains("Server-side sound playback not supported on this platform", host.Output);
-        Assert.Contains("Failed to load sound file: " + Path.Combine(sounds, "complete.mp3"), host.Output);
-        Assert.Equal(HttpStatusCode.OK, (await host.Client.GetAsync("/api/SpeechRecognition/models/status")).StatusCode);
+        Assert.Contains("Looking for sound file: " + Path.Combine(sounds, "complete.mp3"), _host.Output);
+        Assert.Contains("Server-side sound playback not supported on this platform", _host.Output);
+        Assert.Contains("Failed to load sound file: " + Path.Combine(sounds, "complete.mp3"), _host.Output);
+        Assert.Equal(HttpStatusCode.OK, (await _host.Client.GetAsync("/api/SpeechRecognition/models/status")).StatusCode);
     }
 }
