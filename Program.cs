@@ -179,6 +179,9 @@ var gitIgnoreService = app.Services.GetRequiredService<GitIgnoreService>();
 gitIgnoreService.EnsureGitIgnoreExists();
 gitIgnoreService.EnsureClaudeWorktreesIgnored();
 app.Services.GetRequiredService<KanbanService>(); // starts its queue monitor
+var eventBroadcastService = app.Services.GetRequiredService<EventBroadcastService>();
+app.Services.GetRequiredService<ITotalTimeTracker>().OnTotalTimeUpdated += (chatId, total, isProcessing) =>
+    _ = eventBroadcastService.BroadcastTimerUpdateAsync(chatId, $"{(int)total.TotalHours}:{total:mm\\:ss}", (long)total.TotalMilliseconds, isProcessing);
 
 app.UseMiddleware<DebugUserAgentMiddleware>();
 app.UseAuthentication();

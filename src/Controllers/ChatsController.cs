@@ -231,16 +231,16 @@ namespace Code.Controllers
         {
             try
             {
-                var (totalProcessingTimeMs, totalInputTokens, totalOutputTokens, totalCacheWriteTokens, totalCacheReadTokens, totalCost) = _chatService.GetDailyStats();
+                var (promptsCount, messagesCount, totalInputTokens, totalOutputTokens, totalCacheReadTokens, totalCost) = _chatService.GetDailyStats();
 
                 // Return raw data only - no calculations here
                 // Svelte component handles all statistics and calculations
                 return Ok(new
                 {
-                    totalProcessingTimeMs,
+                    promptsCount,
+                    messagesCount,
                     totalInputTokens,
                     totalOutputTokens,
-                    totalCacheWriteTokens,
                     totalCacheReadTokens,
                     totalCost
                 });

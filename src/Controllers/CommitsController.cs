@@ -68,8 +68,8 @@ public class CommitsController : ControllerBase
                 return BadRequest(new { error = "Invalid repo. Must be 'project' or 'skills'.".Translate() });
             }
 
-            var (commits, total, totalPages) = await _commitService.GetCommitsByRepoAsync(repo, page, pageSize, branch, search);
-            return Ok(new { repo, commits, total, totalPages });
+            var (commits, total, unlinkedCount) = await _commitService.GetCommitsByRepoAsync(repo, page, pageSize, branch, search);
+            return Ok(new { repo, commits, total, totalPages = (total + pageSize - 1) / pageSize, unlinkedCount });
         }
         catch (Exception ex)
         {

@@ -280,6 +280,36 @@ public class BuildTests : IDisposable
     }
 
     [Fact]
+    public async Task PromptBuildStatusShowsWhatTheBuildReportedOnEveryRun()
+    {
+        var project = ProgramHost.NewProjectFolder();
+        Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
+        File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"), "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.parser"), BuildParser);
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"), "build:\n  fixme:\n    prompt: \"FIXME now\"\n    errors: [\"FIXME\"]\n    timeout: 30\n");
+        using var host = new ProgramHost(projectPath: project);
+        await host.SetSettingAsync("selectedEnvironment", "local");
+        await using var hub = Hub(host);
+        var finished = new BlockingCollection<JsonElement>();
+        hub.On<JsonElement>("buildStatusUpdate", e =>
+        {
+            if (e.GetProperty("eventType").GetString() is "buildFailed" or "buildCompleted")
+                finished.Add(e.GetProperty("build"));
+        });
+        await hub.StartAsync();
+
+        for (var run = 0; run < 5; run++)
+        {
+            await host.PostJsonAsync("/api/Build/trigger/fixme", null);
+            Assert.True(finished.TryTake(out var reported, TimeSpan.FromSeconds(40)), host.Output[^Math.Min(4000, host.Output.Length)..]);
+            var status = await host.GetJsonAsync("/api/Build/status/fixme");
+            Assert.Equal(1, reported.GetProperty("errorCount").GetInt32());
+            Assert.Equal(("Failed", 1, "You said: FIXME now"),
+                (status.GetProperty("status").GetString(), status.GetProperty("errorCount").GetInt32(), status.GetProperty("errors").GetString()));
+        }
+    }
+
+    [Fact]
     public async Task ChatWatchingPromptBuildReviewsAFinishedChatAndAutoFixSendsItsErrorsToThatChat()
     {
         var project = ProgramHost.NewProjectFolder();

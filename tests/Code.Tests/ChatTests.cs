@@ -41,7 +41,7 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
     {
         var hub = new HubConnectionBuilder().WithUrl(_host.BaseUrl + "/svelteChatHub").Build();
         var events = new ConcurrentQueue<(string, string)>();
-        foreach (var name in new[] { "initialState", "messageUpdate", "processingStateUpdate", "totalsUpdate", "queuedMessagesUpdate", "StructuredEvent" })
+        foreach (var name in new[] { "initialState", "messageUpdate", "processingStateUpdate", "totalsUpdate", "queuedMessagesUpdate", "StructuredEvent", "timerUpdate" })
             hub.On<JsonElement>(name, e => events.Enqueue((name, e.GetRawText())));
         await hub.StartAsync();
         await hub.InvokeAsync("JoinChat", chatId);
@@ -83,6 +83,9 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
         await WaitForAsync(() => IdleWithAnswerAsync(chatId, "You said: hello there"));
         await WaitForAsync(() => events.Any(e => e.Name == "processingStateUpdate"));
         await WaitForAsync(() => events.Any(e => e.Name == "totalsUpdate"));
+        foreach (var processing in new[] { true, false })
+            await WaitForAsync(() => events.Any(e => e.Name == "timerUpdate" && JsonDocument.Parse(e.Json).RootElement is var timer
+                && timer.GetProperty("chatId").GetInt32() == chatId && timer.GetProperty("isProcessing").GetBoolean() == processing));
 
         var status = await _host.GetJsonAsync($"/api/chat/{chatId}/status");
         var sessionId = status.GetProperty("sessionId").GetString();

@@ -158,7 +158,9 @@ public class GitTests : IDisposable
         var project = (await _host.GetJsonAsync("/api/Commits")).GetProperty("repos")[0];
         Assert.Equal((1, 1), (project.GetProperty("total").GetInt32(), project.GetProperty("linked").GetInt32()));
         Assert.Equal([hash], (await _host.GetJsonAsync("/api/Commits/project/hashes")).GetProperty("hashes").EnumerateArray().Select(h => h.GetString()));
-        var listed = (await _host.GetJsonAsync("/api/Commits/project")).GetProperty("commits")[0];
+        var page = await _host.GetJsonAsync("/api/Commits/project?pageSize=1");
+        Assert.Equal((1, 1, 0), (page.GetProperty("total").GetInt32(), page.GetProperty("totalPages").GetInt32(), page.GetProperty("unlinkedCount").GetInt32()));
+        var listed = page.GetProperty("commits")[0];
         Assert.Equal(("Greeting", "main"), (listed.GetProperty("chatTitle").GetString(), listed.GetProperty("branchName").GetString()));
         Assert.Equal(hash, (await _host.GetJsonAsync($"/api/Commits/chat/{chatId}")).GetProperty("commits")[0].GetProperty("hash").GetString());
         var single = await _host.GetJsonAsync($"/api/Commits/project/{hash[..8]}");

@@ -277,38 +277,7 @@ public class ChatBuildService
         // Auto-detect build errors and warnings from output using parser rules
         (errors, warnings) = _buildParser.ParseOutput(output, config.Replacements);
 
-        // Save parsed results to files (fire-and-forget)
-        var errorCount = errors.Count;
-        var warningCount = warnings.Count;
-        var projectRoot = _projectSettingsService.GetProjectRoot();
-
-        _ = Task.Run(async () =>
-        {
-            try
-            {
-                var buildPath = BrandService.GetConfigFilePath(projectRoot, "build");
-                Directory.CreateDirectory(buildPath);
-
-                var errorsFile = Path.Combine(buildPath, $"{buildName}.errors.txt");
-                var warningsFile = Path.Combine(buildPath, $"{buildName}.warnings.txt");
-
-                var errorsContent = errorCount > 0
-                    ? $"{errorCount} errors\n{string.Join('\n', errors)}"
-                    : "0 errors";
-                var warningsContent = warningCount > 0
-                    ? $"{warningCount} warnings\n{string.Join('\n', warnings)}"
-                    : "0 warnings";
-
-                await File.WriteAllTextAsync(errorsFile, errorsContent, Encoding.UTF8);
-                await File.WriteAllTextAsync(warningsFile, warningsContent, Encoding.UTF8);
-            }
-            catch (Exception ex)
-            {
-                _logger.LogError(ex,
-                    "Failed to save chat build parse results for '{BuildName}'", buildName);
-            }
-        });
-
+        // BuildManager saves the results of the build to the .errors.txt and .warnings.txt files
         return (errors, warnings);
     }
 }
