@@ -182,7 +182,7 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
 
         await WaitForAsync(() => IdleWithAnswerAsync(chatId, "You said: third"));
         var answers = (await MessagesAsync(chatId)).Select(m => m.GetRawText()).Where(t => t.Contains("You said:")).ToList();
-        Assert.Equal(3, answers.Count);
+        Assert.True(3 == answers.Count, string.Join("\n", answers) + "\n=====\n" + _host.Output);
         Assert.Contains("You said: first", answers[0]);
         Assert.Contains("You said: second", answers[1]);
         Assert.Contains("You said: third", answers[2]);

@@ -1,14 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Code.Tests;
 
 /// <summary>
-/// Starts the built program (bin/.../MelreVex.dll) against a temporary project folder on a free port.
+/// Starts the built program (bin/.../MelreVex.dll) against a temporary project folder on a port it chooses itself.
 /// </summary>
 public sealed class ProgramHost : IDisposable
 {
@@ -17,14 +17,13 @@ public sealed class ProgramHost : IDisposable
 
     public string ProjectPath { get; }
     public HttpClient Client { get; }
-    public string BaseUrl { get; }
+    public string BaseUrl { get; private set; } = "";
     public string Output { get { lock (_output) return _output.ToString(); } }
 
     public ProgramHost(Dictionary<string, string>? environment = null, string? projectPath = null)
     {
         ProjectPath = projectPath ?? NewProjectFolder();
-        BaseUrl = $"http://127.0.0.1:{FreePort()}";
-        var info = StartInfo("--urls", BaseUrl);
+        var info = StartInfo("--urls", "http://127.0.0.1:0");
         info.Environment["CYRIRIO_CODE_PROJECT_PATH"] = ProjectPath;
         foreach (var (key, value) in environment ?? new())
             info.Environment[key] = value;
@@ -34,8 +33,8 @@ public sealed class ProgramHost : IDisposable
         _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        Client = new HttpClient { BaseAddress = new Uri(BaseUrl) };
         WaitUntilListening();
+        Client = new HttpClient { BaseAddress = new Uri(BaseUrl) };
     }
 
     public static string RepositoryRoot
@@ -75,42 +74,32 @@ public sealed class ProgramHost : IDisposable
         return info;
     }
 
+    /// <summary>Waits for the address the program logs once it listens (a port chosen beforehand could be taken meanwhile).</summary>
     private void WaitUntilListening()
     {
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline)
         {
-            if (_process.HasExited)
-                throw new InvalidOperationException("The program exited: " + Output);
-            try
+            var listening = Regex.Match(Output, @"Now listening on: (http://127\.0\.0\.1:\d+)");
+            if (listening.Success)
             {
-                using var client = new TcpClient();
-                client.Connect(IPAddress.Loopback, new Uri(BaseUrl).Port);
+                BaseUrl = listening.Groups[1].Value;
                 return;
             }
-            catch (SocketException)
-            {
-                Thread.Sleep(200);
-            }
+
+            if (_process.HasExited)
+                throw new InvalidOperationException("The program exited: " + Output);
+            Thread.Sleep(200);
         }
 
         throw new TimeoutException("The program did not start: " + Output);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public async Task<JsonElement> GetJsonAsync(string url)
     {
         var response = await Client.GetAsync(url);
         var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {body}");
+        Assert.True(response.IsSuccessStatusCode, $"{url}: {(int)response.StatusCode} {body}\n{Output}");
         return JsonDocument.Parse(body).RootElement;
     }
 
@@ -125,7 +114,7 @@ public sealed class ProgramHost : IDisposable
     public async Task SetSettingAsync(string key, object value)
     {
         var response = await Client.PutAsJsonAsync("/api/settings/" + key, new { value });
-        Assert.True(response.IsSuccessStatusCode, $"{key}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+        Assert.True(response.IsSuccessStatusCode, $"{key}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}\n{Output}");
     }
 
     public void Dispose()
