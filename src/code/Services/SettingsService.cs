@@ -200,6 +200,7 @@ public class SettingsService
 
     public async Task SetSettingAsync(string key, object value)
     {
+        EnsureCacheInitialized(); // the first load writes the default rows: an insert of one here would race with it
         var (context, scope) = CreateContext();
         using (scope)
         {
