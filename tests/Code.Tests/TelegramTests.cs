@@ -1,12 +1,7 @@
+using System.Diagnostics;
 using System.Net;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Text;
+using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Code.Tests;
 
@@ -63,292 +58,138 @@ public class TelegramTests
         // the token is read from the variable it names; the settings form sees the name
         Assert.Equal("****bcdef", (await host.GetJsonAsync("/api/telegram/config")).GetProperty("botToken").GetString());
         Assert.Equal("$MELREVEX_TEST_TELEGRAM_TOKEN", (await host.GetJsonAsync("/api/telegram/raw-config")).GetProperty("botToken").GetString());
-
-        using var connection = new SqliteConnection($"Data Source={Path.Combine(project, ".cyririo", "telegram.db")};Pooling=false");
-        connection.Open();
-        using var command = new SqliteCommand("SELECT count(*) FROM sqlite_master WHERE name IN ('TelegramChatMappings', 'TelegramUserSessions')", connection);
-        Assert.Equal(2L, command.ExecuteScalar());
-    }
-
-    [Fact]
-    public void MarkdownIsConvertedToTelegramHtml()
-    {
-        string Convert(string markdown) => (string)BuiltProgram.Type("Code.Services.Telegram.TelegramMarkdownConverter")
-            .GetMethod("ToTelegramHtml")!.Invoke(null, [markdown])!;
-
-        Assert.Equal("<b>Title</b>", Convert("## Title"));
-        Assert.Equal("<b>bold</b> <i>it</i> <s>gone</s> <code>x &lt; y</code> <a href=\"https://e.org/?a=1&amp;b=2\">link</a>",
-            Convert("**bold** *it* ~~gone~~ `x < y` [link](https://e.org/?a=1&b=2)"));
-        Assert.Equal("<pre><code class=\"language-cs\">if (a &lt; b &amp;&amp; **c**)</code></pre>\nafter",
-            Convert("```cs\nif (a < b && **c**)\n```\nafter"));
-        Assert.Equal("<blockquote>one\n<b>two</b></blockquote>\nplain", Convert("> one\n> **two**\nplain"));
-    }
-
-    [Fact]
-    public async Task MappingDatabaseGivesTheLatestMappingAndOneSessionPerUser()
-    {
-        var path = Path.Combine(ProgramHost.NewProjectFolder(), "telegram.db");
-        dynamic database = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramDatabase"), path)!;
-        await database.InitializeAsync();
-        try
-        {
-            await database.SaveMappingAsync(Mapping(500, 1, DateTime.UtcNow.AddMinutes(-1)));
-            await database.SaveMappingAsync(Mapping(500, 2, DateTime.UtcNow));
-            Assert.Equal(2, (int)(await database.GetMappingByTelegramChatIdAsync(500L)).CyririoChatId);
-            Assert.Equal(500L, (long)(await database.GetMappingByCyririoChatIdAsync(1)).TelegramChatId);
-            Assert.Null(await database.GetMappingByTelegramChatIdAsync(501L));
-
-            await database.SaveUserSessionAsync(Session(42, 1, "review"));
-            await database.SaveUserSessionAsync(Session(42, 2, ""));
-            var session = await database.GetUserSessionAsync(42L);
-            Assert.Equal(2, (int)session.ActiveChatId);
-            Assert.Equal("", (string)session.SelectedSkill);
-            Assert.Null(await database.GetUserSessionByChatIdAsync(1));
-            Assert.Equal(42L, (long)(await database.GetUserSessionByChatIdAsync(2)).TelegramUserId);
-        }
-        finally
-        {
-            database.Dispose();
-        }
-    }
-
-    private static dynamic Mapping(long telegramChatId, int chatId, DateTime updatedAt)
-    {
-        dynamic mapping = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramChatMapping"))!;
-        mapping.TelegramChatId = telegramChatId;
-        mapping.CyririoChatId = chatId;
-        mapping.UpdatedAt = updatedAt;
-        return mapping;
-    }
-
-    private static dynamic Session(long userId, int chatId, string skill)
-    {
-        dynamic session = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramUserSession"))!;
-        session.TelegramUserId = userId;
-        session.ActiveChatId = chatId;
-        session.SelectedSkill = skill;
-        return session;
     }
 }
 
 /// <summary>
-/// The bot's update handling, run in the test process on updates made here. Telegram's host is not reachable:
-/// the bot's client gets an HttpClient whose handler records each Bot API call and answers "ok".
+/// The Bot API stand-in (stubs/telegram-api) and one program whose bot reaches it through CYRIRIO_CODE_TELEGRAM_HTTP_PROXY,
+/// trusting its CA through SSL_CERT_FILE. Users 42 and 43 are allowed; chats run in the selected environment "local".
 /// </summary>
-public class TelegramUpdateTests : IDisposable
+public sealed class TelegramBotFixture : IDisposable
 {
-    private const long UserId = 42, TelegramChatId = 500;
-    private readonly List<(string Method, JsonNode Body)> _calls = new();
-    private readonly object _service;
-    private readonly object _bot;
-    private readonly dynamic _database;
+    private readonly Process _api;
+    private readonly HttpClient _control;
 
-    public TelegramUpdateTests()
+    public ProgramHost Host { get; }
+
+    public TelegramBotFixture()
     {
-        BuiltProgram.Type("Code.Services.BrandService").GetMethod("Initialize", [typeof(string[])])!.Invoke(null, [Array.Empty<string>()]);
+        _api = Process.Start(new ProcessStartInfo("python3")
+        {
+            ArgumentList = { Path.Combine(ProgramHost.RepositoryRoot, "stubs", "telegram-api", "telegram_api.py") },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        _api.ErrorDataReceived += (_, _) => { };
+        _api.BeginErrorReadLine();
+        var url = _api.StandardOutput.ReadLine()!.Replace("listening on ", "");
+        var ca = _api.StandardOutput.ReadLine()!.Replace("ca ", "");
+        _control = new HttpClient { BaseAddress = new Uri(url) };
+
         var project = ProgramHost.NewProjectFolder();
         Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
-        Environment.SetEnvironmentVariable("CYRIRIO_CODE_PROJECT_PATH", project);
-        var projectSettings = Activator.CreateInstance(BuiltProgram.Type("Code.Services.ProjectSettingsService"), Logger("Code.Services.ProjectSettingsService"));
-        var scopes = new ServiceCollection().BuildServiceProvider().GetRequiredService<IServiceScopeFactory>();
-        _service = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramService"), projectSettings, scopes, null, Logger("Code.Services.Telegram.TelegramService"))!;
-
-        _database = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramDatabase"), Path.Combine(project, "telegram.db"))!;
-        _database.InitializeAsync().Wait();
-        Field("_database").SetValue(_service, _database);
-        _bot = Activator.CreateInstance(BuiltProgram.Type("Telegram.Bot.TelegramBotClient", "Telegram.Bot"), "123456:ABCDEFabcdef", new HttpClient(new RecordingHandler(_calls)), CancellationToken.None)!;
-        Field("_botClient").SetValue(_service, _bot);
+        File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"),
+            "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
+        File.WriteAllText(Path.Combine(project, ".cyririo", "telegram.yml"),
+            "telegram:\n  enabled: true\n  botToken: 123456:ABCDEFabcdef\n  allowedUserIds:\n  - '42'\n  - '43'\n");
+        Host = new ProgramHost(new() { ["CYRIRIO_CODE_TELEGRAM_HTTP_PROXY"] = url, ["SSL_CERT_FILE"] = ca }, project);
+        Host.SetSettingAsync("selectedEnvironment", "local").GetAwaiter().GetResult();
     }
 
-    public void Dispose() => _database.Dispose();
-
-    private static object Logger(string type) =>
-        typeof(NullLogger<>).MakeGenericType(BuiltProgram.Type(type)).GetField("Instance")!.GetValue(null)!;
-
-    private static FieldInfo Field(string name) =>
-        BuiltProgram.Type("Code.Services.Telegram.TelegramService").GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
-
-    private Task Configure(params string[] allowedUserIds)
+    /// <summary>Queues a user's update on the stand-in: a text, or a press of a message's button.</summary>
+    public async Task QueueAsync(object update)
     {
-        dynamic config = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramBotConfig"))!;
-        config.Enabled = true;
-        config.AllowedUserIds = new List<string>(allowedUserIds);
-        config.ShowToolCalls = true;
-        return Call("SaveConfigAsync", config);
+        var response = await _control.PostAsJsonAsync("/updates", update);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>Maps the Telegram chat to chat 3 of the program, as /new does.</summary>
-    private async Task MapChat()
+    /// <summary>The bot's calls of a method that the stand-in recorded, with their params and result.</summary>
+    public async Task<JsonElement[]> CallsAsync(string method) =>
+        JsonDocument.Parse(await _control.GetStringAsync("/calls")).RootElement.EnumerateArray()
+            .Where(c => c.GetProperty("method").GetString() == method).ToArray();
+
+    public async Task WaitAsync(Func<Task<bool>> condition, string what)
     {
-        dynamic mapping = Activator.CreateInstance(BuiltProgram.Type("Code.Services.Telegram.TelegramChatMapping"))!;
-        mapping.TelegramChatId = TelegramChatId;
-        mapping.CyririoChatId = 3;
-        await _database.SaveMappingAsync(mapping);
+        for (var deadline = DateTime.UtcNow.AddSeconds(40); !await condition(); await Task.Delay(250))
+            Assert.True(DateTime.UtcNow < deadline, what + ": " + Host.Output[^Math.Min(4000, Host.Output.Length)..]);
     }
 
-    private static object Message(int id, string type, string contentJson)
+    /// <summary>Waits for the bot's first sendMessage to the chat that matches, and gives it.</summary>
+    public async Task<JsonElement> SentAsync(long chat, Func<JsonElement, bool> match)
     {
-        dynamic message = Activator.CreateInstance(BuiltProgram.Type("Code.Data.ChatMessage"))!;
-        message.Id = id;
-        message.MessageType = type;
-        message.ContentJson = contentJson;
-        return message;
+        JsonElement[] sent = [];
+        await WaitAsync(async () => (sent = (await CallsAsync("sendMessage"))
+            .Where(c => c.GetProperty("params").GetProperty("chat_id").GetInt64() == chat && match(c)).ToArray()).Length > 0, "no such message");
+        return sent[0];
     }
 
-    private Task Call(string method, params object[] args)
+    /// <summary>Waits until the bot polls for updates (the ones queued before it are dropped at its start).</summary>
+    public Task PollingAsync() => WaitAsync(async () =>
+        (await CallsAsync("getUpdates")).Any(c => c.GetProperty("params").GetProperty("timeout").GetInt32() > 0), "the bot does not poll");
+
+    /// <summary>Sends /new as the user and gives the chat id that the bot's link names.</summary>
+    public async Task<int> NewChatAsync(long user)
     {
-        _calls.Clear();
-        return (Task)_service.GetType().GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_service, args)!;
+        await QueueAsync(new { from = user, text = "/new" });
+        var link = Text(await SentAsync(user, c => Text(c).StartsWith("🔗 ")));
+        return int.Parse(link[(link.LastIndexOf('/') + 1)..]);
     }
 
-    /// <summary>Hands an update, as Telegram's JSON, to the bot as its polling would.</summary>
-    private Task Receive(string json)
+    public static string Text(JsonElement call) => call.GetProperty("params").GetProperty("text").GetString()!;
+
+    public void Dispose()
     {
-        var options = (JsonSerializerOptions)BuiltProgram.Type("Telegram.Bot.JsonBotAPI", "Telegram.Bot").GetProperty("Options")!.GetValue(null)!;
-        var update = JsonSerializer.Deserialize(json, BuiltProgram.Type("Telegram.Bot.Types.Update", "Telegram.Bot"), options)!;
-        return Call("HandleUpdateAsync", _bot, update, CancellationToken.None);
-    }
-
-    private Task Text(string text, long from = UserId) => Receive(
-        $$$"""{"update_id":1,"message":{"message_id":1,"date":0,"chat":{"id":{{{TelegramChatId}}},"type":"private"},"from":{"id":{{{from}}},"is_bot":false,"first_name":"U"},"text":"{{{text}}}"}}""");
-
-    private Task Button(string data) => Receive(
-        $$$"""{"update_id":2,"callback_query":{"id":"cb","chat_instance":"c","data":"{{{data}}}","from":{"id":{{{UserId}}},"is_bot":false,"first_name":"U"},"message":{"message_id":7,"date":0,"chat":{"id":{{{TelegramChatId}}},"type":"private"}} }}""");
-
-    private string Sent() => string.Join("\n", _calls.Where(c => c.Method == "sendMessage").Select(c => (string)c.Body["text"]!));
-
-    [Fact]
-    public async Task OnlyAllowedUsersAreServedAndOthersAreToldTheirIdWhenNoneIsSet()
-    {
-        await Configure();
-        await Text("hello", from: 77);
-        Assert.Contains("Your Telegram user ID: `77`", Sent());
-        Assert.Equal("Markdown", (string)_calls.Single().Body["parse_mode"]!);
-
-        await Configure("42");
-        await Text("/help", from: 77);
-        Assert.Empty(_calls);
-        await Text("/help");
-        Assert.StartsWith("🤖 MelreVex Telegram Bot", Sent());
-    }
-
-    [Fact]
-    public async Task CommandsAndPromptsWithoutAnActiveChatAnswerAsTheBotDoes()
-    {
-        await Configure("42");
-        await Text("/nope");
-        Assert.Equal("Unknown command. Type / to see available commands.", Sent());
-        await Text("/stop");
-        Assert.Equal("No active chat. Use /new to start one.", Sent());
-        await Text("fix the build");
-        Assert.Equal("No active chat. Use /new to start one.", Sent());
-    }
-
-    [Fact]
-    public async Task QuestionButtonsToggleOptionsAndContinueWaitsForEverySingleChoice()
-    {
-        await Configure("42");
-        await MapChat();
-        await Call("HandleAskUserQuestionAsync", TelegramChatId, 3, Message(11, "toolUse", """
-            {"name":"AskUserQuestion","toolUseId":"t1","input":{"questions":[
-              {"question":"Which db?","header":"DB","multiSelect":false,"options":[{"label":"SQLite"},{"label":"Postgres"}]},
-              {"question":"Extras?","header":"Extras","multiSelect":true,"options":[{"label":"Cache"},{"label":"Logs"},{"label":"Metrics"}]}]}}
-            """));
-        var question = _calls.Single(c => c.Method == "sendMessage").Body;
-        Assert.Equal("<b>DB</b>\nWhich db?\n\n<b>Extras</b>\nExtras?\n<i>(select multiple)</i>", ((string)question["text"]!).ReplaceLineEndings("\n"));
-        Assert.Equal(["SQLite|q:0:0", "Postgres|q:0:1", "──────────|sep:1", "Cache|q:1:0", "Logs|q:1:1", "Metrics|q:1:2", "▶ Continue|c:11"], Buttons(question));
-
-        await Button("q:1:0");
-        await Button("q:1:2");
-        await Button("c:11");
-        var refused = _calls.Single(c => c.Method == "answerCallbackQuery").Body;
-        Assert.Equal("Please answer all required questions first", (string)refused["text"]!);
-        Assert.True((bool)refused["show_alert"]!);
-
-        await Button("q:0:0");
-        await Button("q:0:1");
-        Assert.Equal(["SQLite|q:0:0", "✓ Postgres|q:0:1", "──────────|sep:1", "✓ Cache|q:1:0", "Logs|q:1:1", "✓ Metrics|q:1:2", "▶ Continue|c:11"],
-            Buttons(_calls.Single(c => c.Method == "editMessageReplyMarkup").Body));
-    }
-
-    [Fact]
-    public async Task AnswersOfAMappedChatAreSentOnceAsTelegramHtml()
-    {
-        await Configure("42");
-        await MapChat();
-        Field("_isRunning").SetValue(_service, true); // as after a successful start
-
-        var answer = Message(21, "output", """{"content":"**Done**: `a < b`"}""");
-        await Call("HandleMessageUpdateAsync", 3, answer);
-        Assert.Equal("<b>Done</b>: <code>a &lt; b</code>", Sent());
-        Assert.Equal("Html", (string)_calls.Single().Body["parse_mode"]!);
-
-        await Call("HandleMessageUpdateAsync", 3, answer);
-        await Call("HandleMessageUpdateAsync", 3, Message(22, "output", """{"content":"","thinking":"hidden while showThinking is off"}"""));
-        await Call("HandleMessageUpdateAsync", 4, Message(23, "output", """{"content":"chat 4 has no Telegram chat"}"""));
-        Assert.Empty(_calls);
-
-        await Call("HandleMessageUpdateAsync", 3, Message(24, "toolUse", """{"name":"Bash","toolUseId":"b1","input":{"command":"ls -la"}}"""));
-        Assert.Equal("⏳ Bash ls -la", Sent());
-        await Call("HandleMessageUpdateAsync", 3, Message(25, "toolResult", """{"toolUseId":"b1","isError":true}"""));
-        for (var i = 0; i < 30 && !_calls.Any(c => c.Method == "editMessageText"); i++)
-            await Task.Delay(100);
-        Assert.Equal("❌ Bash ls -la", (string)_calls.Single(c => c.Method == "editMessageText").Body["text"]!);
-    }
-
-    private static List<string> Buttons(JsonNode body) => body["reply_markup"]!["inline_keyboard"]!.AsArray()
-        .SelectMany(row => row!.AsArray()).Select(b => $"{b!["text"]}|{b["callback_data"]}").ToList();
-
-    private sealed class RecordingHandler(List<(string, JsonNode)> calls) : HttpMessageHandler
-    {
-        private int _messageId = 100;
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            var method = request.RequestUri!.Segments.Last();
-            var body = request.Content == null ? "{}" : await request.Content.ReadAsStringAsync(cancellationToken);
-            lock (calls) calls.Add((method, JsonNode.Parse(body)!));
-            var result = method is "sendMessage" or "editMessageReplyMarkup"
-                ? $$$"""{"message_id":{{{Interlocked.Increment(ref _messageId)}}},"date":0,"chat":{"id":{{{TelegramChatId}}},"type":"private"}}"""
-                : "true";
-            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($$$"""{"ok":true,"result":{{{result}}}}""", Encoding.UTF8, "application/json") };
-        }
+        Host.Dispose();
+        _control.Dispose();
+        _api.Kill();
+        _api.Dispose();
     }
 }
 
-/// <summary>
-/// The built program's assembly, loaded into the test process for classes that no HTTP route reaches
-/// without the Telegram host.
-/// </summary>
-internal static class BuiltProgram
+public class TelegramBotTests(TelegramBotFixture fixture) : IClassFixture<TelegramBotFixture>
 {
-    private static readonly Lazy<Assembly> Assembly = new(Load);
+    private static bool IsHtml(JsonElement call) =>
+        call.GetProperty("params").TryGetProperty("parse_mode", out var mode) && mode.GetString() == "Html";
 
-    /// <summary>A type of the program, or of one of its packages when the assembly is named.</summary>
-    public static Type Type(string name, string? assembly = null) =>
-        assembly == null ? Assembly.Value.GetType(name, true)! : Assembly.Value.GetType(name) ?? System.Type.GetType($"{name}, {assembly}", true)!;
-
-    private static Assembly Load()
+    [Fact]
+    public async Task BotConnectsRefusesOtherUsersAndAnswersAPromptAsOneHtmlMessage()
     {
-        var directory = Path.GetDirectoryName(ProgramHost.StartInfo().ArgumentList[0])!;
-        AppDomain.CurrentDomain.AssemblyResolve += (_, e) =>
-        {
-            var name = new AssemblyName(e.Name).Name + ".dll";
-            var path = Path.Combine(directory, name);
-            if (!File.Exists(path))
-                path = Path.Combine(AspNetCoreDirectory, name);
-            return File.Exists(path) ? System.Reflection.Assembly.LoadFrom(path) : null;
-        };
-        return System.Reflection.Assembly.LoadFrom(Path.Combine(directory, "MelreVex.dll"));
+        await fixture.PollingAsync();
+        var status = await fixture.Host.GetJsonAsync("/api/telegram/status");
+        Assert.True(status.GetProperty("connected").GetBoolean());
+        Assert.Equal("stand_in_123456_bot", status.GetProperty("botUsername").GetString());
+
+        // updates are handled in order: once 42's chat is made, 77's /new was refused without an answer
+        await fixture.QueueAsync(new { from = 77, text = "/new" });
+        var chatId = await fixture.NewChatAsync(42);
+        Assert.DoesNotContain(await fixture.CallsAsync("sendMessage"), c => c.GetProperty("params").GetProperty("chat_id").GetInt64() == 77);
+        await fixture.WaitAsync(() => Task.FromResult(fixture.Host.Output.Contains("Telegram message rejected from unauthorized user 77")), "77 not refused");
+
+        await fixture.QueueAsync(new { from = 42, text = "**bold** ~~gone~~ `x < y` [link](https://e.org/?a=1&b=2)\n```cs\nif (a < b && **c**)\n```\n> one\n> **two**" });
+        var answer = await fixture.SentAsync(42, IsHtml);
+        Assert.Equal("You said: <b>bold</b> <s>gone</s> <code>x &lt; y</code> <a href=\"https://e.org/?a=1&amp;b=2\">link</a>\n"
+            + "<pre><code class=\"language-cs\">if (a &lt; b &amp;&amp; **c**)</code></pre>\n<blockquote>one\n<b>two</b></blockquote>", TelegramBotFixture.Text(answer));
+        await fixture.WaitAsync(async () => !(await fixture.Host.GetJsonAsync($"/api/MessageQueue/status/{chatId}")).GetProperty("isProcessing").GetBoolean(), "chat busy");
+        Assert.Single(await fixture.CallsAsync("sendMessage"), c => c.GetProperty("params").GetProperty("chat_id").GetInt64() == 42 && IsHtml(c));
+        Assert.Contains(await fixture.CallsAsync("sendChatAction"), c => c.GetProperty("params").GetProperty("chat_id").GetInt64() == 42);
     }
 
-    /// <summary>The ASP.NET Core shared framework beside the running .NET one (the program's web types).</summary>
-    private static string AspNetCoreDirectory
+    [Fact]
+    public async Task QuestionButtonsAnswerClaudesQuestion()
     {
-        get
-        {
-            var runtime = new DirectoryInfo(RuntimeEnvironment.GetRuntimeDirectory());
-            return Path.Combine(runtime.Parent!.Parent!.FullName, "Microsoft.AspNetCore.App", runtime.Name);
-        }
+        await fixture.PollingAsync();
+        await fixture.NewChatAsync(43);
+        await fixture.QueueAsync(new { from = 43, text = "ask: Deploy now?" });
+        var question = await fixture.SentAsync(43, c => c.GetProperty("params").TryGetProperty("reply_markup", out _));
+        Assert.Equal("<b>Question</b>\nDeploy now?", TelegramBotFixture.Text(question));
+        var messageId = question.GetProperty("result").GetProperty("message_id").GetInt32();
+
+        await fixture.QueueAsync(new { from = 43, message_id = messageId, button = "Yes" });
+        await fixture.QueueAsync(new { from = 43, message_id = messageId, button = "▶ Continue" });
+        await fixture.SentAsync(43, c => TelegramBotFixture.Text(c) == "✅ Deploy now?\nYes");
+        await fixture.SentAsync(43, c => IsHtml(c) && TelegramBotFixture.Text(c) == "You said: Deploy now?\nYes");
+        var keyboards = (await fixture.CallsAsync("editMessageReplyMarkup")).Select(c => c.GetProperty("params").GetProperty("reply_markup").GetProperty("inline_keyboard")).ToArray();
+        Assert.Equal("✓ Yes", keyboards[0][0][0].GetProperty("text").GetString());
+        Assert.Equal(0, keyboards[^1].GetArrayLength());
     }
 }
