@@ -92,8 +92,16 @@ public sealed class TelegramBotFixture : IDisposable
             "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
         File.WriteAllText(Path.Combine(project, ".cyririo", "telegram.yml"),
             "telegram:\n  enabled: true\n  botToken: 123456:ABCDEFabcdef\n  allowedUserIds:\n  - '42'\n  - '43'\n");
-        Host = new ProgramHost(new() { ["CYRIRIO_CODE_TELEGRAM_HTTP_PROXY"] = url, ["SSL_CERT_FILE"] = ca }, project);
-        Host.SetSettingAsync("selectedEnvironment", "local").GetAwaiter().GetResult();
+        try
+        {
+            Host = new ProgramHost(new() { ["CYRIRIO_CODE_TELEGRAM_HTTP_PROXY"] = url, ["SSL_CERT_FILE"] = ca }, project);
+            Host.SetSettingAsync("selectedEnvironment", "local").GetAwaiter().GetResult();
+        }
+        catch
+        {
+            Dispose(); // xunit does not dispose a fixture whose constructor threw: the stand-in and the program would stay
+            throw;
+        }
     }
 
     /// <summary>Queues a user's update on the stand-in: a text, or a press of a message's button.</summary>
@@ -139,7 +147,7 @@ public sealed class TelegramBotFixture : IDisposable
 
     public void Dispose()
     {
-        Host.Dispose();
+        Host?.Dispose();
         _control.Dispose();
         _api.Kill();
         _api.Dispose();
