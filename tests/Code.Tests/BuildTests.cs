@@ -279,16 +279,23 @@ public class BuildTests : IDisposable
         Assert.False((await _host.GetJsonAsync("/api/AutoFix/status")).GetProperty("enabled").GetBoolean());
     }
 
-    [Fact]
-    public async Task PromptBuildStatusShowsWhatTheBuildReportedOnEveryRun()
+    /// <summary>A program on a project with these builds, in which the user selected the environment "local" that a prompt build's chat runs in.</summary>
+    private static async Task<ProgramHost> PromptBuildHostAsync(string buildYml)
     {
         var project = ProgramHost.NewProjectFolder();
         Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
         File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"), "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
         File.WriteAllText(Path.Combine(project, ".cyririo", "build.parser"), BuildParser);
-        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"), "build:\n  fixme:\n    prompt: \"FIXME now\"\n    errors: [\"FIXME\"]\n    timeout: 30\n");
-        using var host = new ProgramHost(projectPath: project);
+        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"), buildYml);
+        var host = new ProgramHost(projectPath: project);
         await host.SetSettingAsync("selectedEnvironment", "local");
+        return host;
+    }
+
+    [Fact]
+    public async Task PromptBuildStatusShowsWhatTheBuildReportedOnEveryRun()
+    {
+        using var host = await PromptBuildHostAsync("build:\n  fixme:\n    prompt: \"FIXME now\"\n    errors: [\"FIXME\"]\n    timeout: 30\n");
         await using var hub = Hub(host);
         var finished = new BlockingCollection<JsonElement>();
         hub.On<JsonElement>("buildStatusUpdate", e =>
@@ -312,15 +319,7 @@ public class BuildTests : IDisposable
     [Fact]
     public async Task ChatWatchingPromptBuildReviewsAFinishedChatAndAutoFixSendsItsErrorsToThatChat()
     {
-        var project = ProgramHost.NewProjectFolder();
-        Directory.CreateDirectory(Path.Combine(project, ".cyririo"));
-        File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"), "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
-        File.WriteAllText(Path.Combine(project, ".cyririo", "build.parser"), BuildParser);
-        File.WriteAllText(Path.Combine(project, ".cyririo", "build.yml"),
-            "build:\n  review:\n    prompt: \"error CS0042: review {chat}\"\n    watch: chat\n    delay: 1\n    timeout: 30\n");
-        using var host = new ProgramHost(projectPath: project);
-        // The environment the user selected, which a chat build's chat runs in.
-        await host.SetSettingAsync("selectedEnvironment", "local");
+        using var host = await PromptBuildHostAsync("build:\n  review:\n    prompt: \"error CS0042: review {chat}\"\n    watch: chat\n    delay: 1\n    timeout: 30\n");
         var (_, chat) = await host.PostJsonAsync("/api/chats/create", new { });
         var chatId = chat.GetProperty("chatId").GetInt32();
         await using var hub = Hub(host);
