@@ -103,6 +103,38 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
     }
 
     [Fact]
+    public async Task ToolCallsTheirResultsAndThinkingAreStoredAsTheirOwnMessages()
+    {
+        string[] prompts = ["run: sleep 1; echo tool ran", "run: sleep 1; ls /no-such-folder", "think: the plan"];
+        var chats = new List<int>();
+        foreach (var prompt in prompts)
+        {
+            chats.Add(await CreateChatAsync());
+            var (hub, _) = await JoinAsync(chats[^1]);
+            await hub.InvokeAsync("SendMessage", prompt, chats[^1]);
+            await hub.DisposeAsync();
+        }
+        for (var i = 0; i < prompts.Length; i++)
+            await WaitForAsync(() => IdleWithAnswerAsync(chats[i], "You said: " + prompts[i]));
+
+        for (var i = 0; i < 2; i++)
+        {
+            var messages = await MessagesAsync(chats[i]);
+            var toolUse = messages.Single(m => m.GetProperty("messageType").GetString() == "toolUse").GetProperty("toolData");
+            Assert.Equal("Bash", toolUse.GetProperty("name").GetString());
+            Assert.Equal(prompts[i][5..], toolUse.GetProperty("input").GetProperty("command").GetString());
+            var result = messages.Single(m => m.GetProperty("messageType").GetString() == "toolResult").GetProperty("toolResultData");
+            Assert.Equal("Bash", result.GetProperty("toolName").GetString());
+            Assert.Equal(toolUse.GetProperty("toolUseId").GetString(), result.GetProperty("toolUseId").GetString());
+            Assert.Equal(i == 1, result.GetProperty("isError").GetBoolean());
+            Assert.Contains(i == 0 ? "tool ran" : "/no-such-folder", result.GetProperty("content").GetString());
+        }
+        var outputs = (await MessagesAsync(chats[2])).Where(m => m.GetProperty("messageType").GetString() == "output").ToArray();
+        Assert.Equal("Thinking about: the plan", outputs[0].GetProperty("thinking").GetString());
+        Assert.Equal("You said: think: the plan", outputs[1].GetProperty("content").GetString());
+    }
+
+    [Fact]
     public async Task ChatListUpdatesSubagentsStatsAndDelete()
     {
         var since = DateTime.UtcNow.AddSeconds(-1).ToString("o");

@@ -63,7 +63,7 @@ public class TelegramTests
 
 /// <summary>
 /// The Bot API stand-in (stubs/telegram-api) and one program whose bot reaches it through CYRIRIO_CODE_TELEGRAM_HTTP_PROXY,
-/// trusting its CA through SSL_CERT_FILE. Users 42 and 43 are allowed; chats run in the selected environment "local".
+/// trusting its CA through SSL_CERT_FILE. Users 42, 43 and 44 are allowed, tool calls and thinking are shown; chats run in the selected environment "local".
 /// </summary>
 public sealed class TelegramBotFixture : IDisposable
 {
@@ -91,10 +91,12 @@ public sealed class TelegramBotFixture : IDisposable
         File.WriteAllText(Path.Combine(project, ".cyririo", "environments.yml"),
             "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
         File.WriteAllText(Path.Combine(project, ".cyririo", "telegram.yml"),
-            "telegram:\n  enabled: true\n  botToken: 123456:ABCDEFabcdef\n  allowedUserIds:\n  - '42'\n  - '43'\n");
+            "telegram:\n  enabled: true\n  botToken: 123456:ABCDEFabcdef\n  showToolCalls: true\n  showThinking: true\n"
+            + "  allowedUserIds:\n  - '42'\n  - '43'\n  - '44'\n");
         try
         {
-            Host = new ProgramHost(new() { ["CYRIRIO_CODE_TELEGRAM_HTTP_PROXY"] = url, ["SSL_CERT_FILE"] = ca }, project);
+            // Claude's answer comes a second after a tool's result, as a model call takes its time
+            Host = new ProgramHost(new() { ["CYRIRIO_CODE_TELEGRAM_HTTP_PROXY"] = url, ["SSL_CERT_FILE"] = ca, ["CLAUDE_STANDIN_DELAY_MS"] = "1000" }, project);
             Host.SetSettingAsync("selectedEnvironment", "local").GetAwaiter().GetResult();
         }
         catch
@@ -199,5 +201,26 @@ public class TelegramBotTests(TelegramBotFixture fixture) : IClassFixture<Telegr
         var keyboards = (await fixture.CallsAsync("editMessageReplyMarkup")).Select(c => c.GetProperty("params").GetProperty("reply_markup").GetProperty("inline_keyboard")).ToArray();
         Assert.Equal("✓ Yes", keyboards[0][0][0].GetProperty("text").GetString());
         Assert.Equal(0, keyboards[^1].GetArrayLength());
+    }
+
+    [Fact]
+    public async Task ToolCallsAreOneMessageEditedAsTheyEndAndThinkingIsSentInItalics()
+    {
+        await fixture.PollingAsync();
+        await fixture.NewChatAsync(44);
+        foreach (var (command, icon) in new[] { ("sleep 1; echo fine", "✅"), ("sleep 1; ls /no-such-folder", "❌") })
+        {
+            await fixture.QueueAsync(new { from = 44, text = "run: " + command });
+            var batch = await fixture.SentAsync(44, c => TelegramBotFixture.Text(c) == "⏳ Bash " + command);
+            var messageId = batch.GetProperty("result").GetProperty("message_id").GetInt32();
+            await fixture.WaitAsync(async () => (await fixture.CallsAsync("editMessageText")).Any(c =>
+                c.GetProperty("params").GetProperty("message_id").GetInt32() == messageId && TelegramBotFixture.Text(c) == icon + " Bash " + command), "no " + icon);
+            await fixture.SentAsync(44, c => IsHtml(c) && TelegramBotFixture.Text(c).StartsWith("You said: run: " + command));
+        }
+
+        await fixture.QueueAsync(new { from = 44, text = "think: the plan" });
+        var answer = await fixture.SentAsync(44, c => TelegramBotFixture.Text(c) == "You said: think: the plan");
+        var thinking = await fixture.SentAsync(44, c => IsHtml(c) && TelegramBotFixture.Text(c) == "<i>Thinking about: the plan</i>");
+        Assert.True(thinking.GetProperty("result").GetProperty("message_id").GetInt32() < answer.GetProperty("result").GetProperty("message_id").GetInt32());
     }
 }
