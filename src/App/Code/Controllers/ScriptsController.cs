@@ -92,12 +92,28 @@ public class ScriptsController(
         var process = new Process { StartInfo = startInfo };
         var processKey = $"{request.Repo}:{request.ScriptPath}";
 
+        if (!RunningProcesses.TryAdd(processKey, process))
+        {
+          process.Dispose();
+          return BadRequest(new { success = false, error = "Script is already running".Translate() });
+        }
+
         // Initialize per-process output buffer
-        ScriptOutputBuffers.TryAdd(processKey, new ScriptOutputBuffer());
-        RunningProcesses.TryAdd(processKey, process);
+        var outputBufferEntry = new ScriptOutputBuffer();
+        ScriptOutputBuffers[processKey] = outputBufferEntry;
 
         // Start the process
-        process.Start();
+        try
+        {
+          process.Start();
+        }
+        catch
+        {
+          RunningProcesses.TryRemove(new KeyValuePair<string, Process>(processKey, process));
+          ScriptOutputBuffers.TryRemove(new KeyValuePair<string, ScriptOutputBuffer>(processKey, outputBufferEntry));
+          process.Dispose();
+          throw;
+        }
 
         // Read output asynchronously using hybrid approach
         _ = Task.Run(async () =>
@@ -122,7 +138,9 @@ public class ScriptsController(
                 if (bytesRead == 0) break;
                 
                 allBytes.AddRange(buffer.Take(bytesRead));
-                var text = System.Text.Encoding.UTF8.GetString(allBytes.ToArray());
+                var lastNewline = allBytes.LastIndexOf((byte)'\n');
+                if (lastNewline < 0) continue;
+                var text = System.Text.Encoding.UTF8.GetString(allBytes.ToArray(), 0, lastNewline + 1);
                 
                 var lines = text.Split('\n');
                 
@@ -139,16 +157,7 @@ public class ScriptsController(
                 }
                 
                 // Keep the incomplete line
-                var lastPart = lines[^1];
-                if (!string.IsNullOrEmpty(lastPart))
-                {
-                  var lastBytes = System.Text.Encoding.UTF8.GetBytes(lastPart);
-                  allBytes = lastBytes.ToList();
-                }
-                else
-                {
-                  allBytes.Clear();
-                }
+                allBytes.RemoveRange(0, lastNewline + 1);
               }
               
               // Process any remaining content
@@ -174,7 +183,9 @@ public class ScriptsController(
                 if (bytesRead == 0) break;
                 
                 allBytes.AddRange(buffer.Take(bytesRead));
-                var text = System.Text.Encoding.UTF8.GetString(allBytes.ToArray());
+                var lastNewline = allBytes.LastIndexOf((byte)'\n');
+                if (lastNewline < 0) continue;
+                var text = System.Text.Encoding.UTF8.GetString(allBytes.ToArray(), 0, lastNewline + 1);
                 
                 var lines = text.Split('\n');
                 
@@ -190,16 +201,7 @@ public class ScriptsController(
                 }
                 
                 // Keep the incomplete line
-                var lastPart = lines[^1];
-                if (!string.IsNullOrEmpty(lastPart))
-                {
-                  var lastBytes = System.Text.Encoding.UTF8.GetBytes(lastPart);
-                  allBytes = lastBytes.ToList();
-                }
-                else
-                {
-                  allBytes.Clear();
-                }
+                allBytes.RemoveRange(0, lastNewline + 1);
               }
               
               // Process any remaining content
@@ -236,8 +238,8 @@ public class ScriptsController(
           }
           finally
           {
-            RunningProcesses.TryRemove(processKey, out _);
-            ScriptOutputBuffers.TryRemove(processKey, out _);
+            RunningProcesses.TryRemove(new KeyValuePair<string, Process>(processKey, process));
+            ScriptOutputBuffers.TryRemove(new KeyValuePair<string, ScriptOutputBuffer>(processKey, outputBufferEntry));
             process.Dispose();
           }
         });
@@ -448,9 +450,9 @@ public class ScriptsController(
       
       foreach (var kvp in processesWithOutput)
       {
-        if (ScriptOutputBuffers.TryRemove(kvp.Key, out var buffer))
+        if (ScriptOutputBuffers.TryGetValue(kvp.Key, out var buffer))
         {
-          var output = buffer.GetBufferedOutput();
+          var output = buffer.TakeBufferedOutput();
           if (!string.IsNullOrEmpty(output))
           {
             // We need to parse the repo from the key format "repo:scriptPath"
@@ -479,9 +481,6 @@ public class ScriptsController(
               await Console.Error.WriteLineAsync($"Failed to send buffered script output: {ex.Message}");
             }
           }
-          
-          buffer.Clear();
-          ScriptOutputBuffers[kvp.Key] = buffer; // Put it back for reuse
         }
       }
     }
@@ -540,6 +539,16 @@ internal class ScriptOutputBuffer
     lock (_lock)
     {
       _outputBuffer.Clear();
+    }
+  }
+
+  public string TakeBufferedOutput()
+  {
+    lock (_lock)
+    {
+      var output = _outputBuffer.ToString();
+      _outputBuffer.Clear();
+      return output;
     }
   }
   
