@@ -270,8 +270,18 @@ public class DeploySettingsService
                     Errors = def.Errors ?? new List<string>(),
                     Warnings = def.Warnings ?? new List<string>(),
                 },
-                _ => throw new ArgumentException($"Unknown deploy type: {def.Method}"),
+                _ => null,
             };
+
+            if (config == null)
+            {
+                _logger.LogWarning(
+                    "Unknown deploy type '{Type}' for typed deployment '{Name}'",
+                    def.Method,
+                    name
+                );
+                continue;
+            }
 
             configs[name] = config;
             _logger.LogDebug(
