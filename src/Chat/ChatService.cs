@@ -50,6 +50,18 @@ public partial class ChatService
                 dbChat.Environment);
             message.Cost = costBreakdown.TotalCost;
 
+            var oldInputTokens = dbMessage.InputTokens;
+            var oldOutputTokens = dbMessage.OutputTokens;
+            var oldCacheWriteTokens = dbMessage.CacheWriteTokens;
+            var oldCacheReadTokens = dbMessage.CacheReadTokens;
+            var oldCost = dbMessage.Cost;
+            var oldBreakdown = CalculateCostBreakdownFromTokens(
+                oldInputTokens,
+                oldOutputTokens,
+                oldCacheWriteTokens,
+                oldCacheReadTokens,
+                dbChat.Environment);
+
             dbMessage.InputTokens = message.InputTokens;
             dbMessage.OutputTokens = message.OutputTokens;
             dbMessage.CacheWriteTokens = message.CacheWriteTokens;
@@ -57,15 +69,15 @@ public partial class ChatService
             dbMessage.Cost = message.Cost;
 
             // Update chat's cumulative totals
-            dbChat.TotalInputTokens += message.InputTokens;
-            dbChat.TotalOutputTokens += message.OutputTokens;
-            dbChat.TotalCacheWriteTokens += message.CacheWriteTokens;
-            dbChat.TotalCacheReadTokens += message.CacheReadTokens;
-            dbChat.TotalCost += message.Cost;
-            dbChat.TotalInputCost += costBreakdown.InputCost;
-            dbChat.TotalOutputCost += costBreakdown.OutputCost;
-            dbChat.TotalCacheWriteCost += costBreakdown.CacheWriteCost;
-            dbChat.TotalCacheReadCost += costBreakdown.CacheReadCost;
+            dbChat.TotalInputTokens += message.InputTokens - oldInputTokens;
+            dbChat.TotalOutputTokens += message.OutputTokens - oldOutputTokens;
+            dbChat.TotalCacheWriteTokens += message.CacheWriteTokens - oldCacheWriteTokens;
+            dbChat.TotalCacheReadTokens += message.CacheReadTokens - oldCacheReadTokens;
+            dbChat.TotalCost += message.Cost - oldCost;
+            dbChat.TotalInputCost += costBreakdown.InputCost - oldBreakdown.InputCost;
+            dbChat.TotalOutputCost += costBreakdown.OutputCost - oldBreakdown.OutputCost;
+            dbChat.TotalCacheWriteCost += costBreakdown.CacheWriteCost - oldBreakdown.CacheWriteCost;
+            dbChat.TotalCacheReadCost += costBreakdown.CacheReadCost - oldBreakdown.CacheReadCost;
 
             context.SaveChanges();
 
@@ -248,7 +260,7 @@ public partial class ChatService
         chat.TotalProcessingTimeMs = 0;
         chat.Prompts = 0;
         chat.MessageCount = 0;
-        chat.Commits = 0;
+        // Commits are not derived from messages; the recorded count is kept
 
         // Calculate totals from actual messages
         foreach (var message in chat.Messages)
