@@ -92,9 +92,10 @@ public class KanbanService : IDisposable
 			}
 
 			// Get first card (lowest position)
-			KanbanCard? firstCard = queueColumn.Cards
+			KanbanCard? firstCard = await context.KanbanCards
+				.Where(card => card.ColumnId == queueColumn.Id && !card.ChatId.HasValue)
 				.OrderBy(card => card.Position)
-				.FirstOrDefault();
+				.FirstOrDefaultAsync();
 
 			if (firstCard == null)
 			{
