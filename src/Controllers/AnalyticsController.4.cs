@@ -9,7 +9,7 @@ namespace Code.Controllers;
 
 [ApiController]
 [Route("api/analytics")]
-public class AnalyticsController(CyririoDbContext context) : ControllerBase
+public partial class AnalyticsController(CyririoDbContext context) : ControllerBase
 {
     private readonly CyririoDbContext _context = context;
 
