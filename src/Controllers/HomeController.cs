@@ -370,7 +370,7 @@ public class ChatController : ControllerBase
             return Ok(new
             {
                 chatId = chat.Id,
-                isProcessing = false,
+                isProcessing = _claudeCodeInstanceManager.IsProcessing(chatId),
                 sessionId = chat.SessionId,
                 totals
             });
