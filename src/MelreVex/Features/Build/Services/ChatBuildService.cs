@@ -123,6 +123,12 @@ public class ChatBuildService
 
                 if (completedTask == timeoutTask)
                 {
+                    if (linkedCts.Token.IsCancellationRequested)
+                    {
+                        await _claudeCodeInstanceManager.StopInstanceAsync(chatId);
+                        linkedCts.Token.ThrowIfCancellationRequested();
+                    }
+
                     _logger.LogWarning(
                         "Chat build '{BuildName}' timed out after {Timeout}s",
                         buildName, config.Timeout);
