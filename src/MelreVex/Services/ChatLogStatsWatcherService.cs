@@ -122,7 +122,15 @@ public class ChatLogStatsWatcherService : BackgroundService
 
         foreach (var line in lines)
         {
-            var doc = JsonSerializer.Deserialize<JsonElement>(line);
+            JsonElement doc;
+            try
+            {
+                doc = JsonSerializer.Deserialize<JsonElement>(line);
+            }
+            catch (JsonException)
+            {
+                continue;
+            }
 
             if (!doc.TryGetProperty("type", out var typeProp))
             {
