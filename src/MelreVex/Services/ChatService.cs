@@ -578,7 +578,7 @@ public partial class ChatService
             dbChat.TotalCost += message.Cost;
             
             // Update per-category cost totals
-            if (message.Cost > 0 && hasExistingTokenData)
+            if (message.Cost > 0)
             {
                 var costBreakdown = CalculateCostBreakdownFromTokens(message.InputTokens, message.OutputTokens, 
                     message.CacheWriteTokens, message.CacheReadTokens, dbChat.Environment);
