@@ -59,7 +59,11 @@ namespace Code.Controllers
                 {
                     Hour = currentHour,
                     Prompts = 0,
-                    Messages = 0,
+                    Messages = messageData.Count(m =>
+                        m.CreatedAt.Year == currentHour.Year &&
+                        m.CreatedAt.Month == currentHour.Month &&
+                        m.CreatedAt.Day == currentHour.Day &&
+                        m.CreatedAt.Hour == currentHour.Hour),
                     Chats = 0
                 });
 
@@ -114,7 +118,10 @@ namespace Code.Controllers
                 {
                     Hour = currentDay,
                     Prompts = 0,
-                    Messages = 0,
+                    Messages = messageData.Count(m =>
+                        m.CreatedAt.Year == currentDay.Year &&
+                        m.CreatedAt.Month == currentDay.Month &&
+                        m.CreatedAt.Day == currentDay.Day),
                     Chats = 0
                 });
 
@@ -276,7 +283,9 @@ namespace Code.Controllers
                     {
                         Hour = currentWeek,
                         Prompts = 0,
-                        Messages = 0,
+                        Messages = messageData.Count(m =>
+                            ISOWeek.GetYear(m.CreatedAt) == ISOWeek.GetYear(currentWeek) &&
+                            ISOWeek.GetWeekOfYear(m.CreatedAt) == ISOWeek.GetWeekOfYear(currentWeek)),
                         Chats = 0
                     });
                 }
