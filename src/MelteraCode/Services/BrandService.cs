@@ -171,8 +171,8 @@ public class BrandService
     {
         var brandVarName = CurrentBrand.GetEnvVarName(suffix);
         var legacyVarName = CurrentBrand == BrandConfig.Cyririo
-            ? $"MELTERA_CODE_{suffix}"
-            : $"MELREVEX_{suffix}";
+            ? $"MELREVEX_{suffix}"
+            : $"MELTERA_CODE_{suffix}";
 
         var value = Environment.GetEnvironmentVariable(brandVarName);
         return !string.IsNullOrEmpty(value) ? value : Environment.GetEnvironmentVariable(legacyVarName) ?? string.Empty;
