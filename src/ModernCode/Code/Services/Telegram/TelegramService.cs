@@ -529,6 +529,13 @@ public class TelegramService : IHostedService, IDisposable
             };
             await _database!.SaveUserSessionAsync(session);
 
+            var mapping = new TelegramChatMapping
+            {
+                TelegramChatId = telegramChatId,
+                CyririoChatId = targetChatId
+            };
+            await _database.SaveMappingAsync(mapping);
+
             var webUrl = GetWebUrl();
             await bot.SendMessage(telegramChatId,
                 $"🔄 {"Resumed chat:".Translate()} {chat.Title}\n🔗 {webUrl}/{targetChatId}",
