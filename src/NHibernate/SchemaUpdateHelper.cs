@@ -135,6 +135,8 @@ public static class SchemaUpdateHelper
                 if (!string.IsNullOrWhiteSpace(script))
                     logger.LogInformation("Schema Update SQL: {Sql}", script);
             }, true), cancellationToken);
+            if (schemaUpdate.Exceptions.Count > 0)
+                throw new AggregateException(schemaUpdate.Exceptions);
 
             // Ensure PostgreSQL sequences exist with correct START values
             var isPostgres = connectionString.StartsWith("Host=") || connectionString.StartsWith("Server=") || connectionString.Contains("postgresql");
