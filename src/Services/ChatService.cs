@@ -201,6 +201,9 @@ public partial class ChatService
                     .Where(m => m.ChatId == chat.Id && (m.InputTokens > 0 || m.OutputTokens > 0 || m.CacheWriteTokens > 0 || m.CacheReadTokens > 0))
                     .ToListAsync();
 
+                if (messagesWithTokens.Count == 0)
+                    continue;
+
                 chat.TotalInputCost = 0;
                 chat.TotalOutputCost = 0;
                 chat.TotalCacheWriteCost = 0;
