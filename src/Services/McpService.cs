@@ -207,10 +207,13 @@ public class McpService : IHostedService
 				return new HashSet<string>();
 			}
 
+			var outputTask = process.StandardOutput.ReadToEndAsync();
+			var errorTask = process.StandardError.ReadToEndAsync();
+
 			await process.WaitForExitAsync();
 
-			var output = await process.StandardOutput.ReadToEndAsync();
-			var error = await process.StandardError.ReadToEndAsync();
+			var output = await outputTask;
+			var error = await errorTask;
 
 			_logger.LogDebug("claude mcp list output: {Output}", output);
 
@@ -426,10 +429,13 @@ public class McpService : IHostedService
 				return new List<McpServerInfo>();
 			}
 
+			var outputTask = process.StandardOutput.ReadToEndAsync();
+			var errorTask = process.StandardError.ReadToEndAsync();
+
 			await process.WaitForExitAsync();
 
-			var output = await process.StandardOutput.ReadToEndAsync();
-			var error = await process.StandardError.ReadToEndAsync();
+			var output = await outputTask;
+			var error = await errorTask;
 
 			if (process.ExitCode != 0)
 			{
