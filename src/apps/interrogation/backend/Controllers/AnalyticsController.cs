@@ -267,7 +267,7 @@ namespace Code.Controllers
                 };
 
                 // First, materialize only the chat data without messages
-                var chatsData = await query.ToListAsync();
+                var chatsData = await query.Skip((page - 1) * pageSize).Take(pageSize).ToListAsync();
 
                 // Map to anonymous type without loading messages into memory
                 var chats = chatsData.Select(c => new
