@@ -122,7 +122,7 @@ public class McpHooksEnvironmentsTests(McpHooksEnvironmentsFixture fixture) : IC
         var preToolUse = settings.GetProperty("hooks").GetProperty("PreToolUse").EnumerateArray().ToArray();
         Assert.Equal(["Bash", "AskUserQuestion"], preToolUse.Select(m => m.GetProperty("matcher").GetString()));
         var command = preToolUse[0].GetProperty("hooks")[0].GetProperty("command").GetString()!;
-        Assert.EndsWith("MelreVex.dll --hook", command);
+        Assert.EndsWith("MelreVex.dll\" --hook", command);
 
         // Claude Code runs the command through a shell with the tool call on stdin.
         string Run(string json)

@@ -301,7 +301,7 @@ public class HooksService : IHostedService
 			if (File.Exists(dllPath))
 			{
 				_logger.LogInformation("Using dotnet MelreVex.dll from: {Dir}", processDir);
-				return $"dotnet {dllPath}";
+				return $"dotnet \"{dllPath}\"";
 			}
 
 			var binaryPath = Path.Combine(processDir ?? "", "MelreVex");
@@ -309,7 +309,7 @@ public class HooksService : IHostedService
 			{
 				var fullPath = Path.GetFullPath(binaryPath);
 				_logger.LogInformation("Found MelreVex binary next to process: {FullPath}", fullPath);
-				return fullPath;
+				return $"\"{fullPath}\"";
 			}
 		}
 
@@ -336,7 +336,7 @@ public class HooksService : IHostedService
 		if (File.Exists(localDllPath))
 		{
 			_logger.LogInformation("Found MelreVex.dll: {Path}", localDllPath);
-			return $"dotnet {localDllPath}";
+			return $"dotnet \"{localDllPath}\"";
 		}
 
 		var localBinaryPath = Path.Combine(currentDir, "MelreVex");
@@ -344,7 +344,7 @@ public class HooksService : IHostedService
 		{
 			var fullPath = Path.GetFullPath(localBinaryPath);
 			_logger.LogInformation("Found MelreVex binary: {FullPath}", fullPath);
-			return fullPath;
+			return $"\"{fullPath}\"";
 		}
 
 		_logger.LogWarning("MelreVex not found, using dotnet MelreVex.dll from PATH");
