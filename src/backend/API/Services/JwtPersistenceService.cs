@@ -43,6 +43,10 @@ public class JwtPersistenceService : IJwtPersistenceService
 			var jwtKeyFile = Path.Combine(tempDir, "jwt.key");
 
 			Directory.CreateDirectory(tempDir);
+			if (!OperatingSystem.IsWindows())
+			{
+				File.SetUnixFileMode(tempDir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+			}
 
 			if (File.Exists(jwtKeyFile))
 			{
@@ -60,6 +64,10 @@ public class JwtPersistenceService : IJwtPersistenceService
 			var newKey = Convert.ToBase64String(randomBytes);
 			File.WriteAllText(jwtKeyFile, newKey);
 			File.SetAttributes(jwtKeyFile, FileAttributes.Archive);
+			if (!OperatingSystem.IsWindows())
+			{
+				File.SetUnixFileMode(jwtKeyFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+			}
 
 			var verifyRead = File.ReadAllText(jwtKeyFile);
 			if (verifyRead != newKey)
