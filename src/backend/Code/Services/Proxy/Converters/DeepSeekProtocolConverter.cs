@@ -177,7 +177,7 @@ public class DeepSeekProtocolConverter : IProtocolConverter
         CopyResponseHeaders(upstreamResponse, context.Response);
 
         var contentType = upstreamResponse.Content.Headers.ContentType?.MediaType ?? "";
-        var isStreaming = contentType.Contains("text/event-stream") || isStreamRequested;
+        var isStreaming = contentType.Contains("text/event-stream") || (isStreamRequested && upstreamResponse.IsSuccessStatusCode);
 
         if (isStreaming)
         {
@@ -293,7 +293,7 @@ public class DeepSeekProtocolConverter : IProtocolConverter
 
         // 5. Stream or buffer
         var contentType = upstreamResponse.Content.Headers.ContentType?.MediaType ?? "";
-        var isStreaming = contentType.Contains("text/event-stream") || IsStreamingRequest(requestBody);
+        var isStreaming = contentType.Contains("text/event-stream") || (IsStreamingRequest(requestBody) && upstreamResponse.IsSuccessStatusCode);
 
         if (isStreaming)
         {
@@ -409,13 +409,26 @@ public class DeepSeekProtocolConverter : IProtocolConverter
     public IHttpClientFactory? HttpClientFactory { get; set; }
     public string? HttpProxyUrl { get; set; }
 
+    private static readonly object _proxyHandlerLock = new();
+    private static System.Net.Http.HttpClientHandler? _proxyHandler;
+    private static string? _proxyHandlerUrl;
+
     private System.Net.Http.HttpClient CreateHttpClient(TimeSpan? timeout = null)
     {
         System.Net.Http.HttpClient client;
         if (!string.IsNullOrEmpty(HttpProxyUrl))
         {
-            var handler = new System.Net.Http.HttpClientHandler { Proxy = new System.Net.WebProxy(new System.Uri(HttpProxyUrl)), UseProxy = true };
-            client = new System.Net.Http.HttpClient(handler);
+            System.Net.Http.HttpClientHandler handler;
+            lock (_proxyHandlerLock)
+            {
+                if (_proxyHandler == null || _proxyHandlerUrl != HttpProxyUrl)
+                {
+                    _proxyHandler = new System.Net.Http.HttpClientHandler { Proxy = new System.Net.WebProxy(new System.Uri(HttpProxyUrl)), UseProxy = true };
+                    _proxyHandlerUrl = HttpProxyUrl;
+                }
+                handler = _proxyHandler;
+            }
+            client = new System.Net.Http.HttpClient(handler, disposeHandler: false);
         }
         else
         {
