@@ -224,7 +224,7 @@ public class ClaudeCodeChatInstance : IDisposable
                             var sessionId = GetProcessSessionId(process.Id);
                             var currentSessionId = Process.GetCurrentProcess().SessionId;
 
-                            if (sessionId == currentSessionId)
+                            if (sessionId == currentSessionId && !IsParentProcessRunning(process.Id))
                             {
                                 // Skip known development processes to avoid killing them
                                 if (!IsKnownDevelopmentProcess(process))
@@ -316,6 +316,28 @@ public class ClaudeCodeChatInstance : IDisposable
         }
 
         return Process.GetCurrentProcess().SessionId;
+    }
+
+    private bool IsParentProcessRunning(int processId)
+    {
+        try
+        {
+            using var searcher = new ManagementObjectSearcher(
+                $"SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {processId}");
+
+            foreach (ManagementObject obj in searcher.Get())
+            {
+                var parentId = Convert.ToInt32(obj["ParentProcessId"]);
+                using var parent = Process.GetProcessById(parentId);
+                return !parent.HasExited;
+            }
+        }
+        catch
+        {
+            return false;
+        }
+
+        return false;
     }
 
     private List<Process> GetChildProcesses(int parentProcessId)
@@ -572,7 +594,7 @@ public class ClaudeCodeChatInstance : IDisposable
         try
         {
             await SendToClaudeAsync(actualMessage);
-            await _claudeProcess.WaitForExitAsync();
+            await (_claudeProcess?.WaitForExitAsync() ?? Task.CompletedTask);
 
             // Process exited naturally (all output already handled by the output handlers)
         }
