@@ -11,7 +11,7 @@ public partial class AnalyticsController : ControllerBase {
 
     var rawGroupedData = chats
       .GroupBy(c => new {
-        Year = c.UpdatedAt.Year,
+        Year = System.Globalization.ISOWeek.GetYear(c.UpdatedAt),
         Week = System.Globalization.ISOWeek.GetWeekOfYear(c.UpdatedAt)
       })
       .Select(g => new {
@@ -113,7 +113,7 @@ public partial class AnalyticsController : ControllerBase {
 
     var rawGroupedData = chats
       .GroupBy(c => new {
-        Year = c.UpdatedAt.Year,
+        Year = System.Globalization.ISOWeek.GetYear(c.UpdatedAt),
         Week = System.Globalization.ISOWeek.GetWeekOfYear(c.UpdatedAt)
       })
       .Select(g => new {
@@ -213,7 +213,7 @@ public partial class AnalyticsController : ControllerBase {
 
     var rawGroupedData = chats
       .GroupBy(c => new {
-        Year = c.UpdatedAt.Year,
+        Year = System.Globalization.ISOWeek.GetYear(c.UpdatedAt),
         Week = System.Globalization.ISOWeek.GetWeekOfYear(c.UpdatedAt)
       })
       .Select(g => new {
