@@ -66,7 +66,11 @@ namespace Code.Controllers
           {
             Hour = currentHour,
             Prompts = 0,
-            Messages = 0,
+            Messages = messageData.Count(m =>
+              m.CreatedAt.Year == currentHour.Year &&
+              m.CreatedAt.Month == currentHour.Month &&
+              m.CreatedAt.Day == currentHour.Day &&
+              m.CreatedAt.Hour == currentHour.Hour),
             Chats = 0
           });
 
