@@ -65,7 +65,7 @@ public class CommandController : ControllerBase
 
 				// Try exact match with the file name
 				var exactPath = Path.Combine(commandsPath, commandName);
-				if (System.IO.File.Exists(exactPath))
+				if (System.IO.File.Exists(exactPath) && IsInsideDirectory(exactPath, commandsPath))
 				{
 					scriptPath = exactPath;
 				}
@@ -193,7 +193,8 @@ public class CommandController : ControllerBase
 				try
 				{
 					// Track the running process
-					RunningProcesses.TryAdd(processKey, process);
+					if (!RunningProcesses.TryAdd(processKey, process))
+						return BadRequest(new { success = false, error = "Command is already running" });
 
 					process.Start();
 
@@ -216,7 +217,8 @@ public class CommandController : ControllerBase
 
 							// Convert all accumulated bytes with proper encoding detection
 							var allBytesArray = allBytes.ToArray();
-							var allText = ConvertBytesToText(allBytesArray);
+							var lastNewline = Array.LastIndexOf(allBytesArray, (byte)'\n');
+							var allText = ConvertBytesToText(allBytesArray[..(lastNewline + 1)]);
 
 							// Process complete lines
 							var lines = allText.Split('\n');
@@ -240,20 +242,7 @@ public class CommandController : ControllerBase
 							}
 
 							// Keep the remaining incomplete line in buffer
-							var lastLine = lines[lines.Length - 1];
-							if (!string.IsNullOrEmpty(lastLine))
-							{
-								var encoding = GetWindows1251Encoding();
-								if (encoding != null)
-								{
-									var remainingBytes = encoding.GetBytes(lastLine);
-									allBytes = remainingBytes.ToList();
-								}
-							}
-							else
-							{
-								allBytes.Clear();
-							}
+							allBytes = allBytesArray[(lastNewline + 1)..].ToList();
 						}
 
 						// Process any remaining data
@@ -291,7 +280,8 @@ public class CommandController : ControllerBase
 
 							// Convert all accumulated bytes with proper encoding detection
 							var allBytesArray = allBytes.ToArray();
-							var allText = ConvertBytesToText(allBytesArray);
+							var lastNewline = Array.LastIndexOf(allBytesArray, (byte)'\n');
+							var allText = ConvertBytesToText(allBytesArray[..(lastNewline + 1)]);
 
 							// Process complete lines
 							var lines = allText.Split('\n');
@@ -314,20 +304,7 @@ public class CommandController : ControllerBase
 							}
 
 							// Keep the remaining incomplete line in buffer
-							var lastLine = lines[lines.Length - 1];
-							if (!string.IsNullOrEmpty(lastLine))
-							{
-								var encoding = GetWindows1251Encoding();
-								if (encoding != null)
-								{
-									var remainingBytes = encoding.GetBytes(lastLine);
-									allBytes = remainingBytes.ToList();
-								}
-							}
-							else
-							{
-								allBytes.Clear();
-							}
+							allBytes = allBytesArray[(lastNewline + 1)..].ToList();
 						}
 
 						// Process any remaining data
@@ -390,7 +367,7 @@ public class CommandController : ControllerBase
 				finally
 				{
 					// Remove process from tracking
-					RunningProcesses.TryRemove(processKey, out _);
+					RunningProcesses.TryRemove(new KeyValuePair<string, Process>(processKey, process));
 					process.Dispose();
 				}
 			}
@@ -645,7 +622,7 @@ public class CommandController : ControllerBase
 				}
 			}
 
-			if (oldFilePath == null)
+			if (oldFilePath == null || !IsInsideDirectory(oldFilePath, commandsPath))
 				return BadRequest(new { success = false, error = $"Command '{request.CommandName}' not found" });
 
 			var newFileName = request.Name; // Name already includes new extension
@@ -759,7 +736,7 @@ public class CommandController : ControllerBase
 				}
 			}
 
-			if (commandFilePath == null)
+			if (commandFilePath == null || !IsInsideDirectory(commandFilePath, commandsPath))
 				return BadRequest(new { success = false, error = $"Command '{request.CommandName}' not found" });
 
 			// Delete the command file
@@ -808,7 +785,7 @@ public class CommandController : ControllerBase
 				}
 				finally
 				{
-					process.Dispose();
+					// The executing request disposes the process once it has finished
 				}
 			}
 			else
@@ -940,6 +917,13 @@ public class CommandController : ControllerBase
 		}
 	}
 
+	// Helper method to check that a path lies within a directory
+	private static bool IsInsideDirectory(string path, string directory)
+	{
+		var fullDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)) + Path.DirectorySeparatorChar;
+		return Path.GetFullPath(path).StartsWith(fullDirectory, StringComparison.Ordinal);
+	}
+
 	// Helper method to get Windows-1251 encoding with fallback
 	private static Encoding GetWindows1251Encoding()
 	{
@@ -963,8 +947,8 @@ public class CommandController : ControllerBase
 		// Try different encodings to find the best fit
 		var encodings = new[]
 		{
-			(Encoding: Encoding.GetEncoding(1251), Name: "Windows-1251"),
 			(Encoding: Encoding.UTF8, Name: "UTF-8"),
+			(Encoding: Encoding.GetEncoding(1251), Name: "Windows-1251"),
 			(Encoding: Encoding.GetEncoding(866), Name: "CP866"),
 			(Encoding: Encoding.GetEncoding("ISO-8859-1"), Name: "ISO-8859-1")
 		};
@@ -978,6 +962,10 @@ public class CommandController : ControllerBase
 				// Simple heuristic: if it contains common Cyrillic characters, it's probably correct
 				if (!text.Contains('�') && text.Length > 0)
 				{
+					// Output that decodes cleanly as UTF-8 is taken as UTF-8
+					if (encodingInfo.Name == "UTF-8")
+						return text;
+
 					// Additional check for Russian text
 					if (text.Contains("С") || text.Contains("с") || text.Contains("коп") ||
 						text.Contains("файл") || text.Contains("Скопировано"))
