@@ -46,9 +46,9 @@ namespace Code.Controllers
                     } : null
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return Ok(new { Error = ex.Message, StackTrace = ex.StackTrace });
+                return Ok(new { Error = "An error occurred while retrieving message counts." });
             }
         }
 
@@ -111,9 +111,9 @@ namespace Code.Controllers
                     HourlyBreakdown = hourlyData
                 });
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return Ok(new { Error = ex.Message, StackTrace = ex.StackTrace });
+                return Ok(new { Error = "An error occurred while retrieving hourly data." });
             }
         }
     }
