@@ -267,7 +267,7 @@ public class GitController : ControllerBase
       success = retryPushSucceeded,
       message = retryPushSucceeded ? "No changes to commit, but pushed existing commits".Translate() : "Push failed:\n{output}".Translate(null, new Dictionary<string, string> { { "output", retryPushOutput } }),
       hadChanges = false,
-      pushSucceeded = true,
+      pushSucceeded = retryPushSucceeded,
       pushOutput = retryPushOutput,
       isUpToDate = true
      });
@@ -279,6 +279,7 @@ public class GitController : ControllerBase
    bool stagedAnything = false;
    bool committedAnything = false;
    bool pushedAnything = false;
+   bool pushSucceeded = true;
 
    // For skills repository, perform pull with rebase before committing
    if (repo == "skills")
@@ -321,10 +322,11 @@ public class GitController : ControllerBase
    else
    {
     string pushOutput = await _gitService.PushInDirectoryAsyncWithRemote(directoryPath);
+    pushSucceeded = !pushOutput.Contains("fatal:") && !pushOutput.Contains("error:");
     if (!string.IsNullOrWhiteSpace(pushOutput))
     {
      outputs.Add("Push:\n{output}".Translate(null, new Dictionary<string, string> { { "output", pushOutput.Trim() } }));
-     pushedAnything = true;
+     pushedAnything = pushSucceeded;
     }
     else
     {
@@ -406,7 +408,7 @@ public class GitController : ControllerBase
        stagedAnything,
        committedAnything,
        pushedAnything,
-       pushSucceeded = true,
+       pushSucceeded,
        gitStatus = gitStatus2
       });
      }
@@ -426,7 +428,7 @@ public class GitController : ControllerBase
        stagedAnything,
        committedAnything,
        pushedAnything,
-       pushSucceeded = true,
+       pushSucceeded,
        gitStatus = gitStatus2
       });
      }
@@ -469,7 +471,7 @@ public class GitController : ControllerBase
     stagedAnything,
     committedAnything,
     pushedAnything,
-    pushSucceeded = true,
+    pushSucceeded,
     isDemoRepo,
     hadChanges = true
    });
