@@ -13,7 +13,7 @@ public class PermissionMapping : ClassMapping<Permission>
         Id(x => x.Id, map =>
         {
             map.Column("id");
-            map.Generator(Generators.Sequence, g => g.Params(new { sequence_name = "permissions_id_seq" }));
+            map.Generator(Generators.Sequence, g => g.Params(new { sequence = "permissions_id_seq" }));
             map.UnsavedValue(0);
         });
 
