@@ -146,11 +146,13 @@ public static class PostgresTableMigrationHelper
             // The EXISTING lowercase table is the problem, drop it so we can rename the uppercase one
             try
             {
+                await ExecuteSavepointCommandAsync(connection, "SAVEPOINT drop_table", cancellationToken);
                 var dropCommand = new NpgsqlCommand($"DROP TABLE {newTable} CASCADE", connection);
                 try
                 {
                     await dropCommand.ExecuteNonQueryAsync(cancellationToken);
                     logger?.LogInformation("Dropped lowercase table: {TableName} (will replace with {OldTable})", newTable, oldTable);
+                    await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT drop_table", cancellationToken);
                 }
                 finally
                 {
@@ -159,6 +161,7 @@ public static class PostgresTableMigrationHelper
             }
             catch (Exception ex)
             {
+                await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT drop_table", cancellationToken);
                 logger?.LogWarning(ex, "Failed to drop table {TableName}", newTable);
             }
         }
@@ -220,12 +223,14 @@ public static class PostgresTableMigrationHelper
                 
                 try
                 {
+                    await ExecuteSavepointCommandAsync(connection, "SAVEPOINT rename_column", cancellationToken);
                     var sql = $"ALTER TABLE \"{tableName}\" RENAME COLUMN \"{oldColumn}\" TO {newColumn}";
                     var command = new NpgsqlCommand(sql, connection);
                     try
                     {
                         await command.ExecuteNonQueryAsync(cancellationToken);
                         logger?.LogInformation("Renamed column: {Table}.{OldColumn} -> {NewColumn}", tableName, oldColumn, newColumn);
+                        await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT rename_column", cancellationToken);
                     }
                     finally
                     {
@@ -234,10 +239,12 @@ public static class PostgresTableMigrationHelper
                 }
                 catch (PostgresException ex) when (ex.SqlState == "42703") // undefined_column
                 {
+                    await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_column", cancellationToken);
                     logger?.LogDebug("Column {Table}.{OldColumn} does not exist, skipping", tableName, oldColumn);
                 }
                 catch (Exception ex)
                 {
+                    await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_column", cancellationToken);
                     logger?.LogWarning(ex, "Failed to rename column {Table}.{OldColumn}", tableName, oldColumn);
                 }
             }
@@ -246,6 +253,12 @@ public static class PostgresTableMigrationHelper
         {
             await columnsCommand.DisposeAsync();
         }
+    }
+
+    private static async Task ExecuteSavepointCommandAsync(NpgsqlConnection connection, string sql, CancellationToken cancellationToken)
+    {
+        await using var command = new NpgsqlCommand(sql, connection);
+        await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
     /// <summary>
@@ -287,6 +300,7 @@ public static class PostgresTableMigrationHelper
                     var newName = indexName.ToLowerInvariant();
                     try
                     {
+                        await ExecuteSavepointCommandAsync(connection, "SAVEPOINT rename_index", cancellationToken);
                         var renameCommand = new NpgsqlCommand(
                             $"ALTER INDEX \"{indexName}\" RENAME TO {newName}",
                             connection);
@@ -294,6 +308,7 @@ public static class PostgresTableMigrationHelper
                         {
                             await renameCommand.ExecuteNonQueryAsync(cancellationToken);
                             logger?.LogInformation("Renamed index: {OldIndex} -> {NewIndex}", indexName, newName);
+                            await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT rename_index", cancellationToken);
                         }
                         finally
                         {
@@ -302,6 +317,7 @@ public static class PostgresTableMigrationHelper
                     }
                     catch (Exception ex)
                     {
+                        await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_index", cancellationToken);
                         logger?.LogWarning(ex, "Failed to rename index {IndexName}", indexName);
                     }
                 }
@@ -484,6 +500,7 @@ public static class PostgresTableMigrationHelper
                     
                     try
                     {
+                        await ExecuteSavepointCommandAsync(connection, "SAVEPOINT drop_sequence", cancellationToken);
                         var dropCommand = new NpgsqlCommand(
                             $@"DROP SEQUENCE IF EXISTS ""{oldSeq}"" CASCADE",
                             connection);
@@ -491,6 +508,7 @@ public static class PostgresTableMigrationHelper
                         {
                             await dropCommand.ExecuteNonQueryAsync(cancellationToken);
                             logger?.LogInformation("Dropped old sequence: {OldSequence}", oldSeq);
+                            await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT drop_sequence", cancellationToken);
                         }
                         finally
                         {
@@ -499,6 +517,7 @@ public static class PostgresTableMigrationHelper
                     }
                     catch (Exception ex)
                     {
+                        await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT drop_sequence", cancellationToken);
                         logger?.LogWarning(ex, "Failed to drop old sequence {OldSequence}", oldSeq);
                     }
                     continue;
@@ -507,6 +526,7 @@ public static class PostgresTableMigrationHelper
                 // Rename: ALTER SEQUENCE old RENAME TO new
                 try
                 {
+                    await ExecuteSavepointCommandAsync(connection, "SAVEPOINT rename_sequence", cancellationToken);
                     var renameCommand = new NpgsqlCommand(
                         $@"ALTER SEQUENCE ""{oldSeq}"" RENAME TO {newSeq}",
                         connection);
@@ -514,6 +534,7 @@ public static class PostgresTableMigrationHelper
                     {
                         await renameCommand.ExecuteNonQueryAsync(cancellationToken);
                         logger?.LogInformation("Renamed sequence: {OldSequence} -> {NewSequence}", oldSeq, newSeq);
+                        await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT rename_sequence", cancellationToken);
                     }
                     finally
                     {
@@ -522,10 +543,12 @@ public static class PostgresTableMigrationHelper
                 }
                 catch (PostgresException ex) when (ex.SqlState == "42P01") // undefined_table
                 {
+                    await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_sequence", cancellationToken);
                     logger?.LogDebug("Sequence {OldSequence} does not exist, skipping", oldSeq);
                 }
                 catch (Exception ex)
                 {
+                    await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_sequence", cancellationToken);
                     logger?.LogWarning(ex, "Failed to rename sequence {OldSequence}", oldSeq);
                 }
             }
@@ -569,12 +592,14 @@ public static class PostgresTableMigrationHelper
         // Rename table
         try
         {
+            await ExecuteSavepointCommandAsync(connection, "SAVEPOINT rename_table", cancellationToken);
             var sql = $"ALTER TABLE \"{oldTable}\" RENAME TO {newTable}";
             var command = new NpgsqlCommand(sql, connection);
             try
             {
                 await command.ExecuteNonQueryAsync(cancellationToken);
                 logger?.LogInformation("Renamed table: {OldTable} -> {NewTable}", oldTable, newTable);
+                await ExecuteSavepointCommandAsync(connection, "RELEASE SAVEPOINT rename_table", cancellationToken);
             }
             finally
             {
@@ -583,10 +608,12 @@ public static class PostgresTableMigrationHelper
         }
         catch (PostgresException ex) when (ex.SqlState == "42P01") // undefined_table
         {
+            await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_table", cancellationToken);
             logger?.LogDebug("Table {OldTable} does not exist, skipping", oldTable);
         }
         catch (Exception ex)
         {
+            await ExecuteSavepointCommandAsync(connection, "ROLLBACK TO SAVEPOINT rename_table", cancellationToken);
             logger?.LogWarning(ex, "Failed to rename table {OldTable} to {NewTable}", oldTable, newTable);
             return;
         }
