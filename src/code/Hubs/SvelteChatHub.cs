@@ -530,7 +530,8 @@ public class SvelteChatHub : Hub
             ToolData = message.Content is ToolUseContent toolUseContent
                 ? new ToolDataDto
                 {
-                    Name = toolUseContent.Name, Input = toolUseContent.Input
+                    Name = toolUseContent.Name, Input = toolUseContent.Input,
+                    ToolUseId = toolUseContent.ToolUseId
                 }
                 : null,
             ToolResultData = message.Content is ToolResultContent toolResultContent
@@ -538,7 +539,8 @@ public class SvelteChatHub : Hub
                 {
                     Content = toolResultContent.Content,
                     IsError = toolResultContent.IsError,
-                    ToolName = toolResultContent.ToolName
+                    ToolName = toolResultContent.ToolName,
+                    ToolUseId = toolResultContent.ToolUseId
                 }
                 : null,
             ProcessingTimeMs = message.ProcessingTimeMs,
@@ -546,7 +548,8 @@ public class SvelteChatHub : Hub
             InputTokens = message.InputTokens,
             OutputTokens = message.OutputTokens,
             CacheWriteTokens = message.CacheWriteTokens,
-            CacheReadTokens = message.CacheReadTokens
+            CacheReadTokens = message.CacheReadTokens,
+            MessageType = SvelteHelpers.MapMessageTypeToClient(message.MessageType)
         };
 
         var messageEvent = new MessageUpdateEvent("messageUpdate", chatId, structuredMessage);
@@ -783,12 +786,19 @@ public class SvelteChatHub : Hub
     {
         try
         {
-            using var scope = _serviceScopeFactory.CreateScope();
-            var kanbanService = scope.ServiceProvider.GetRequiredService<KanbanService>();
             _ = Task.Run(async () =>
             {
-                await Task.Delay(100);
-                await kanbanService.ProcessQueueAsync();
+                try
+                {
+                    await Task.Delay(100);
+                    using var scope = _serviceScopeFactory.CreateScope();
+                    var kanbanService = scope.ServiceProvider.GetRequiredService<KanbanService>();
+                    await kanbanService.ProcessQueueAsync();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Kanban queue processing failed");
+                }
             });
 
             _logger.LogInformation("Kanban queue processing triggered via SignalR by client {ConnectionId}",
