@@ -293,7 +293,7 @@ public class AnalyticsAggregator
     {
         var byHour = SumByHour(await LoadMessages(start, end)).ToDictionary(h => h.Hour);
         var tokenData = new List<HourlyTokenData>();
-        for (var hour = HourOf(start); hour <= end; hour = hour.AddHours(1))
+        for (var hour = HourOf(Utc(start)); hour <= Utc(end); hour = hour.AddHours(1))
         {
             tokenData.Add(byHour.TryGetValue(hour, out var data) ? data : new HourlyTokenData { Hour = hour });
         }
