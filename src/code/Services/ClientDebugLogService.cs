@@ -181,7 +181,10 @@ public class ClientDebugLogService : IHostedService
                             $"Status: Cleared and initialized\n" +
                             $"==============================\n";
                 
-                await File.WriteAllTextAsync(_logFilePath, header);
+                lock (_lock)
+                {
+                    File.WriteAllText(_logFilePath, header);
+                }
                 _logger.LogInformation("Log file created successfully at: {LogPath}", _logFilePath);
                 
                 UpdateActivity();
@@ -201,7 +204,11 @@ public class ClientDebugLogService : IHostedService
                 var timestamp = DateTime.Now.ToString("HH:mm:ss.fff");
                 var formattedLine = $"[{timestamp}] [{logLevel.ToUpper()}] {logLine}";
                 
-                await File.AppendAllTextAsync(_logFilePath, formattedLine + "\n");
+                lock (_lock)
+                {
+                    File.AppendAllText(_logFilePath, formattedLine + "\n");
+                }
+                await Task.CompletedTask;
                 UpdateActivity();
             }
             catch (Exception ex)
@@ -222,7 +229,11 @@ public class ClientDebugLogService : IHostedService
                                $"Stack:\n{stackTrace}\n" +
                                $"====================\n";
                 
-                await File.AppendAllTextAsync(_logFilePath, errorEntry);
+                lock (_lock)
+                {
+                    File.AppendAllText(_logFilePath, errorEntry);
+                }
+                await Task.CompletedTask;
                 UpdateActivity();
             }
             catch (Exception ex)
