@@ -164,6 +164,7 @@ public class DockerDeployMethod : DeployMethod
             var brandFolderName = BrandService.Current.CurrentBrand.FolderName;
             var rsyncCommand = $"rsync -avz --exclude='.git' --exclude='node_modules' --exclude='{brandFolderName}'";
             foreach (var excludePath in _config.ExcludePaths) rsyncCommand += $" --exclude='{excludePath}'";
+            if (sshArgs.Count > 0) rsyncCommand += $" -e 'ssh {string.Join(" ", sshArgs)}'";
             rsyncCommand += $" \"{localSourcePath}/\" {_config.Username}@{_config.Host}:{_config.RemoteWorkDir}/";
             commands.Add(rsyncCommand);
 
