@@ -104,7 +104,7 @@ public class PricingService
     {
         if (resolvedVars != null &&
             resolvedVars.TryGetValue(key, out var configuredPrice) &&
-            decimal.TryParse(configuredPrice, out var parsedPrice))
+            decimal.TryParse(configuredPrice, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var parsedPrice))
         {
             return parsedPrice;
         }
