@@ -151,7 +151,7 @@ public class OpenAiProtocolConverter : IProtocolConverter
 
         var insertPos = streamTrueIdx + (body[streamTrueIdx + 9] == ' ' ? 14 : 13);
         var commaIdx = body.IndexOf(',', insertPos);
-        if (commaIdx < 0) return body;
+        if (commaIdx < 0) return body.Insert(insertPos, ",\"stream_options\":{\"include_usage\":true}");
 
         return body.Insert(commaIdx + 1, "\n\"stream_options\":{\"include_usage\":true},");
     }
