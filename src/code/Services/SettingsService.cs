@@ -176,7 +176,12 @@ public class SettingsService
 
         lock (_cacheLock)
         {
-            if (_cachedSettings!.TryGetValue(key, out var value))
+            if (_cachedSettings == null)
+            {
+                _cachedSettings = LoadSettingsFromDatabase();
+                _cacheInitialized = true;
+            }
+            if (_cachedSettings.TryGetValue(key, out var value))
                 return Task.FromResult<object?>(value);
         }
 
