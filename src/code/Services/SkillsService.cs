@@ -621,6 +621,10 @@ public class SkillsService
         if (Directory.Exists(skillPath))
             throw new InvalidOperationException($"Skill '{request.Name}' already exists");
 
+        var invalidFile = request.Files.Any(f => f.Path == "SKILL.md") ? request.Files.FirstOrDefault(f => !ValidateSkillFilePath(f.Path)) : null;
+        if (invalidFile != null)
+            throw new ArgumentException($"Invalid file path: {invalidFile.Path}");
+
         Directory.CreateDirectory(skillPath);
 
         // If no files provided, create a default SKILL.md
