@@ -334,9 +334,9 @@ namespace Code.Services
                     return false;
                 }
 
-                // Expected magic is "GGUF" (0x46554747)
+                // Expected magic is "ggml" (0x67676d6c)
                 var magicUInt = BitConverter.ToUInt32(magicBytes, 0);
-                if (magicUInt != 0x46554747)
+                if (magicUInt != 0x67676d6c)
                 {
                     return false;
                 }
@@ -656,7 +656,8 @@ namespace Code.Services
                     if (reader.WaveFormat.SampleRate == 16000)
                     {
                         // Return the original file stream
-                        return new FileStream(tempInputPath, FileMode.Open, FileAccess.Read);
+                        reader.Dispose();
+                        return new FileStream(tempInputPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                     }
 
                     // Use high-performance Media Foundation resampler
@@ -666,8 +667,11 @@ namespace Code.Services
                         WaveFileWriter.CreateWaveFile(tempOutputPath, resampler);
                     }
                     
+                    reader.Dispose();
+                    File.Delete(tempInputPath);
+
                     // Return resampled file
-                    return new FileStream(tempOutputPath, FileMode.Open, FileAccess.Read);
+                    return new FileStream(tempOutputPath, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
                 }
                 catch
                 {
