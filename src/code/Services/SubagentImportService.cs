@@ -479,7 +479,8 @@ public class SubagentImportService
                                     typeEl2.GetString() == "tool_result")
                                 {
                                     hasToolResult = true;
-                                    var toolResult = ParseToolResult(content, lastToolUseName, line, chatId, defaultTime);
+                                    var toolResult = ParseToolResult(content, lastToolUseName, line, chatId,
+                                        root.TryGetProperty("timestamp", out var trTsEl) ? ParseTimestamp(trTsEl.GetString(), defaultTime) : defaultTime);
                                     if (toolResult != null)
                                     {
                                         result.Add(toolResult);
@@ -721,7 +722,8 @@ public class SubagentImportService
     private DateTime ParseTimestamp(string? timestamp, DateTime fallback)
     {
         if (string.IsNullOrEmpty(timestamp)) return fallback;
-        if (DateTime.TryParse(timestamp, out var result))
+        if (DateTime.TryParse(timestamp, System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out var result))
         {
             return result.Kind == DateTimeKind.Utc ? result : DateTime.SpecifyKind(result, DateTimeKind.Utc);
         }
@@ -1192,8 +1194,8 @@ public class SubagentImportService
 
         var existingMessageCount = subChat.Messages.Count;
 
-        var fileLastWrite = new FileInfo(filePath).LastWriteTimeUtc;
-        var parsedMessages = ParseAgentMessages(filePath, subChat.Id, fileLastWrite);
+        var fileCreation = new FileInfo(filePath).CreationTimeUtc;
+        var parsedMessages = ParseAgentMessages(filePath, subChat.Id, fileCreation);
         var orderedMessages = parsedMessages.OrderBy(m => m.CreatedAt).ToList();
 
         if (orderedMessages.Count <= existingMessageCount)
