@@ -71,7 +71,14 @@ public static class TelegramMarkdownConverter
     private static string ConvertInline(string text)
     {
         // Escape HTML first (but preserve our tags)
-        var escaped = EscapeHtml(text);
+        var escaped = EscapeHtml(text).Replace("\u0000", "");
+        var protectedParts = new List<string>();
+
+        // Links: [text](url)
+        escaped = Regex.Replace(escaped, @"\[([^\]]+)\]\(([^)]+)\)", m => "<a href=\"" + Protect(protectedParts, m.Groups[2].Value) + "\">" + m.Groups[1].Value + "</a>", RegexOptions.None, TimeSpan.FromSeconds(2));
+
+        // Inline code: `text`
+        escaped = Regex.Replace(escaped, @"`([^`]+)`", m => Protect(protectedParts, "<code>" + m.Groups[1].Value + "</code>"), RegexOptions.None, TimeSpan.FromSeconds(2));
 
         // Bold: **text** or __text__
         escaped = RegexReplace(escaped, @"\*\*(.+?)\*\*", "<b>$1</b>");
@@ -84,16 +91,19 @@ public static class TelegramMarkdownConverter
         // Strikethrough: ~~text~~
         escaped = RegexReplace(escaped, @"~~(.+?)~~", "<s>$1</s>");
 
-        // Inline code: `text`
-        escaped = RegexReplace(escaped, @"`([^`]+)`", "<code>$1</code>");
-
         // Spoiler: ||text||
         escaped = RegexReplace(escaped, @"\|\|(.+?)\|\|", "<span class=\"spoiler\">$1</span>");
 
-        // Links: [text](url)
-        escaped = RegexReplace(escaped, @"\[([^\]]+)\]\(([^)]+)\)", "<a href=\"$2\">$1</a>");
+        for (var i = protectedParts.Count - 1; i >= 0; i--)
+            escaped = escaped.Replace("\u0000" + i + "\u0000", protectedParts[i]);
 
         return escaped;
+    }
+
+    private static string Protect(List<string> parts, string value)
+    {
+        parts.Add(value);
+        return "\u0000" + (parts.Count - 1) + "\u0000";
     }
 
     private static string RegexReplace(string input, string pattern, string replacement)
