@@ -139,13 +139,13 @@ public class WorkspaceService
         };
 
         // Recursively search for files
-        await this.SearchDirectoryAsync(workspacePath, files, lowerSearchTerm, excludedDirs);
+        await this.SearchDirectoryAsync(workspacePath, workspacePath, files, lowerSearchTerm, excludedDirs);
 
         // Sort files by name and return the first 50
         return files.OrderBy(f => f.Name).Take(50).ToList();
     }
 
-    private async Task SearchDirectoryAsync(string directory, List<WorkspaceFile> files, string searchTerm, string[] excludedDirs)
+    private async Task SearchDirectoryAsync(string rootPath, string directory, List<WorkspaceFile> files, string searchTerm, string[] excludedDirs)
     {
         try
         {
@@ -153,7 +153,7 @@ public class WorkspaceService
             foreach (string file in Directory.GetFiles(directory))
             {
                 string fileName = Path.GetFileName(file);
-                string relativePath = Path.GetRelativePath(directory, file);
+                string relativePath = Path.GetRelativePath(rootPath, file);
 
                 // If we have a search term, check if the file matches
                 if (string.IsNullOrEmpty(searchTerm) ||
@@ -177,7 +177,7 @@ public class WorkspaceService
                 // Skip excluded directories
                 if (!excludedDirs.Contains(dirName, StringComparer.OrdinalIgnoreCase))
                 {
-                    await this.SearchDirectoryAsync(subDir, files, searchTerm, excludedDirs);
+                    await this.SearchDirectoryAsync(rootPath, subDir, files, searchTerm, excludedDirs);
                 }
             }
         }
