@@ -41,7 +41,7 @@ public partial class AnalyticsController : ControllerBase
             {
                 Hour = currentMonth,
                 Prompts = 0,
-                Messages = 0,
+                Messages = messageData.Count(m => m.CreatedAt.Year == currentMonth.Year && m.CreatedAt.Month == currentMonth.Month),
                 Chats = 0
             });
             currentMonth = currentMonth.AddMonths(1);
