@@ -52,6 +52,9 @@ public class DeployTests : IDisposable
                 imageName: broken-image
                 localSourcePath: broken
                 remoteWorkDir: {_remote}/broken
+              upload:
+                method: ftp
+                host: 127.0.0.1
             """);
         _host = new ProgramHost(new() { ["DOCKER_STANDIN_DIR"] = _dockerState }, path);
     }
@@ -89,10 +92,10 @@ public class DeployTests : IDisposable
     }
 
     [Fact]
-    public async Task StatusListsTheDeploysOfDeployYml()
+    public async Task StatusListsTheDeploysOfDeployYmlLeavingOutAnUnknownMethod()
     {
         var list = await _host.GetJsonAsync("/api/Deploy/status");
-        Assert.Equal(2, list.GetProperty("totalCount").GetInt32());
+        Assert.Equal(["web", "broken"], list.GetProperty("deploys").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
         var web = await _host.GetJsonAsync("/api/Deploy/status/web");
         Assert.Equal("docker", web.GetProperty("type").GetString());
         Assert.Equal("Idle", web.GetProperty("status").GetString());
