@@ -63,7 +63,7 @@ public class TelegramTests
 
 /// <summary>
 /// The Bot API stand-in (stubs/telegram-api) and one program whose bot reaches it through CYRIRIO_CODE_TELEGRAM_HTTP_PROXY,
-/// trusting its CA through SSL_CERT_FILE. Users 42, 43 and 44 are allowed, tool calls and thinking are shown; chats run in the selected environment "local".
+/// trusting its CA through SSL_CERT_FILE. Users 42 to 45 are allowed, tool calls and thinking are shown; chats run in the selected environment "local".
 /// </summary>
 public sealed class TelegramBotFixture : IDisposable
 {
@@ -92,7 +92,7 @@ public sealed class TelegramBotFixture : IDisposable
             "environments:\n  local:\n    variables:\n      - CYRIRIO_CODE_PROXY_TYPE=direct\n");
         File.WriteAllText(Path.Combine(project, ".cyririo", "telegram.yml"),
             "telegram:\n  enabled: true\n  botToken: 123456:ABCDEFabcdef\n  showToolCalls: true\n  showThinking: true\n"
-            + "  allowedUserIds:\n  - '42'\n  - '43'\n  - '44'\n");
+            + "  allowedUserIds:\n  - '42'\n  - '43'\n  - '44'\n  - '45'\n");
         try
         {
             // Claude's answer comes a second after a tool's result, as a model call takes its time
@@ -201,6 +201,17 @@ public class TelegramBotTests(TelegramBotFixture fixture) : IClassFixture<Telegr
         var keyboards = (await fixture.CallsAsync("editMessageReplyMarkup")).Select(c => c.GetProperty("params").GetProperty("reply_markup").GetProperty("inline_keyboard")).ToArray();
         Assert.Equal("✓ Yes", keyboards[0][0][0].GetProperty("text").GetString());
         Assert.Equal(0, keyboards[^1].GetArrayLength());
+    }
+
+    [Fact]
+    public async Task ResumedChatMadeThroughTheApiAnswersInTelegram()
+    {
+        await fixture.PollingAsync();
+        var (_, created) = await fixture.Host.PostJsonAsync("/api/chats/create", new { });
+        await fixture.QueueAsync(new { from = 45, text = "/resume " + created.GetProperty("chatId").GetInt32() });
+        await fixture.SentAsync(45, c => TelegramBotFixture.Text(c).StartsWith("🔄 "));
+        await fixture.QueueAsync(new { from = 45, text = "hello" });
+        await fixture.SentAsync(45, c => IsHtml(c) && TelegramBotFixture.Text(c) == "You said: hello");
     }
 
     [Fact]
