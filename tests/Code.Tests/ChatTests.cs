@@ -229,6 +229,7 @@ public class ChatTests(ChatHostFixture fixture) : IClassFixture<ChatHostFixture>
         var (hub, _) = await JoinAsync(chatId);
         await hub.InvokeAsync("SendMessage", "busy", chatId);
         await WaitForAsync(() => ProcessingAsync(chatId));
+        Assert.True((await _host.GetJsonAsync($"/api/chat/{chatId}/status")).GetProperty("isProcessing").GetBoolean());
         await hub.InvokeAsync("SendQueuedMessage", "one", chatId);
         await hub.InvokeAsync("SendQueuedMessage", "two", chatId);
         await hub.InvokeAsync("SendQueuedMessage", "three", chatId);
