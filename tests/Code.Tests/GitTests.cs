@@ -173,6 +173,13 @@ public class GitTests : IDisposable
         Assert.Equal(HttpStatusCode.NotFound, (await _host.PostJsonAsync($"/api/Commits/{id + 100}/assign", new { chatId })).Status);
         Assert.Equal(HttpStatusCode.NotFound, (await _host.Client.GetAsync("/api/Commits/project/0000000")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await _host.Client.GetAsync("/api/Commits/other")).StatusCode);
+
+        // A push the remote rejects, as it holds work the local lacks, is told as failed.
+        PushFromAnotherClone("remote.txt");
+        Write("a.txt", "hello again\n");
+        var rejected = await PostOkAsync("/api/Git/commit", new { message = "Behind the remote" });
+        Assert.True(rejected.GetProperty("committedAnything").GetBoolean());
+        Assert.Equal((false, false), (rejected.GetProperty("pushSucceeded").GetBoolean(), rejected.GetProperty("pushedAnything").GetBoolean()));
     }
 
     [Fact]
