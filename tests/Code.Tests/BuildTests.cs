@@ -58,10 +58,14 @@ public class BuildTests : IDisposable
         Directory.CreateDirectory(Path.Combine(path, "scripts"));
         File.WriteAllText(Path.Combine(path, "scripts", "hello.sh"), "echo one\nsleep 1\necho two\n");
         File.WriteAllText(Path.Combine(path, "scripts", "long.sh"), "echo start\nsleep 30\n");
+        File.WriteAllText(Path.Combine(path, "scripts", "split.sh"), SplitCharacterScript("a"));
         return path;
     }
 
     public void Dispose() => _host.Dispose();
+
+    /// <summary>Prints the text, then "П" (UTF-8 d0 9f) split across two writes half a second apart, then a newline.</summary>
+    private static string SplitCharacterScript(string text) => $@"printf '{text}\xd0'; sleep 0.5; printf '\x9f\n'" + "\n";
 
     private async Task<JsonElement> WaitForBuildAsync(string name, DateTime after)
     {
@@ -209,13 +213,20 @@ public class BuildTests : IDisposable
         hub.On<JsonElement>("scriptOutput", events.Enqueue);
         await hub.StartAsync();
 
-        var (status, _) = await _host.PostJsonAsync("/api/scripts/execute", new { scriptPath = "scripts/hello.sh" });
-        Assert.Equal(HttpStatusCode.OK, status);
-        for (var i = 0; i < 100 && !events.Any(e => e.GetProperty("isComplete").GetBoolean()); i++)
-            await Task.Delay(100);
+        async Task<string?> RunToEndAsync(string script)
+        {
+            var (status, _) = await _host.PostJsonAsync("/api/scripts/execute", new { scriptPath = script });
+            Assert.Equal(HttpStatusCode.OK, status);
+            bool IsEnd(JsonElement e) => e.GetProperty("isComplete").GetBoolean() && e.GetProperty("scriptPath").GetString() == script;
+            for (var i = 0; i < 100 && !events.Any(IsEnd); i++)
+                await Task.Delay(100);
+            return events.Single(IsEnd).GetProperty("output").GetString();
+        }
+
+        Assert.Equal("one\ntwo\n", await RunToEndAsync("scripts/hello.sh"));
         var chunks = events.Where(e => !e.GetProperty("isComplete").GetBoolean()).Select(e => e.GetProperty("output").GetString()).ToList();
         Assert.Equal("one\n", chunks.First());
-        Assert.Equal("one\ntwo\n", events.Single(e => e.GetProperty("isComplete").GetBoolean()).GetProperty("output").GetString());
+        Assert.Equal("aП\n", await RunToEndAsync("scripts/split.sh"));
 
         await _host.PostJsonAsync("/api/scripts/execute", new { scriptPath = "scripts/long.sh" });
         var (stopped, body) = await _host.PostJsonAsync("/api/scripts/stop", new { scriptPath = "scripts/long.sh" });
@@ -242,6 +253,9 @@ public class BuildTests : IDisposable
         var (_, run) = await _host.PostJsonAsync("/api/Command/execute", new { command = "/greet.sh", chatId = 1 });
         Assert.True(run.GetProperty("success").GetBoolean(), run.ToString());
         Assert.Equal("hello from greet\n", run.GetProperty("output").GetString());
+        await _host.PostJsonAsync("/api/Command", new { name = "privet.sh", content = SplitCharacterScript(@"Привет\n") });
+        (_, run) = await _host.PostJsonAsync("/api/Command/execute", new { command = "/privet.sh", chatId = 1 });
+        Assert.Equal("Привет\nП\n", run.GetProperty("output").GetString());
 
         await _host.PostJsonAsync("/api/Command/update", new { commandName = "/greet.sh", name = "greet2.sh", content = "echo v2; exit 3\n" });
         (_, run) = await _host.PostJsonAsync("/api/Command/execute", new { command = "/greet2.sh", chatId = 1 });
