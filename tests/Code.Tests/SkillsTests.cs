@@ -98,6 +98,12 @@ public class SkillsTests
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Equal("Skill 'taken' already exists", body.GetProperty("error").GetString());
 
+        // A refused file path leaves nothing behind, so the same name can be created again.
+        (status, body) = await host.PostJsonAsync("/api/skills", new { name = "half", files = new object[] { SkillMd("half", "x"), new { path = "../x", content = "" } } });
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal("Invalid file path: ../x", body.GetProperty("error").GetString());
+        await CreateAsync(host, "half", SkillMd("half", "x"));
+
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/api/skills/missing")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("/api/skills/missing/export")).StatusCode);
         var (putStatus, _) = await PutAsync(host, "/api/skills/missing", new { files = new[] { SkillMd("missing", "x") } });
