@@ -274,6 +274,15 @@ public class ProxyTests(ProxyHostFixture fixture) : IClassFixture<ProxyHostFixtu
         var log = await OnlyLogAsync(chatId);
         Assert.Equal("stand-in error 400 for model error-400", log.GetProperty("errorMessage").GetString());
 
+        // A streaming request the upstream refuses still gives the client the provider's error.
+        foreach (var path in new[] { "/v1/chat/completions", "/v1/messages" })
+        {
+            (status, body) = await SendAsync("deepseek", Interlocked.Increment(ref _nextChatId), path,
+                new { model = "error-400", stream = true, messages = new[] { User("x") } }, apiKey: "k", bearer: "k");
+            Assert.Equal(HttpStatusCode.BadRequest, status);
+            Assert.Contains("stand-in error 400 for model error-400", body);
+        }
+
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/proxy/logs/unknown");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", fixture.Token);
         Assert.Equal(HttpStatusCode.NotFound, (await _host.Client.SendAsync(request)).StatusCode);
