@@ -73,7 +73,7 @@ public class ChatController : ControllerBase
             return Ok(new
             {
                 applicationName = projectName,
-                workspacePath = _workspaceService.GetWorkspacePathAsync(),
+                workspacePath = _workspaceService.GetWorkspacePath(),
                 skillsPath = _skillsService.GetSkillsPath(),
                 currentDirectory = _workspaceService.GetCurrentDirectory(),
                 iconPath = iconUrl,

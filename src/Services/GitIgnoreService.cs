@@ -18,7 +18,7 @@ public class GitIgnoreService
     {
         try
         {
-            var workspacePath = _workspaceService.GetWorkspacePathAsync();
+            var workspacePath = _workspaceService.GetWorkspacePath();
             var configDirectory = BrandService.GetConfigDirectory(workspacePath);
             var gitignorePath = Path.Combine(configDirectory, ".gitignore");
 
@@ -45,7 +45,7 @@ public class GitIgnoreService
     {
         try
         {
-            var workspacePath = _workspaceService.GetWorkspacePathAsync();
+            var workspacePath = _workspaceService.GetWorkspacePath();
             var claudeDir = Path.Combine(workspacePath, ".claude");
             var gitignorePath = Path.Combine(claudeDir, ".gitignore");
 

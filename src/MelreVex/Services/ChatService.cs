@@ -38,7 +38,7 @@ public partial class ChatService
         _gitService = gitService;
         _clickHouseAnalytics = clickHouseAnalytics;
         // Always store chats in the workspace storage path
-        _chatsPath = Path.Combine(_workspaceService.GetStoragePathAsync(), "chats");
+        _chatsPath = Path.Combine(_workspaceService.GetStoragePath(), "chats");
     }
 
     /// <summary>
@@ -57,7 +57,7 @@ public partial class ChatService
     public void Initialize()
     {
         // Update chats path in case project folder changed
-        _chatsPath = Path.Combine(_workspaceService.GetStoragePathAsync(), "chats");
+        _chatsPath = Path.Combine(_workspaceService.GetStoragePath(), "chats");
         _logger.LogInformation("Initializing ChatService. Path: '{Path}'", _chatsPath);
         
         // Ensure chats directory exists (for safeguard storage if needed)

@@ -58,7 +58,7 @@ public class CommandController : ControllerBase
 					return BadRequest(new { success = false, error = "Invalid command format. Commands must start with '/'" });
 
 				var commandName = request.Command.Substring(1).Trim();
-				var workspacePath = _workspaceService.GetWorkspacePathAsync();
+				var workspacePath = _workspaceService.GetWorkspacePath();
 				var commandsPath = Path.Combine(workspacePath, ".code", "commands");
 
 				string? scriptPath = null;
@@ -384,7 +384,7 @@ public class CommandController : ControllerBase
 	{
 		try
 		{
-			var workspacePath = _workspaceService.GetWorkspacePathAsync();
+			var workspacePath = _workspaceService.GetWorkspacePath();
 			var commandsPath = Path.Combine(workspacePath, ".code", "commands");
 
 			if (!Directory.Exists(commandsPath)) return Ok(new { commands = new List<object>() });
@@ -489,7 +489,7 @@ public class CommandController : ControllerBase
 			if (!Regex.IsMatch(extension, @"^\.(bat|cmd|sh|bash|md)$", RegexOptions.IgnoreCase))
 				return BadRequest(new { success = false, error = "Extension must be one of: .bat, .cmd, .sh, .bash, .md" });
 
-			var workspacePath = _workspaceService.GetWorkspacePathAsync();
+			var workspacePath = _workspaceService.GetWorkspacePath();
 			var commandsPath = Path.Combine(workspacePath, ".code", "commands");
 
 			// Ensure commands directory exists
@@ -592,7 +592,7 @@ public class CommandController : ControllerBase
 			if (!Regex.IsMatch(extension, @"^\.(bat|cmd|sh|bash|md)$", RegexOptions.IgnoreCase))
 				return BadRequest(new { success = false, error = "Extension must be one of: .bat, .cmd, .sh, .bash, .md" });
 
-			var workspacePath = _workspaceService.GetWorkspacePathAsync();
+			var workspacePath = _workspaceService.GetWorkspacePath();
 			var commandsPath = Path.Combine(workspacePath, ".code", "commands");
 
 			// Find the existing command file using the cleaned command name
@@ -706,7 +706,7 @@ public class CommandController : ControllerBase
 			if (string.IsNullOrWhiteSpace(request.CommandName))
 				return BadRequest(new { success = false, error = "Command name is required" });
 
-			var workspacePath = _workspaceService.GetWorkspacePathAsync();
+			var workspacePath = _workspaceService.GetWorkspacePath();
 			var commandsPath = Path.Combine(workspacePath, ".code", "commands");
 
 			// Find the command file using the cleaned command name

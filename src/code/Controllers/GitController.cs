@@ -33,7 +33,7 @@ public class GitController : ControllerBase
  private string GetDirectoryPathForRepo(string repo)
  {
   return repo == "skills"
-   ? Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills")
+   ? Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills")
    : _gitService.RepositoryPath; // Use project workspace for project repo
  }
 

@@ -21,7 +21,7 @@ public partial class ChatService
         try
         {
             var repoPath = _gitService.RepositoryPath;
-            var skillsRepoPath = Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills");
+            var skillsRepoPath = Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills");
 
             var importProjectRepo = string.IsNullOrEmpty(repo) || repo == "project";
             var importSkillsRepo  = string.IsNullOrEmpty(repo) || repo == "skills";
@@ -114,7 +114,7 @@ public partial class ChatService
                         using var tx = updCtx.Session.BeginTransaction();
                         foreach (var c in allCommits)
                         {
-                            var repoWorkingDir = c.Repo == "skills" ? Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills") : null;
+                            var repoWorkingDir = c.Repo == "skills" ? Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills") : null;
                             var branchName = await _gitService.GetBranchNameForCommitAsync(c.Hash, repoWorkingDir);
                             if (!string.IsNullOrEmpty(branchName))
                             {

@@ -336,7 +336,7 @@ public class FilesService : IFilesService
         return fullPath;
     }
 
-    public string GetWorkspaceRoot() => Path.GetFullPath(_workspaceService.GetWorkspacePathAsync());
+    public string GetWorkspaceRoot() => Path.GetFullPath(_workspaceService.GetWorkspacePath());
 
     private static string RelativePath(string root, string fullPath)
     {

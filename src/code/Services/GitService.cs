@@ -141,7 +141,7 @@ public class GitService
             commits.AddRange(await GetAllCommitsAsync(RepositoryPath));
         if (string.IsNullOrEmpty(repo) || repo == "skills")
         {
-            var skillsPath = Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills");
+            var skillsPath = Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills");
             if (Directory.Exists(Path.Combine(skillsPath, ".git")))
                 commits.AddRange(await GetAllCommitsAsync(skillsPath));
         }

@@ -31,7 +31,7 @@ public class PermissionService
         return true;
     }
 
-    public PermissionSettings GetPermissionsAsync()
+    public PermissionSettings GetPermissions()
     {
         var (dbContext, scope) = CreateContext();
         using (scope)
@@ -66,7 +66,7 @@ public class PermissionService
         }
     }
 
-    public void RemovePermissionAsync(string toolName, string command)
+    public void RemovePermission(string toolName, string command)
     {
         var (dbContext, scope) = CreateContext();
         using (scope)
@@ -92,7 +92,7 @@ public class PermissionService
         }
     }
 
-    public void AddPermissionAsync(string toolName, string command)
+    public void AddPermission(string toolName, string command)
     {
         var (dbContext, scope) = CreateContext();
         using (scope)
@@ -263,12 +263,12 @@ public class PermissionService
             if (!string.IsNullOrEmpty(command))
             {
                 var pattern = GetCommandPattern(command);
-                AddPermissionAsync(toolName, pattern);
+                AddPermission(toolName, pattern);
             }
         }
         else
         {
-            AddPermissionAsync(toolName, "");
+            AddPermission(toolName, "");
         }
 
         return Task.CompletedTask;

@@ -428,7 +428,7 @@ public class SkillsService
                 try
                 {
                     var content = await File.ReadAllTextAsync(skillMdPath);
-                    var metadata = ParseSkillMetadataAsync(content);
+                    var metadata = ParseSkillMetadata(content);
                     var fileCount = Directory.GetFiles(skillDir, "*", SearchOption.AllDirectories)
                         .Count(f => !f.Substring(skillDir.Length + 1).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(seg => seg.StartsWith(".")));
 
@@ -469,7 +469,7 @@ public class SkillsService
                 try
                 {
                     var content = await File.ReadAllTextAsync(skillMdPath);
-                    var metadata = ParseSkillMetadataAsync(content);
+                    var metadata = ParseSkillMetadata(content);
 
                     skills.Add(new
                     {
@@ -492,7 +492,7 @@ public class SkillsService
     /// <summary>
     /// Parse SKILL.md YAML frontmatter.
     /// </summary>
-    private SkillMetadata ParseSkillMetadataAsync(string skillMdContent)
+    private SkillMetadata ParseSkillMetadata(string skillMdContent)
     {
         var metadata = new SkillMetadata { Name = string.Empty, Description = "No description" };
         var lines = skillMdContent.Split('\n');
@@ -598,7 +598,7 @@ public class SkillsService
             return null;
 
         var content = await File.ReadAllTextAsync(skillMdPath);
-        var metadata = ParseSkillMetadataAsync(content);
+        var metadata = ParseSkillMetadata(content);
         var files = await GetSkillFilesAsync(skillPath);
 
         return new Skill
@@ -700,7 +700,7 @@ public class SkillsService
         _logger.LogInformation("Updated skill: {SkillName}", name);
     }
 
-    public void DeleteSkillAsync(string name)
+    public void DeleteSkill(string name)
     {
         if (!ValidateSkillName(name))
             throw new ArgumentException("Invalid skill name");

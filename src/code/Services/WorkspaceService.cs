@@ -29,7 +29,7 @@ public class WorkspaceService
     /// Gets the workspace folder path using Git repository detection and project indicators
     /// </summary>
     /// <returns>Workspace folder path</returns>
-    public string GetWorkspacePathAsync()
+    public string GetWorkspacePath()
     {
         // First try to get the project path from ProjectSettingsService
         string projectPath = this._projectSettingsService.GetProjectRoot();
@@ -93,7 +93,7 @@ public class WorkspaceService
     /// <returns>Workspace folder name</returns>
     public string GetWorkspaceFolderName()
     {
-        string workspacePath = this.GetWorkspacePathAsync();
+        string workspacePath = this.GetWorkspacePath();
         return new DirectoryInfo(workspacePath).Name;
     }
 
@@ -101,7 +101,7 @@ public class WorkspaceService
     /// Gets the application storage folder
     /// </summary>
     /// <returns>Application storage folder</returns>
-    public string GetStoragePathAsync()
+    public string GetStoragePath()
     {
         if (string.IsNullOrEmpty(this._storagePath))
         {
@@ -122,7 +122,7 @@ public class WorkspaceService
     /// <returns>List of workspace files</returns>
     public async Task<List<WorkspaceFile>> GetWorkspaceFilesAsync(string searchTerm = null)
     {
-        string workspacePath = this.GetWorkspacePathAsync();
+        string workspacePath = this.GetWorkspacePath();
 
         if (string.IsNullOrEmpty(workspacePath))
         {

@@ -148,7 +148,7 @@ public class SkillsController : ControllerBase
     {
         try
         {
-            _skillsService.DeleteSkillAsync(name);
+            _skillsService.DeleteSkill(name);
             return Ok(new { message = "Skill deleted successfully".Translate() });
         }
         catch (DirectoryNotFoundException ex)

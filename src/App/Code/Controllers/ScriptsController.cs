@@ -346,7 +346,7 @@ public class ScriptsController(
 
     private string GetFullPathForRepo(string relativePath, string repo)
     {
-      var workspaceRoot = workspaceService.GetWorkspacePathAsync();
+      var workspaceRoot = workspaceService.GetWorkspacePath();
       
       if (string.IsNullOrEmpty(workspaceRoot))
       {

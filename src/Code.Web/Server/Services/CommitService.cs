@@ -239,7 +239,7 @@ public class CommitService
 	private string GetDirectoryPathForRepo(string repo)
 	{
 		if (repo == "skills")
-			return Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills");
+			return Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills");
 		return _gitService.RepositoryPath;
 	}
 
@@ -270,7 +270,7 @@ public class CommitService
 			// Get changed files from git
 			var dirPath =
 				commit.Repo == "skills"
-					? Path.Combine(_workspaceService.GetWorkspacePathAsync(), ".claude", "skills")
+					? Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills")
 					: null;
 			List<CommitChangedFile> changedFiles;
 			try

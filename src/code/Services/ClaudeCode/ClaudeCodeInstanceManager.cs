@@ -434,7 +434,7 @@ public class ClaudeCodeInstanceManager : IDisposable
                 }
                 else
                 {
-                    var workspacePath = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+                    var workspacePath = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
                     fullPath = Path.Combine(workspacePath, filePath ?? throw new ArgumentNullException(nameof(filePath)));
                 }
 

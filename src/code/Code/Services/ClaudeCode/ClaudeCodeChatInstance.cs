@@ -414,7 +414,7 @@ public class ClaudeCodeChatInstance : IDisposable
             _errorBuffer.Clear();
         }
 
-        var workingDirectory = _workspaceService.GetWorkspacePathAsync() ?? Directory.GetCurrentDirectory();
+        var workingDirectory = _workspaceService.GetWorkspacePath() ?? Directory.GetCurrentDirectory();
 
         // Get settings first so we can pass them to PrepareMessageWithModes
         var settings = _settingsService.GetAllSettings();
@@ -1224,10 +1224,10 @@ public class ClaudeCodeChatInstance : IDisposable
                     await ProcessAssistantMessageAsync(jsonData, rawJson);
                     break;
                 case "user":
-                    ProcessUserMessageAsync(jsonData, rawJson);
+                    ProcessUserMessage(jsonData, rawJson);
                     break;
                 case "result":
-                    ProcessResultMessageAsync(jsonData, rawJson);
+                    ProcessResultMessage(jsonData, rawJson);
                     break;
                 case "permission":
                     ProcessPermissionMessage(jsonData, rawJson);
@@ -1589,7 +1589,7 @@ public class ClaudeCodeChatInstance : IDisposable
         OnMessageReceived?.Invoke(msg);
     }
 
-    private void ProcessUserMessageAsync(JsonElement jsonData, string rawJson)
+    private void ProcessUserMessage(JsonElement jsonData, string rawJson)
     {
         // New message/turn starting - reset the first output tracker
         _isFirstAssistantOutputInTurn = true;
@@ -1740,7 +1740,7 @@ public class ClaudeCodeChatInstance : IDisposable
     }
     
 
-    private void ProcessResultMessageAsync(JsonElement jsonData, string rawJson)
+    private void ProcessResultMessage(JsonElement jsonData, string rawJson)
     {
         // Skip processing if message processing was cancelled (SIGINT equivalent)
         if (_cancellationTokenSource?.Token.IsCancellationRequested == true)
