@@ -393,8 +393,8 @@ public class BuildController : ControllerBase
         }
 
         // Fall back to project-specific path construction
-        var projectName = _projectSettingsService.GetProjectRoot();
-        var projectFolder = Path.GetFileName(projectName);
+        var projectRoot = _projectSettingsService.GetProjectRoot();
+        var projectFolder = Path.GetFileName(projectRoot);
         return Path.Combine("/chats", projectFolder, $"{chatId}.md");
     }
 }

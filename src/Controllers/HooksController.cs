@@ -14,12 +14,12 @@ public class HooksController : ControllerBase
     private readonly ChatService _chatService;
 
     public HooksController(
-        HooksService toolsService,
+        HooksService hooksService,
         ILogger<HooksController> logger,
         IConfiguration configuration,
         ChatService chatService)
     {
-        _hooksService = toolsService;
+        _hooksService = hooksService;
         _logger = logger;
         _configuration = configuration;
         _chatService = chatService;

@@ -382,7 +382,7 @@ public class GitController : ControllerBase
    await _gitService.InvalidateCacheForDirectoryAsync(directoryPath);
 
    // Get updated status after commit for the commit event
-   var gitStatus2 = await _gitService.GetStatusForDirectoryAsync(directoryPath);
+   var newGitStatus = await _gitService.GetStatusForDirectoryAsync(directoryPath);
 
    // Background celebration broadcast
    _ = Task.Run(async () =>
@@ -409,7 +409,7 @@ public class GitController : ControllerBase
        committedAnything,
        pushedAnything,
        pushSucceeded,
-       gitStatus = gitStatus2
+       gitStatus = newGitStatus
       });
      }
      else
@@ -429,7 +429,7 @@ public class GitController : ControllerBase
        committedAnything,
        pushedAnything,
        pushSucceeded,
-       gitStatus = gitStatus2
+       gitStatus = newGitStatus
       });
      }
     }

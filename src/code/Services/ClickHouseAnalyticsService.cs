@@ -261,11 +261,11 @@ public class ClickHouseAnalyticsService : IClickHouseAnalyticsService
         }
     }
 
-    private static string Ch(DateTime t) => $"toDateTime('{t:yyyy-MM-dd HH:mm:ss}')";
+    private static string ToDateTimeLiteral(DateTime t) => $"toDateTime('{t:yyyy-MM-dd HH:mm:ss}')";
 
     // Latest row of each chat (pushes append a row per update), within [start, end)
     private static string LatestChats(DateTime start, DateTime end) =>
-        $"SELECT * FROM chat_analytics WHERE updated_at >= {Ch(start)} AND updated_at < {Ch(end)} ORDER BY updated_at DESC LIMIT 1 BY project_name, chat_id";
+        $"SELECT * FROM chat_analytics WHERE updated_at >= {ToDateTimeLiteral(start)} AND updated_at < {ToDateTimeLiteral(end)} ORDER BY updated_at DESC LIMIT 1 BY project_name, chat_id";
 
     public async Task<AnalyticsOverview> GetAnalyticsOverviewAsync(DateTime start, DateTime end)
     {

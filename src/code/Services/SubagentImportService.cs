@@ -662,17 +662,17 @@ public class SubagentImportService
         }
         else if (contentEl.ValueKind == JsonValueKind.Array)
         {
-            var sb = new List<string>();
+            var texts = new List<string>();
             foreach (var item in contentEl.EnumerateArray())
             {
                 if (item.TryGetProperty("type", out var typeEl) &&
                     typeEl.GetString() == "text" &&
                     item.TryGetProperty("text", out var textEl))
                 {
-                    sb.Add(textEl.GetString() ?? string.Empty);
+                    texts.Add(textEl.GetString() ?? string.Empty);
                 }
             }
-            toolResultContent = string.Join("", sb);
+            toolResultContent = string.Join("", texts);
         }
         else
         {

@@ -346,14 +346,14 @@ public class CommitService
 			// Recalculate commit count for new chat if it exists
 			if (chatId != null)
 			{
-				var oldChat = await context.ChatsNoCache.FirstOrDefaultAsync(c => c.Id == chatId.Value);
-				if (oldChat != null)
+				var newChat = await context.ChatsNoCache.FirstOrDefaultAsync(c => c.Id == chatId.Value);
+				if (newChat != null)
 				{
 					var commitCount = await context.CommitsNoCache.CountAsync(c =>
 						c.ChatId == chatId.Value
 					);
-					oldChat.Commits = commitCount;
-					_ = BroadcastCommitUpdateAsync(oldChat.Id, commitCount);
+					newChat.Commits = commitCount;
+					_ = BroadcastCommitUpdateAsync(newChat.Id, commitCount);
 				}
 			}
 

@@ -408,12 +408,12 @@ namespace Code.Controllers
 			}
 
 			var aggregator = new AnalyticsAggregator();
-			var (tokenData, patches) = await aggregator.AggregateHourlyData(start, end);
+			var (tokenData, hourOfDay) = await aggregator.AggregateHourlyData(start, end);
 
 			return Ok(new HourlyUsageResponse
 			{
 				TokenData = tokenData,
-				HourOfDayTypicalUsage = patches,
+				HourOfDayTypicalUsage = hourOfDay,
 				DayOfWeekData = await aggregator.GetDayOfWeekTokenStats(start, end)
 			});
 		}

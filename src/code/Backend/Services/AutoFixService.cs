@@ -405,8 +405,8 @@ public class AutoFixService : BackgroundService
 	{
 		try
 		{
-			using var scrope = _scopeFactory.CreateScope();
-			var projectSettingsService = scrope.ServiceProvider.GetRequiredService<ProjectSettingsService>();
+			using var scope = _scopeFactory.CreateScope();
+			var projectSettingsService = scope.ServiceProvider.GetRequiredService<ProjectSettingsService>();
 			var projectRoot = projectSettingsService.GetProjectRoot();
 			var buildSaveFolder = BrandService.GetConfigFilePath(projectRoot, "build");
 

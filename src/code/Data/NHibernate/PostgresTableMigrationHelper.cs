@@ -382,8 +382,8 @@ public static class PostgresTableMigrationHelper
             try
             {
                 // Get max ID from the table to set sequence start value
-                var maxIdCommand = await GetMaxIdForTableAsync(connection, tableName, cancellationToken);
-                var startValue = maxIdCommand + 1;
+                var maxId = await GetMaxIdForTableAsync(connection, tableName, cancellationToken);
+                var startValue = maxId + 1;
 
                 var createCommand = new NpgsqlCommand(
                     $@"CREATE SEQUENCE {sequenceName} START {startValue}",

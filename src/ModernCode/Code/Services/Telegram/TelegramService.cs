@@ -619,8 +619,8 @@ public class TelegramService : IHostedService, IDisposable
             return;
         }
 
-        var session2 = await _database!.GetUserSessionAsync(telegramUserId);
-        var currentSkill = session2?.SelectedSkill?.ToLower() ?? "";
+        var currentSession = await _database!.GetUserSessionAsync(telegramUserId);
+        var currentSkill = currentSession?.SelectedSkill?.ToLower() ?? "";
 
         var keyboard = activatedSkills.Select(s =>
         {

@@ -549,7 +549,7 @@ public class ClaudeCodeChatInstance : IDisposable
 
             var processError = $"Failed to start Claude process\n\nError: {ex.Message}\n\nFull details:\n```\n{ex}\n```";
             var errorRaw = JsonSerializer.Serialize(new { type = "error", message = ex.Message, stackTrace = ex.StackTrace });
-            var (err2_input, err2_output, err2_cacheWrite, err2_cacheRead) = ExtractTokenUsageFromRawJson(errorRaw);
+            var (err_input, err_output, err_cacheWrite, err_cacheRead) = ExtractTokenUsageFromRawJson(errorRaw);
             var errorMsg = new ChatMessage
             {
                 ChatId = ChatId,
@@ -559,10 +559,10 @@ public class ClaudeCodeChatInstance : IDisposable
                 SessionId = sessionId,
                 Raw = errorRaw,
                 CreatedAt = DateTime.UtcNow,
-                InputTokens = err2_input,
-                OutputTokens = err2_output,
-                CacheWriteTokens = err2_cacheWrite,
-                CacheReadTokens = err2_cacheRead
+                InputTokens = err_input,
+                OutputTokens = err_output,
+                CacheWriteTokens = err_cacheWrite,
+                CacheReadTokens = err_cacheRead
             };
 
             try
