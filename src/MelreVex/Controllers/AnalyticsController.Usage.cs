@@ -62,11 +62,8 @@ namespace Code.Controllers
         {
             try
             {
-                var startDate = start;
-                var endDate = end;
-
                 var rawData = await _context.Chats
-                    .Where(c => c.UpdatedAt >= startDate && c.UpdatedAt <= endDate && !c.IsArchived)
+                    .Where(c => c.UpdatedAt >= start && c.UpdatedAt <= end && !c.IsArchived)
                     .GroupBy(c => new { c.UpdatedAt.Year, c.UpdatedAt.Month, c.UpdatedAt.Day, c.UpdatedAt.Hour })
                     .Select(g => new
                     {
@@ -74,8 +71,8 @@ namespace Code.Controllers
                         g.Key.Month,
                         g.Key.Day,
                         g.Key.Hour,
-                        TotalInputTokens = g.Sum(c => (long)c.TotalInputTokens),
-                        TotalOutputTokens = g.Sum(c => (long)c.TotalOutputTokens),
+                        TotalInputTokens = g.Sum(c => c.TotalInputTokens),
+                        TotalOutputTokens = g.Sum(c => c.TotalOutputTokens),
                         TotalCost = g.Sum(c => c.TotalCost),
                         ChatCount = g.Count()
                     })

@@ -78,8 +78,7 @@ public class CommandController : ControllerBase
 				{
 					try
 					{
-						var content = await System.IO.File.ReadAllTextAsync(scriptPath);
-						var output = content;
+						var output = await System.IO.File.ReadAllTextAsync(scriptPath);
 
 						_logger.LogInformation("Executing markdown command: {Command}", request.Command);
 

@@ -119,8 +119,7 @@ public class SvelteChatHub : Hub
                 }).ToList() ?? [];
 
             // Get queued messages from database
-            var queuedMessagesFromDb = await _messageQueueProcessingService.GetQueuedMessagesAsync(chatId);
-            var queuedMessages = queuedMessagesFromDb;
+            var queuedMessages = await _messageQueueProcessingService.GetQueuedMessagesAsync(chatId);
 
             // Send comprehensive initial state as structured event
             var initialStateEvent = new InitialStateEvent(

@@ -407,8 +407,7 @@ public class ClaudeCodeInstanceManager : IDisposable
         switch (command)
         {
             case "/login":
-                var result1 = await ExecuteLoginCommandAsync();
-                return result1;
+                return await ExecuteLoginCommandAsync();
 
             case "/model opus":
             case "/model sonnet":

@@ -1552,7 +1552,7 @@ public class TelegramService : IHostedService, IDisposable
 
         var answerText = BuildAnswerText(toolContent.Input, answers);
 
-        toolContent.Input["answers"] = (object?)new Dictionary<string, string>(answers);
+        toolContent.Input["answers"] = new Dictionary<string, string>(answers);
         toolContent.Input["status"] = "answered";
         originalMessage.Content = toolContent;
         chatService.UpdateMessage(originalMessage);

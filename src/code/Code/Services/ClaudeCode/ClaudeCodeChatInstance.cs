@@ -355,7 +355,7 @@ public class ClaudeCodeChatInstance : IDisposable
                 try
                 {
                     var processId = Convert.ToInt32(obj["ProcessId"]);
-                    var process = Process.GetProcessById((int)processId);
+                    var process = Process.GetProcessById(processId);
                     childProcesses.Add(process);
 
                     _logger.LogDebug("Found child process: {ProcessName} (PID: {ProcessId})",
@@ -940,8 +940,7 @@ public class ClaudeCodeChatInstance : IDisposable
         {
             if (_proxyPortProvider.Port.HasValue && detectedProxyType != "direct")
             {
-                var routeProvider = currentEnvironment;
-                var proxyUrl = $"http://127.0.0.1:{_proxyPortProvider.Port.Value}/{routeProvider}/{ChatId}";
+                var proxyUrl = $"http://127.0.0.1:{_proxyPortProvider.Port.Value}/{currentEnvironment}/{ChatId}";
                 startInfo.Environment["ANTHROPIC_BASE_URL"] = proxyUrl;
                 _logger.LogInformation(
                     "Set ANTHROPIC_BASE_URL to proxy URL for chat {ChatId}: {ProxyUrl} (proxy type: {ProxyType})",

@@ -32,8 +32,7 @@ public class DeepSeekProtocolConverter : IProtocolConverter
     {
         try
         {
-            var (body, info) = ReorderToolResults(requestBody);
-            return (body, info);
+            return ReorderToolResults(requestBody);
         }
         catch (Exception ex)
         {
