@@ -1,5 +1,0 @@
-namespace Code.Services;
-
-public partial class ChatService
-{
-}
