@@ -167,8 +167,7 @@ public class KanbanTests : IClassFixture<KanbanHostFixture>
 
         // The first card becomes a chat that runs through the Claude stand-in; the second waits while its instance is kept.
         await OkAsync(HttpMethod.Post, "process-queue");
-        var firstCard = (await WaitForAsync(board, "Sent", 1))[0];
-        var first = firstCard.GetProperty("chatId").GetInt32();
+        var first = (await WaitForAsync(board, "Sent", 1))[0].GetProperty("chatId").GetInt32();
         await WaitForReplyAsync(first, "first prompt");
         Assert.Equal(["second prompt"], Cards(await BoardAsync(board), queue).Select(c => c.GetProperty("description").GetString()));
 
@@ -178,17 +177,24 @@ public class KanbanTests : IClassFixture<KanbanHostFixture>
         await WaitForReplyAsync(second, "second prompt");
         await StopAsync(second);
 
-        // The hub call sends a card queued later, past a sent card (it keeps its chat) moved back to the head of the queue.
-        await OkAsync(HttpMethod.Put, $"cards/{firstCard.GetProperty("id").GetInt32()}/move", new { columnId = queue, position = 0 });
+        // The hub call sends a card queued later.
         await CreateCardAsync(queue, "third prompt");
         await using var hub = new HubConnectionBuilder().WithUrl(_host.BaseUrl + "/svelteChatHub").Build();
         await hub.StartAsync();
         await hub.InvokeAsync("TriggerKanbanQueueProcessing");
-        await WaitForAsync(board, "Sent", 1, c => c.GetProperty("description").GetString() == "third prompt", seconds: 5);
+        var third = (await WaitForAsync(board, "Sent", 1, c => c.GetProperty("description").GetString() == "third prompt", seconds: 5))[0].GetProperty("chatId").GetInt32();
 
-        // The monitor (every 30 s) moves the Sent cards whose chats have no instance any more to Finished.
-        var finished = await WaitForAsync(board, "Finished", 1, seconds: 40);
-        Assert.Equal(second, finished[0].GetProperty("chatId").GetInt32());
+        // The monitor (every 30 s) moves the cards whose chats have no instance any more to Finished.
+        var finished = await WaitForAsync(board, "Finished", 2, seconds: 40);
+        Assert.Equal([first, second], finished.Select(c => c.GetProperty("chatId").GetInt32()));
+
+        // A card that keeps its chat, moved back to the head of the queue, does not hold up a card queued after it.
+        await WaitForReplyAsync(third, "third prompt");
+        await StopAsync(third);
+        await OkAsync(HttpMethod.Put, $"cards/{finished[0].GetProperty("id").GetInt32()}/move", new { columnId = queue, position = 0 });
+        await CreateCardAsync(queue, "fourth prompt");
+        await hub.InvokeAsync("TriggerKanbanQueueProcessing");
+        await WaitForAsync(board, "Sent", 1, c => c.GetProperty("description").GetString() == "fourth prompt", seconds: 5);
     }
 
     private Task WaitForReplyAsync(int chatId, string prompt) =>
