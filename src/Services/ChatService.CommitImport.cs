@@ -45,11 +45,11 @@ public partial class ChatService
             }
 
             // 2. Find commits missing from the database
-            var (ctx1, scope1) = CreateContext();
-            using (scope1)
+            var (context, scope) = CreateContext();
+            using (scope)
             {
-                var existingProjectHashes = (await ctx1.CommitsNoCache.Where(c => c.Repo == "project").Select(c => c.Hash).ToListAsync()).ToHashSet();
-                var existingSkillsHashes  = (await ctx1.CommitsNoCache.Where(c => c.Repo == "skills").Select(c => c.Hash).ToListAsync()).ToHashSet();
+                var existingProjectHashes = (await context.CommitsNoCache.Where(c => c.Repo == "project").Select(c => c.Hash).ToListAsync()).ToHashSet();
+                var existingSkillsHashes  = (await context.CommitsNoCache.Where(c => c.Repo == "skills").Select(c => c.Hash).ToListAsync()).ToHashSet();
 
                 var projectNew = projectCommits.Where(c => !existingProjectHashes.Contains(c.Hash)).ToList();
                 var skillsNew  = skillsCommits.Where(c => !existingSkillsHashes.Contains(c.Hash)).ToList();
@@ -96,23 +96,23 @@ public partial class ChatService
                 }
 
                 // 3. Backfill BranchName for commits missing it
-                var backfillQuery = ctx1.CommitsNoCache.Where(c => c.BranchName == null);
+                var backfillQuery = context.CommitsNoCache.Where(c => c.BranchName == null);
                 if (!string.IsNullOrEmpty(repo))
                     backfillQuery = backfillQuery.Where(c => c.Repo == repo);
 
-                var allCommits = await backfillQuery
+                var commitsWithoutBranch = await backfillQuery
                     .Select(c => new { c.Id, c.Hash, c.Repo })
                     .ToListAsync();
 
-                if (allCommits.Count > 0)
+                if (commitsWithoutBranch.Count > 0)
                 {
-                    _logger.LogInformation("Backfilling branch names for {Count} commits", allCommits.Count);
+                    _logger.LogInformation("Backfilling branch names for {Count} commits", commitsWithoutBranch.Count);
 
                     var (updCtx, updScope) = CreateContext();
                     using (updScope)
                     {
                         using var tx = updCtx.Session.BeginTransaction();
-                        foreach (var c in allCommits)
+                        foreach (var c in commitsWithoutBranch)
                         {
                             var repoWorkingDir = c.Repo == "skills" ? Path.Combine(_workspaceService.GetWorkspacePath(), ".claude", "skills") : null;
                             var branchName = await _gitService.GetBranchNameForCommitAsync(c.Hash, repoWorkingDir);
@@ -132,7 +132,7 @@ public partial class ChatService
                 }
 
                 // 4. Reassign chat_id by time-window matching
-                var unlinkedQuery = ctx1.CommitsNoCache.Where(c => c.ChatId == null);
+                var unlinkedQuery = context.CommitsNoCache.Where(c => c.ChatId == null);
                 if (!string.IsNullOrEmpty(repo))
                     unlinkedQuery = unlinkedQuery.Where(c => c.Repo == repo);
 
@@ -145,12 +145,12 @@ public partial class ChatService
                 }
                 else
                 {
-                    var allChats = await ctx1.ChatsNoCache
+                    var allChats = await context.ChatsNoCache
                         .Select(c => new { c.Id, c.Title, c.CreatedAt, c.UpdatedAt })
                         .ToListAsync();
 
                     // actual commit counts per chat
-                    var actualCounts = await ctx1.CommitsNoCache
+                    var actualCounts = await context.CommitsNoCache
                         .Where(c => c.ChatId != null)
                         .GroupBy(c => c.ChatId!.Value)
                         .Select(g => new { ChatId = g.Key, Count = g.Count() })
@@ -217,34 +217,34 @@ public partial class ChatService
                     }
 
                     // 5. Apply commit.chat_id updates
-                    var (updCtx2, updScope2) = CreateContext();
-                    using (updScope2)
+                    var (updCtx, updScope) = CreateContext();
+                    using (updScope)
                     {
-                        using var tx = updCtx2.Session.BeginTransaction();
+                        using var tx = updCtx.Session.BeginTransaction();
                         if (assignmentUpdates.Count > 0)
                         {
                             foreach (var (commitId, chatId) in assignmentUpdates)
                             {
-                                var commitEntity = await updCtx2.CommitsNoCache.FirstOrDefaultAsync(c => c.Id == commitId);
+                                var commitEntity = await updCtx.CommitsNoCache.FirstOrDefaultAsync(c => c.Id == commitId);
                                 if (commitEntity != null && commitEntity.ChatId == null)
                                 {
                                     commitEntity.ChatId = chatId;
-                                    updCtx2.Update(commitEntity);
+                                    updCtx.Update(commitEntity);
                                 }
                             }
-                            await updCtx2.SaveChangesAsync();
+                            await updCtx.SaveChangesAsync();
                         }
                         reassigned = assignmentUpdates.Count;
 
                         // 6. Recompute commit_count for all chats
-                        var counts = await updCtx2.CommitsNoCache
+                        var counts = await updCtx.CommitsNoCache
                             .Where(c => c.ChatId != null)
                             .GroupBy(c => c.ChatId!.Value)
                             .Select(g => new { ChatId = g.Key, Count = g.Count() })
                             .ToListAsync();
                         var countDict = counts.ToDictionary(x => x.ChatId, x => x.Count);
 
-                        var allChatsUpdate = await updCtx2.ChatsNoCache.ToListAsync();
+                        var allChatsUpdate = await updCtx.ChatsNoCache.ToListAsync();
                         foreach (var chat in allChatsUpdate)
                         {
                             var newCount = countDict.GetValueOrDefault(chat.Id, 0);
@@ -254,7 +254,7 @@ public partial class ChatService
                                 chatsUpdated++;
                             }
                         }
-                        await updCtx2.SaveChangesAsync();
+                        await updCtx.SaveChangesAsync();
                         await tx.CommitAsync();
                     }
                 }
