@@ -413,7 +413,7 @@ public class ScriptsController(
       if (!ScriptOutputBuffers.TryRemove(processKey, out var buffer))
         return;
         
-      var output = buffer.GetBufferedOutput();
+      var output = buffer.TakeBufferedOutput();
       if (!string.IsNullOrEmpty(output))
       {
         await hubContext.Clients.All.SendAsync("scriptOutput", new
@@ -426,8 +426,6 @@ public class ScriptsController(
           timestamp = DateTime.UtcNow
         });
       }
-      
-      buffer.Clear();
     }
     
     private async Task BroadcastScriptCompletion(string scriptPath, string repo, string output, string? error)
