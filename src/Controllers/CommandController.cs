@@ -923,20 +923,6 @@ public class CommandController : ControllerBase
 		return Path.GetFullPath(path).StartsWith(fullDirectory, StringComparison.Ordinal);
 	}
 
-	// Helper method to get Windows-1251 encoding with fallback
-	private static Encoding GetWindows1251Encoding()
-	{
-		try
-		{
-			return Encoding.GetEncoding(1251);
-		}
-		catch
-		{
-			// Fallback to UTF-8 if Windows-1251 is not available
-			return Encoding.UTF8;
-		}
-	}
-
 	// Helper method to convert bytes to text with encoding detection
 	private static string ConvertBytesToText(byte[] bytes)
 	{
