@@ -118,6 +118,14 @@ public class BuildTests : IDisposable
         var slow = await WaitForBuildAsync("slow", started);
         Assert.Contains("timed out after 2 seconds", slow.GetProperty("errors").GetString());
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(20));
+
+        // A result file that cannot be written (here a folder stands in its place) ends the run all the same
+        var outputFile = Path.Combine(_host.ProjectPath, ".cyririo", "build", "exits.output.txt");
+        File.Delete(outputFile);
+        Directory.CreateDirectory(outputFile);
+        started = DateTime.UtcNow;
+        await _host.PostJsonAsync("/api/Build/trigger/exits", null);
+        await WaitForBuildAsync("exits", started);
     }
 
     [Fact]

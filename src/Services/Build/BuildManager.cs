@@ -214,7 +214,15 @@ public class BuildManager : IDisposable
         var cancelled = cts.IsCancellationRequested;
         if (!cancelled)
         {
-            SaveResults(output, errors, warnings);
+            try
+            {
+                SaveResults(output, errors, warnings);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Build {Name} failed to save its results", Name);
+                errors.Add($"{Name}: {ex.Message}");
+            }
         }
 
         bool runAgain;
