@@ -70,6 +70,8 @@ public class DeployService : IDisposable
                 {
                     DockerDeployConfiguration docker => new DockerDeployMethod(name, docker, projectRoot, _logger,
                         OnDeployStatusUpdated, _deploySettingsService, _serviceProvider),
+                    DebugDeployConfiguration debug => new DebugDeployMethod(name, debug, projectRoot, _logger,
+                        OnDeployStatusUpdated, _deploySettingsService, _serviceProvider),
                     _ => null
                 };
 
