@@ -15,6 +15,7 @@ public class DockerDeployMethod : DeployMethod
     private readonly string _outputLogFile;
     private readonly string _projectRoot;
     private const int MaxOutputLength = 100000;
+    private CancellationTokenSource? _deployCancellation;
 
     public DockerDeployMethod(string name, DockerDeployConfiguration config, string projectRoot, ILogger logger,
         Action<string, DeployMethod, string>? onStatusUpdated, DeploySettingsService deploySettingsService,
@@ -45,6 +46,7 @@ public class DockerDeployMethod : DeployMethod
 
                 LastTrigger = DateTime.UtcNow;
                 IsRunning = true;
+                var cancellation = _deployCancellation = new CancellationTokenSource();
 
                 // Notify start
                 _onStatusUpdated?.Invoke(_name, this, "deployStarted");
@@ -54,7 +56,7 @@ public class DockerDeployMethod : DeployMethod
                 {
                     try
                     {
-                        await ExecuteDockerDeployAsync();
+                        await ExecuteDockerDeployAsync(cancellation.Token);
                     }
                     catch (Exception ex)
                     {
@@ -110,7 +112,7 @@ public class DockerDeployMethod : DeployMethod
         }
     }
 
-    private async Task ExecuteDockerDeployAsync()
+    private async Task ExecuteDockerDeployAsync(CancellationToken cancellationToken)
     {
         try
         {
@@ -263,6 +265,7 @@ public class DockerDeployMethod : DeployMethod
             // Execute commands sequentially with enhanced error handling
             for (var i = 0; i < commands.Count; i++)
             {
+                cancellationToken.ThrowIfCancellationRequested();
                 var command = commands[i];
                 outputBuilder.AppendLine($"\n=== Step {i + 1}/{commands.Count} ===");
                 outputBuilder.AppendLine($"Command: {command}");
@@ -349,11 +352,18 @@ public class DockerDeployMethod : DeployMethod
                         process.BeginErrorReadLine();
 
                         // Add timeout protection
-                        var timeoutTask = Task.Delay(TimeSpan.FromSeconds(_config.Timeout));
+                        var timeoutTask = Task.Delay(TimeSpan.FromSeconds(_config.Timeout), cancellationToken);
                         var processTask = process.WaitForExitAsync();
                         
                         var completedTask = await Task.WhenAny(processTask, timeoutTask);
                         
+                        // Stopped by StopDeploy: end the step's process and this run
+                        if (cancellationToken.IsCancellationRequested)
+                        {
+                            process.Kill(true);
+                            cancellationToken.ThrowIfCancellationRequested();
+                        }
+
                         if (completedTask == timeoutTask)
                         {
                             outputBuilder.AppendLine($"\nCommand timed out after {_config.Timeout} seconds!");
@@ -398,7 +408,7 @@ public class DockerDeployMethod : DeployMethod
                         CurrentOutput = outputBuilder.ToString();
                         await File.WriteAllTextAsync(_outputLogFile, CurrentOutput);
                     }
-                    catch (Exception procEx) when (!(procEx is TimeoutException))
+                    catch (Exception procEx) when (!(procEx is TimeoutException or OperationCanceledException))
                     {
                         outputBuilder.AppendLine($"\n=== PROCESS EXCEPTION ===");
                         outputBuilder.AppendLine($"Exception: {procEx.GetType().Name}");
@@ -442,6 +452,10 @@ public class DockerDeployMethod : DeployMethod
 
                 _onStatusUpdated?.Invoke(_name, this, "deployStopped");
             }
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            // StopDeploy has ended this run and reported it
         }
         catch (Exception ex)
         {
@@ -619,6 +633,7 @@ public class DockerDeployMethod : DeployMethod
             if (!IsRunning) return;
 
             _logger.LogInformation("Stopping docker deploy {Name}", _name);
+            _deployCancellation?.Cancel();
 
             try
             {
