@@ -55,6 +55,11 @@ public class DeployTests : IDisposable
               upload:
                 method: ftp
                 host: 127.0.0.1
+              local:
+                path: app
+                command: "echo serving $GREETING; exec sleep 60"
+                env:
+                  GREETING: hello
             """);
         _host = new ProgramHost(new() { ["DOCKER_STANDIN_DIR"] = _dockerState }, path);
     }
@@ -95,7 +100,7 @@ public class DeployTests : IDisposable
     public async Task StatusListsTheDeploysOfDeployYmlLeavingOutAnUnknownMethod()
     {
         var list = await _host.GetJsonAsync("/api/Deploy/status");
-        Assert.Equal(["web", "broken"], list.GetProperty("deploys").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
+        Assert.Equal(["web", "broken", "local"], list.GetProperty("deploys").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
         var web = await _host.GetJsonAsync("/api/Deploy/status/web");
         Assert.Equal("docker", web.GetProperty("type").GetString());
         Assert.Equal("Idle", web.GetProperty("status").GetString());
@@ -147,10 +152,26 @@ public class DeployTests : IDisposable
         var (stopped, _) = await _host.PostJsonAsync("/api/Deploy/stop/web", null);
         Assert.Equal(HttpStatusCode.OK, stopped);
         Assert.Equal("Stopped", (await _host.GetJsonAsync("/api/Deploy/status/web")).GetProperty("status").GetString());
+        await Task.Delay(TimeSpan.FromSeconds(7)); // the stopped run goes no further
+        Assert.DoesNotContain("STDOUT: Container status after 5 seconds", (await _host.GetJsonAsync("/api/Deploy/output/web")).GetProperty("output").GetString());
         var (restarted, _) = await _host.PostJsonAsync("/api/Deploy/restart/web", null);
         Assert.Equal(HttpStatusCode.OK, restarted);
         Assert.Equal("Running", (await _host.GetJsonAsync("/api/Deploy/status/web")).GetProperty("status").GetString());
         Assert.Contains("Status: SUCCESS", (await WaitForDeployAsync("web")).GetProperty("output").GetString());
+    }
+
+    [Fact]
+    public async Task DebugDeployRunsItsCommandHereUntilStopped()
+    {
+        var (started, _) = await _host.PostJsonAsync("/api/Deploy/start/local", null);
+        Assert.Equal(HttpStatusCode.OK, started);
+        await WaitForOutputAsync("local", "serving hello");
+        Assert.Equal("Running", (await _host.GetJsonAsync("/api/Deploy/status/local")).GetProperty("status").GetString());
+
+        await _host.PostJsonAsync("/api/Deploy/stop/local", null);
+        var deploy = await _host.GetJsonAsync("/api/Deploy/status/local");
+        Assert.False(deploy.GetProperty("isRunning").GetBoolean());
+        Assert.Equal("serving hello\n", deploy.GetProperty("output").GetString());
     }
 
     [Fact]
@@ -166,7 +187,7 @@ public class DeployTests : IDisposable
         for (var i = 0; i < 50 && lists.IsEmpty; i++)
             await Task.Delay(100);
         Assert.True(lists.TryDequeue(out var list));
-        Assert.Equal(["web", "broken"], list.GetProperty("deploys").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
+        Assert.Equal(["web", "broken", "local"], list.GetProperty("deploys").EnumerateArray().Select(d => d.GetProperty("name").GetString()));
     }
 
     [Fact]
