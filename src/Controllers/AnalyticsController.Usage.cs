@@ -27,7 +27,6 @@ namespace Code.Controllers
                         g.Key.Day,
                         ChatsCreated = (long)g.Count(),
                         MessagesSent = g.Sum(c => (long?)c.MessageCount) ?? 0L,
-                        ToolsUsed = g.Sum(c => (long?)c.MessageCount) ?? 0L,
                         Cost = g.Sum(c => c.TotalCost),
                         ProcessingTimeMs = g.Sum(c => (long?)c.TotalProcessingTimeMs) ?? 0L,
                         ActiveSessions = (long)g.Select(c => c.SessionId).Distinct().Count()
@@ -37,12 +36,20 @@ namespace Code.Controllers
                     .ThenBy(d => d.Day)
                     .ToListAsync();
 
+                // Tool calls of those chats, by the same day
+                var toolsUsed = (await _context.ChatMessages
+                    .Where(m => m.MessageType == "toolUse" && m.Chat!.UpdatedAt >= startDate)
+                    .GroupBy(m => new { m.Chat!.UpdatedAt.Year, m.Chat.UpdatedAt.Month, m.Chat.UpdatedAt.Day })
+                    .Select(g => new { g.Key.Year, g.Key.Month, g.Key.Day, Count = (long)g.Count() })
+                    .ToListAsync())
+                    .ToDictionary(t => (t.Year, t.Month, t.Day), t => t.Count);
+
                 var stats = rawData.Select(item => new DailyStats
                 {
                     Date = new DateTime(item.Year, item.Month, item.Day, 0, 0, 0, DateTimeKind.Utc).ToString("yyyy-MM-dd"),
                     ChatsCreated = item.ChatsCreated,
                     MessagesSent = item.MessagesSent,
-                    ToolsUsed = item.ToolsUsed,
+                    ToolsUsed = toolsUsed.GetValueOrDefault((item.Year, item.Month, item.Day)),
                     Cost = item.Cost,
                     ProcessingTimeMs = item.ProcessingTimeMs,
                     ActiveSessions = item.ActiveSessions
