@@ -539,7 +539,7 @@ namespace Code.Services
         /// <summary>
         /// Converts WebM audio to WAV format suitable for transcription
         /// </summary>
-        public async Task<string?> ConvertWebMToWavAsync(Stream webmStream)
+        public async Task<byte[]?> ConvertWebMToWavAsync(Stream webmStream)
         {
             try
             {
@@ -560,7 +560,7 @@ namespace Code.Services
                     WaveFileWriter.CreateWaveFile(tempWavPath, reader);
 
                     // Return the WAV file contents
-                    return await File.ReadAllTextAsync(tempWavPath);
+                    return await File.ReadAllBytesAsync(tempWavPath);
                 }
                 finally
                 {
