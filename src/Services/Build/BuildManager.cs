@@ -272,20 +272,7 @@ public class BuildManager : IDisposable
         var workingDirectory = string.IsNullOrWhiteSpace(_config.Path)
             ? _projectRoot
             : Path.GetFullPath(_config.Path, _projectRoot);
-        var isWindows = OperatingSystem.IsWindows();
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = isWindows ? "cmd.exe" : "/bin/sh",
-            WorkingDirectory = workingDirectory,
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            CreateNoWindow = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            StandardErrorEncoding = Encoding.UTF8
-        };
-        startInfo.ArgumentList.Add(isWindows ? "/c" : "-c");
-        startInfo.ArgumentList.Add(_config.Command);
+        var startInfo = Extensions.ShellStartInfo(_config.Command, workingDirectory);
         startInfo.ForceEnglishOutput();
 
         var output = new StringBuilder();

@@ -45,20 +45,8 @@ public class DebugDeployMethod : DeployMethod
                 return;
             }
 
-            var isWindows = OperatingSystem.IsWindows();
-            var startInfo = new ProcessStartInfo
-            {
-                FileName = isWindows ? "cmd.exe" : "/bin/sh",
-                WorkingDirectory = string.IsNullOrWhiteSpace(_config.Path) ? _projectRoot : Path.GetFullPath(_config.Path, _projectRoot),
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                CreateNoWindow = true,
-                StandardOutputEncoding = Encoding.UTF8,
-                StandardErrorEncoding = Encoding.UTF8
-            };
-            startInfo.ArgumentList.Add(isWindows ? "/c" : "-c");
-            startInfo.ArgumentList.Add(_config.Command);
+            var startInfo = Extensions.ShellStartInfo(_config.Command,
+                string.IsNullOrWhiteSpace(_config.Path) ? _projectRoot : Path.GetFullPath(_config.Path, _projectRoot));
             foreach (var (key, value) in _config.Env) startInfo.Environment[key] = value;
 
             var process = new Process { StartInfo = startInfo };
