@@ -56,6 +56,7 @@ public class DebugDeployMethod : DeployMethod
             _logger.LogInformation("Starting debug deploy {Name}: '{Command}' in {Dir}", _name, _config.Command, startInfo.WorkingDirectory);
             LastTrigger = DateTime.UtcNow;
             _outputBuilder.Clear();
+            CurrentOutput = string.Empty;
             try
             {
                 Directory.CreateDirectory(_outputDir);
