@@ -484,7 +484,6 @@ public class DockerDeployMethod : DeployMethod
             string finalOutput;
             lock (_lock)
             {
-                IsRunning = false;
                 CurrentOutput += failureBuilder.ToString();
                 finalOutput = CurrentOutput;
                 shouldBroadcast = true;
@@ -498,6 +497,12 @@ public class DockerDeployMethod : DeployMethod
             catch (Exception writeEx)
             {
                 _logger.LogWarning(writeEx, "Failed to write error output to log file for docker deploy {Name}", _name);
+            }
+
+            // Ended only once its output is in the file, which the status of a stopped deploy reads
+            lock (_lock)
+            {
+                IsRunning = false;
             }
 
             // Broadcast the complete failure information if monitoring is enabled
